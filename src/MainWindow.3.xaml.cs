@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace RemoteDesk.App;
+
+public partial class MainWindow : Window
+{
+}
