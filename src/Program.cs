@@ -2,6 +2,33 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace RemoteDesk.App;
 
+public static class Program
+{
+    [STAThread]
+    public static int Main(string[] args)
+    {
+        AppCliMode? mode = ParseMode(args);
+        switch (mode)
+        {
+            default:
+                Console.Error.WriteLine(mode is null
+                    ? $"Unknown command line: {string.Join(' ', args)}"
+                    : $"The {mode} mode is not part of this build.");
+                return 2;
+        }
+    }
+
+    /// <summary>Turns the command line into a start mode; null for an unknown flag.</summary>
+    public static AppCliMode? ParseMode(string[] args) => args.FirstOrDefault() switch
+    {
+        null => AppCliMode.InteractiveUi,
+        "--service" => AppCliMode.Service,
+        "--configure-service" => AppCliMode.ConfigureService,
+        "--elevated-resume" => AppCliMode.ElevatedResume,
+        _ => null,
+    };
+}
+
 /// <summary>
 /// Startup modes; each member has an explicit numeric value.
 /// </summary>
