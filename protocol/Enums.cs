@@ -58,10 +58,10 @@ public enum ConnectErrorCode
     Loopback,
     ProtocolMismatch,
     InternalServerError,
-    AuthFailed,
     ConsentDenied,
     HostOfflineOrNoInteractiveDesktop,
-    Unauthorized,
+    AuthFailed = InvalidPassword,
+    Unauthorized = InvalidPassword,
 }
 
 public enum SessionEndReason
