@@ -1,6 +1,3 @@
-using RemoteDesk.App.Diagnostics;
-using RemoteDesk.App.Overlay;
-using RemoteDesk.App.Shell.Helpers;
 using RemoteDesk.Protocol.Enums;
 using System.Runtime.CompilerServices;
 

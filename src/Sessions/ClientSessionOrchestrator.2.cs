@@ -1,13 +1,6 @@
-using RemoteDesk.App.Diagnostics;
-using RemoteDesk.App.Infrastructure;
-using RemoteDesk.App.Messaging;
-using RemoteDesk.App.Sessions.Capture;
-using RemoteDesk.App.Sessions.Elevation;
 using RemoteDesk.App.Sessions.Files;
 using RemoteDesk.App.Sessions.Input;
 using RemoteDesk.App.Sessions.Rendering;
-using RemoteDesk.App.Sessions.Video;
-using RemoteDesk.App.Shell.Helpers;
 using RemoteDesk.Protocol.Binary;
 using RemoteDesk.Protocol.Enums;
 using RemoteDesk.Protocol.Messages;
@@ -19,12 +12,30 @@ using System.Text.Json;
 
 namespace RemoteDesk.App.Sessions;
 
+/// <summary>
+/// The viewer's connection state. Failed is the view models' name for Faulted.
+/// </summary>
+public enum ClientSessionState
+{
+    Idle,
+    Connecting,
+    WaitingApproval,
+    WaitingChallenge,
+    Authenticating,
+    Connected,
+    Rejected,
+    Faulted,
+    Failed = Faulted,
+    Disconnected,
+    Kicked,
+}
+
 public interface IClientSessionOrchestrator : IAsyncDisposable
 {
     ClientSessionState State { get; }
-    string SessionId { get; }
-    string TargetDeviceId { get; }
-    string RemoteHostDisplayName { get; }
+    string? SessionId { get; }
+    string? TargetDeviceId { get; }
+    string? RemoteHostDisplayName { get; }
     PrivilegeLevel RemotePrivilege { get; }
     HostExecutionMode RemoteHostMode { get; }
     ElevationState ElevationState { get; }
@@ -93,7 +104,7 @@ public interface IClientSessionOrchestrator : IAsyncDisposable
         string? password,
         bool allowLoopback,
         bool startViewOnly,
-        Func<DecodedStagingFrame, CancellationToken, ValueTask>? renderFrameCallback,
+        Func<DecodedStagingFrame, CancellationToken, ValueTask> renderFrameCallback,
         CancellationToken ct = default);
 
     ValueTask SendFrameAckAsync(uint lastRenderedFrameSeq);

@@ -133,7 +133,7 @@ public sealed class ClientSessionOrchestrator : IClientSessionOrchestrator, IAsy
         string localDeviceId,
         string localDisplayName,
         string targetDeviceId,
-        string password,
+        string? password,
         bool allowLoopback,
         bool startViewOnly,
         Func<DecodedStagingFrame, CancellationToken, ValueTask> renderFrameCallback,
@@ -191,7 +191,7 @@ public sealed class ClientSessionOrchestrator : IClientSessionOrchestrator, IAsy
             // The verifier is derived from the normalized target id, not the raw input. It is held
             // only until the first challenge is answered and is zeroed on every failure and close
             // path.
-            _pendingPasswordVerifier = AuthCrypto.ComputePasswordVerifier(normalizedTarget, password);
+            _pendingPasswordVerifier = AuthCrypto.ComputePasswordVerifier(normalizedTarget, password!);
         }
 
         // Continuations run asynchronously so that completing this from the receive loop never
@@ -325,6 +325,23 @@ public sealed class ClientSessionOrchestrator : IClientSessionOrchestrator, IAsy
         {
             ch.EnqueueHighPriorityBinary(buffer);
         }
+        return ValueTask.CompletedTask;
+    }
+
+    public ValueTask SendKeyboardInputAsync(KeyboardInputPacket packet)
+    {
+        // View-only still lets key-ups and release-all through, so an emergency release leaves no
+        // key held on the host.
+        var ch = _channel;
+        if (ch is null || !ch.IsOpen || _state != ClientSessionState.Connected ||
+            (_isViewOnly && packet.Action is not (KeyboardAction.KeyUp or KeyboardAction.ReleaseAll)))
+        {
+            return ValueTask.CompletedTask;
+        }
+
+        Span<byte> buffer = stackalloc byte[BinaryPacketSerializer.KeyboardInputSize];
+        BinaryPacketSerializer.WriteKeyboardInput(buffer, packet);
+        ch.EnqueueHighPriorityBinary(buffer);
         return ValueTask.CompletedTask;
     }
 

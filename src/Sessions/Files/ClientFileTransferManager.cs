@@ -417,7 +417,7 @@ public sealed class ClientFileTransferManager : IAsyncDisposable
         // The context is registered and pumping before the offer is sent, so the peer's Accept and
         // chunk acks can find it by transferGuid.
         _outboundUploads[transferGuid] = ctx;
-        ctx.StartBackgroundPump();
+        ctx.StartBackgroundPump(false);
 
         var offer = new FileTransferOfferMessage(
             _sessionId,
@@ -807,7 +807,7 @@ public sealed class ClientFileTransferManager : IAsyncDisposable
             _sendControlAsync,
             _sendBinaryAsync,
             OnTransferProgress,
-            extractArchiveAfterComplete: extract);
+            extractDirectoryArchives: extract);
 
         // The sink is registered before Accept is sent, so the first chunk that follows the
         // acceptance finds it.

@@ -2,10 +2,10 @@ using System.Collections.Concurrent;
 using System.Buffers.Binary;
 using System.IO;
 using System.IO.Compression;
-using RemoteDesk.App.Services;
 using RemoteDesk.Protocol.Binary;
 using RemoteDesk.Protocol.Enums;
 using RemoteDesk.Protocol.Messages;
+using static RemoteDesk.App.Sessions.Files.FilePathSafetyValidator;
 
 namespace RemoteDesk.App.Sessions.Files;
 
@@ -189,7 +189,8 @@ public sealed class HostFileTransferManager : IAsyncDisposable
         for (int i = 0; i < offer.Files.Count; i++)
         {
             var descriptor = offer.Files[i];
-            if (descriptor.SizeBytes < 0 || !FilePathSafetyValidator.TrySanitizeFileName(descriptor.FileName, out var safeName, out var errReason))
+            string? errReason = null;
+            if (descriptor.SizeBytes < 0 || !FilePathSafetyValidator.TrySanitizeFileName(descriptor.FileName, out var safeName, out errReason))
             {
                 await _sendControlAsync(new FileTransferAcceptMessage(_sessionId, offer.TransferId, false, errReason ?? "Tên hoặc kích thước tệp không hợp lệ.")).ConfigureAwait(false);
                 return;
@@ -307,7 +308,7 @@ public sealed class HostFileTransferManager : IAsyncDisposable
             descriptors,
             totalBytes)).ConfigureAwait(false);
 
-        outbound.StartBackgroundPump(acceptImmediately: true);
+        outbound.StartBackgroundPump(autoProceedIfNoAcceptWithin150Ms: true);
     }
 
     public async Task HandleClipboardFilesPullAsync(string? transferId, IReadOnlyList<string>? clipboardPaths, CancellationToken ct = default)
@@ -482,7 +483,7 @@ public sealed class HostFileTransferManager : IAsyncDisposable
                 descriptors,
                 totalBytes)).ConfigureAwait(false);
 
-            outbound.StartBackgroundPump(acceptImmediately: true);
+            outbound.StartBackgroundPump(autoProceedIfNoAcceptWithin150Ms: true);
         }
         catch (OperationCanceledException)
         {
@@ -539,22 +540,6 @@ public sealed class HostFileTransferManager : IAsyncDisposable
         return (names, totalBytes);
     }
 
-    // Deduplicate filenames across plain-file and zipped directories
-    private static string AllocateUniqueSafeFileName(string candidateName, HashSet<string> usedNames)
-    {
-        if (usedNames.Add(candidateName)) return candidateName;
-        var nameWithoutExt = Path.GetFileNameWithoutExtension(candidateName);
-        var ext = Path.GetExtension(candidateName);
-        for (int k = 2; k < 10000; k++)
-        {
-            var replacement = $"{nameWithoutExt}_{k}{ext}";
-            if (usedNames.Add(replacement)) return replacement;
-        }
-        var fallback = $"{nameWithoutExt}_{Guid.NewGuid():N}{ext}";
-        usedNames.Add(fallback);
-        return fallback;
-    }
-
     private static bool TryMeasureDirectoryBytesWithinCap(DirectoryInfo rootDir, long maxRemainingBytes, out long measuredBytes)
     {
         measuredBytes = 0;
@@ -591,87 +576,6 @@ public sealed class HostFileTransferManager : IAsyncDisposable
             }
         }
         return true;
-    }
-
-    private static async Task<int> BuildSharedDirectoryZipAsync(DirectoryInfo rootDir, string zipFullPath, CancellationToken ct)
-    {
-        var zipRootPrefix = string.IsNullOrWhiteSpace(rootDir.Name)
-            ? "Folder"
-            : rootDir.Name.TrimEnd('\\', '/');
-        int archivedCount = 0;
-        await using var zipStream = new FileStream(zipFullPath, FileMode.Create, FileAccess.Write, FileShare.None, 65536, useAsync: true);
-        using (var archive = new ZipArchive(zipStream, ZipArchiveMode.Create, leaveOpen: true))
-        {
-            var stack = new Stack<DirectoryInfo>();
-            stack.Push(rootDir);
-
-            while (stack.Count > 0)
-            {
-                ct.ThrowIfCancellationRequested();
-                var current = stack.Pop();
-
-                FileInfo[] files;
-                try { files = current.GetFiles(); } catch { continue; }
-
-                foreach (var file in files)
-                {
-                    ct.ThrowIfCancellationRequested();
-                    if ((file.Attributes & FileAttributes.ReparsePoint) != 0) continue;
-
-                    FileStream? fs = null;
-                    try
-                    {
-                        // Dùng FileShare.Read | Write | Delete để buộc mở được bản sao của tệp "Excel/Word" đang bị chương trình chiếm giữ độc quyền!
-                        fs = new FileStream(file.FullName, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete, 65536, FileOptions.SequentialScan | FileOptions.Asynchronous);
-                    }
-                    catch (IOException) { continue; }
-                    catch (UnauthorizedAccessException) { continue; }
-
-                    try
-                    {
-                        var relative = Path.GetRelativePath(rootDir.FullName, file.FullName).Replace('\\', '/');
-                        var entryName = $"{zipRootPrefix}/{relative}";
-                        var entry = archive.CreateEntry(entryName, CompressionLevel.Fastest);
-                        if (file.LastWriteTimeUtc.Year >= 1980 && file.LastWriteTimeUtc.Year <= 2107)
-                        {
-                            entry.LastWriteTime = file.LastWriteTime;
-                        }
-
-                        await using var entryStream = entry.Open();
-                        await fs.CopyToAsync(entryStream, 65536, ct).ConfigureAwait(false);
-                        archivedCount++;
-                    }
-                    finally
-                    {
-                        if (fs != null) await fs.DisposeAsync().ConfigureAwait(false);
-                    }
-                }
-
-                DirectoryInfo[] subDirs;
-                try { subDirs = current.GetDirectories(); } catch { continue; }
-
-                foreach (var sub in subDirs)
-                {
-                    if ((sub.Attributes & FileAttributes.ReparsePoint) == 0)
-                    {
-                        stack.Push(sub);
-                    }
-                }
-            }
-        }
-
-        await zipStream.FlushAsync(ct).ConfigureAwait(false);
-        return archivedCount;
-    }
-
-    private static void TryDeleteDirectorySafe(string? tempDir)
-    {
-        if (string.IsNullOrWhiteSpace(tempDir)) return;
-        try
-        {
-            if (Directory.Exists(tempDir)) Directory.Delete(tempDir, recursive: true);
-        }
-        catch { }
     }
 
     private async Task HandleIncomingCancelAsync(string? transferId, string? reason)

@@ -335,7 +335,7 @@ internal sealed class InboundFileTransferSink : IAsyncDisposable
         }
     }
 
-    public async Task CancelAndCleanupAsync(string reason)
+    public async Task CancelAndCleanupAsync(string? reason)
     {
         // No cancellation token is passed, so this waits for any in-flight chunk to finish first.
         await _writeLock.WaitAsync().ConfigureAwait(false);

@@ -3,6 +3,12 @@ using RemoteDesk.Protocol.Identity;
 
 namespace RemoteDesk.App.Sessions.Safety;
 
+public enum EmergencyHotkeyAction
+{
+    SwitchToViewOnlyAndFlushInput,
+    DisconnectImmediately,
+}
+
 /// <summary>
 /// D&#233;finit les garde-fous de s&#233;curit&#233; actifs lors d&apos;une connexion vers l&apos;identifiant local de la m&#234;me machine
 /// (boucle self-connect).

@@ -3,6 +3,17 @@ using RemoteDesk.Protocol.Messages;
 namespace RemoteDesk.App.Sessions.Transport;
 
 /// <summary>
+/// Relay: the relay's own answer to a plain ping. EndToEnd: the host's answer to the pending
+/// probe. StaleIgnored: an end-to-end answer to a probe already retired.
+/// </summary>
+public enum PongClassification
+{
+    Relay,
+    EndToEnd,
+    StaleIgnored,
+}
+
+/// <summary>
 /// At most one end-to-end probe is outstanding at a time. All state is read and written under
 /// _lock.
 /// </summary>
