@@ -281,7 +281,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Maps a 1-based count of numeric characters in <paramref name="formatted"/> to the caret index
-    /// immediately after that digit (including dash separators). If <paramref name="targetDigitsBeforeCaret"/>
+    /// immediately after that digit (including space separators). If <paramref name="targetDigitsBeforeCaret"/>
     /// is zero, returns index 0.
     /// </summary>
     private static int MapDigitCountToFormattedCaretIndex(string formatted, int targetDigitsBeforeCaret)
@@ -300,8 +300,8 @@ public partial class MainWindow : Window
                 digitCount++;
                 if (digitCount == targetDigitsBeforeCaret)
                 {
-                    // The index falls just after the digit and before any following dash. With
-                    // "123-456", a count of 3 gives 3 and a count of 4 gives 5.
+                    // The index falls just after the digit and before any following space. With
+                    // "123 456", a count of 3 gives 3 and a count of 4 gives 5.
                     return i + 1;
                 }
             }
@@ -396,7 +396,7 @@ public partial class MainWindow : Window
 
         // ConfigureAwait(true) resumes on the UI thread, which the PasswordBox access below
         // requires.
-        await vm.SaveAndInstallAdminServiceCommand.ExecuteAsync().ConfigureAwait(true);
+        await vm.SaveAndInstallAdminServiceCommand.ExecuteAsync(null).ConfigureAwait(true);
 
         if (!vm.IsUnattendedEditorOpen)
         {

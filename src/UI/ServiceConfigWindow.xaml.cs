@@ -87,7 +87,7 @@ public partial class ServiceConfigWindow : Window
 
     private async void OnSavePasswordClicked(object sender, RoutedEventArgs e)
     {
-        await _viewModel.SaveUnattendedPasswordCommand.ExecuteAsync().ConfigureAwait(true);
+        await _viewModel.SaveUnattendedPasswordCommand.ExecuteAsync(null).ConfigureAwait(true);
         // The box is cleared only when the save leaves the view-model password empty.
         if (string.IsNullOrEmpty(_viewModel.NewUnattendedPassword))
         {
@@ -105,7 +105,7 @@ public partial class ServiceConfigWindow : Window
 
     private async void OnClearPasswordClicked(object sender, RoutedEventArgs e)
     {
-        await _viewModel.ClearUnattendedPasswordCommand.ExecuteAsync().ConfigureAwait(true);
+        await _viewModel.ClearUnattendedPasswordCommand.ExecuteAsync(null).ConfigureAwait(true);
         _suppressPasswordSync = true;
         try
         {

@@ -898,7 +898,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         }
         catch (Exception ex)
         {
-            ShowTransientFeedback(UserFacingErrorFormatter.FormatException(ex, fallback: "Đã xảy ra lỗi không mong muốn. Vui lòng thử lại."));
+            ShowTransientFeedback(UserFacingErrorFormatter.FormatException(ex, fallbackVietnameseMessage: "Đã xảy ra lỗi không mong muốn. Vui lòng thử lại."));
         }
     }
 
@@ -941,7 +941,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         }
         catch (Exception ex)
         {
-            ShowTransientFeedback(UserFacingErrorFormatter.FormatException(ex, fallback: "Không thể đổi mật khẩu phiên tạm thời."));
+            ShowTransientFeedback(UserFacingErrorFormatter.FormatException(ex, fallbackVietnameseMessage: "Không thể đổi mật khẩu phiên tạm thời."));
         }
     }
 
@@ -1050,7 +1050,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         }
         catch (Exception ex)
         {
-            ShowTransientFeedback(UserFacingErrorFormatter.FormatException(ex, fallback: "Không thể cài đặt Dịch vụ Admin nền."));
+            ShowTransientFeedback(UserFacingErrorFormatter.FormatException(ex, fallbackVietnameseMessage: "Không thể cài đặt Dịch vụ Admin nền."));
         }
     }
 
@@ -1105,7 +1105,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         }
         catch (Exception ex)
         {
-            ShowTransientFeedback(UserFacingErrorFormatter.FormatException(ex, fallback: "Địa chỉ Máy chủ Relay không hợp lệ (ví dụ: wss://ten-mien.com/ws)."));
+            ShowTransientFeedback(UserFacingErrorFormatter.FormatException(ex, fallbackVietnameseMessage: "Địa chỉ Máy chủ Relay không hợp lệ (ví dụ: wss://ten-mien.com/ws)."));
         }
     }
 
@@ -1136,7 +1136,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         }
         catch (Exception ex)
         {
-            ShowTransientFeedback(UserFacingErrorFormatter.FormatException(ex, fallback: "Không thể khởi chạy lại ứng dụng với quyền Quản trị viên (Admin)."));
+            ShowTransientFeedback(UserFacingErrorFormatter.FormatException(ex, fallbackVietnameseMessage: "Không thể khởi chạy lại ứng dụng với quyền Quản trị viên (Admin)."));
         }
     }
 
@@ -1198,7 +1198,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         }
         catch (Exception ex)
         {
-            ShowTransientFeedback(UserFacingErrorFormatter.FormatException(ex, fallback: "Không thể mở cài đặt dịch vụ chạy nền."));
+            ShowTransientFeedback(UserFacingErrorFormatter.FormatException(ex, fallbackVietnameseMessage: "Không thể mở cài đặt dịch vụ chạy nền."));
         }
     }
 
@@ -1317,8 +1317,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             // for the banner when there is one.
             ConnectErrorTechnicalDetail = UserFacingErrorFormatter.FormatTechnicalDiagnostic(ex);
             ConnectErrorMessage = !string.IsNullOrWhiteSpace(clientSession.LastErrorMessage)
-                ? UserFacingErrorFormatter.TranslateRawMessage(clientSession.LastErrorMessage, fallback: "Không thể kết nối tới Máy chủ Relay. Vui lòng kiểm tra địa chỉ máy chủ hoặc bấm Thử lại.")
-                : UserFacingErrorFormatter.FormatException(ex, fallback: "Đã xảy ra lỗi không mong muốn. Vui lòng thử lại.");
+                ? UserFacingErrorFormatter.TranslateRawMessage(clientSession.LastErrorMessage, fallbackVietnameseMessage: "Không thể kết nối tới Máy chủ Relay. Vui lòng kiểm tra địa chỉ máy chủ hoặc bấm Thử lại.")
+                : UserFacingErrorFormatter.FormatException(ex, fallbackVietnameseMessage: "Đã xảy ra lỗi không mong muốn. Vui lòng thử lại.");
         }
         finally
         {

@@ -809,7 +809,7 @@ public sealed class RemoteViewerViewModel : ObservableObject, IAsyncDisposable
         {
             // A dropped file is only staged into the remote clipboard (autoPaste false); the
             // smart-paste path is the one that pastes.
-            await _session.StageClipboardFilesToRemoteAsync(validItems, autoPaste: false, _disposeCts.Token).ConfigureAwait(true);
+            await _session.StageClipboardFilesToRemoteAsync(validItems, autoPasteAfterStage: false, _disposeCts.Token).ConfigureAwait(true);
             ShowBanner($"Đang gửi & nạp {validItems.Count} mục vào Clipboard máy đối tác (nhấn Ctrl+V trên máy đích để dán)...", false);
             RequestOpenFileTransferWindow?.Invoke(this, EventArgs.Empty);
         }
@@ -877,7 +877,7 @@ public sealed class RemoteViewerViewModel : ObservableObject, IAsyncDisposable
             // does not combine with them.
             await FlushAllPressedInputsToRemoteAsync().ConfigureAwait(true);
             ShowBanner($"Đang truyền & dán tự động {validPaths.Count} mục từ Clipboard sang máy đối tác...", isWarning: false);
-            await _session.StageClipboardFilesToRemoteAsync(validPaths, autoPaste: true, _disposeCts.Token).ConfigureAwait(true);
+            await _session.StageClipboardFilesToRemoteAsync(validPaths, autoPasteAfterStage: true, _disposeCts.Token).ConfigureAwait(true);
         }
         catch (OperationCanceledException)
         {
@@ -1275,7 +1275,7 @@ public sealed class RemoteViewerViewModel : ObservableObject, IAsyncDisposable
             else
             {
                 // Fallback: Gửi yêu cầu tải tệp qua phiên
-                await _session.PullRemoteClipboardFilesAsync(destinationDirectory: null, _disposeCts.Token).ConfigureAwait(true);
+                await _session.PullRemoteClipboardFilesAsync(localSaveDirectoryPath: null, _disposeCts.Token).ConfigureAwait(true);
             }
         }
         catch (OperationCanceledException)
