@@ -4,7 +4,8 @@ using RemoteDesk.Protocol.Messages;
 
 namespace RemoteDesk.App.SystemServices.Agent;
 
-[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+/// <summary>High-performance JSON source generator context for Agent IPC control channel.</summary>
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, DefaultBufferSize = 512)]
 [JsonSerializable(typeof(AgentControlEnvelope))]
 internal partial class AgentIpcJsonContext : JsonSerializerContext
 {

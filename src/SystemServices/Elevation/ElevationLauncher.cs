@@ -5,8 +5,10 @@ namespace RemoteDesk.App.SystemServices.Elevation;
 public enum ElevationLaunchStatus
 {
     ElevatedProcessStarted,
+    Started = ElevatedProcessStarted,
     LocalUacPromptStarted,
     UacDeclined,
+    CancelledByUser = UacDeclined,
     PlatformUnsupported,
     Failed,
 }

@@ -188,7 +188,7 @@ public sealed class NamedPipeServiceControlClient : IServiceControlClient, IAsyn
         EnsureSuccess(reply);
     }
 
-    public async Task SetUnattendedPasswordVerifierAsync(string verifierHex, CancellationToken ct)
+    public async Task SetUnattendedPasswordVerifierAsync(string? verifierHex, CancellationToken ct)
     {
         await EnsureConnectedAsync(ct).ConfigureAwait(false);
         var reply = await SendCommandAsync(new ServicePipeRequest(

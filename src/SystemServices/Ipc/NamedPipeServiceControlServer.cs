@@ -77,11 +77,11 @@ internal sealed class NamedPipeServiceControlServer : IAsyncDisposable
     public async Task BroadcastStatusAsync(ServiceStatusSnapshot snapshot, CancellationToken ct = default)
     {
         var envelope = new ServicePipeServerEnvelope(
-            requestId: null,
-            ok: true,
-            errorMessage: null,
-            serverEvent: ServicePipeEventKind.StatusUpdated,
-            statusPayload: snapshot);
+            RequestId: null,
+            Success: true,
+            ErrorMessage: null,
+            EventKind: ServicePipeEventKind.StatusUpdated,
+            Status: snapshot);
 
         await BroadcastEnvelopeAsync(envelope, ct).ConfigureAwait(false);
     }
@@ -98,12 +98,12 @@ internal sealed class NamedPipeServiceControlServer : IAsyncDisposable
         }
 
         var envelope = new ServicePipeServerEnvelope(
-            requestId: null,
-            ok: true,
-            errorMessage: null,
-            serverEvent: ServicePipeEventKind.IncomingConsentRequested,
-            statusPayload: null,
-            consentPromptPayload: prompt);
+            RequestId: null,
+            Success: true,
+            ErrorMessage: null,
+            EventKind: ServicePipeEventKind.IncomingConsentRequested,
+            Status: null,
+            ConsentEvent: prompt);
 
         var delivered = await BroadcastEnvelopeAsync(envelope, ct).ConfigureAwait(false);
         return delivered > 0;
@@ -112,13 +112,13 @@ internal sealed class NamedPipeServiceControlServer : IAsyncDisposable
     public async Task BroadcastConsentCancelledAsync(string pendingSessionId, CancellationToken ct = default)
     {
         var envelope = new ServicePipeServerEnvelope(
-            requestId: null,
-            ok: true,
-            errorMessage: null,
-            serverEvent: ServicePipeEventKind.IncomingConsentCancelled,
-            statusPayload: null,
-            consentPromptPayload: null,
-            consentCancelledPendingSessionId: pendingSessionId);
+            RequestId: null,
+            Success: true,
+            ErrorMessage: null,
+            EventKind: ServicePipeEventKind.IncomingConsentCancelled,
+            Status: null,
+            ConsentEvent: null,
+            CancelledPendingSessionId: pendingSessionId);
 
         await BroadcastEnvelopeAsync(envelope, ct).ConfigureAwait(false);
     }
@@ -133,14 +133,14 @@ internal sealed class NamedPipeServiceControlServer : IAsyncDisposable
         }
 
         var envelope = new ServicePipeServerEnvelope(
-            requestId: null,
-            ok: true,
-            errorMessage: null,
-            serverEvent: ServicePipeEventKind.MidSessionElevationRequested,
-            statusPayload: null,
-            consentPromptPayload: null,
-            consentCancelledPendingSessionId: null,
-            midSessionElevationPayload: prompt);
+            RequestId: null,
+            Success: true,
+            ErrorMessage: null,
+            EventKind: ServicePipeEventKind.MidSessionElevationRequested,
+            Status: null,
+            ConsentEvent: null,
+            CancelledPendingSessionId: null,
+            ElevationEvent: prompt);
 
         var delivered = await BroadcastEnvelopeAsync(envelope, ct).ConfigureAwait(false);
         return delivered > 0;
@@ -321,7 +321,7 @@ internal sealed class NamedPipeServiceControlServer : IAsyncDisposable
                         true,
                         null,
                         ServicePipeEventKind.None,
-                        statusPayload: _backend.GetStatusSnapshot());
+                        Status: _backend.GetStatusSnapshot());
 
                 case ServicePipeCommandKind.SubscribeEvents:
                     // Registered before the response is written. A broadcast can therefore reach
@@ -332,7 +332,7 @@ internal sealed class NamedPipeServiceControlServer : IAsyncDisposable
                         true,
                         null,
                         ServicePipeEventKind.None,
-                        statusPayload: _backend.GetStatusSnapshot());
+                        Status: _backend.GetStatusSnapshot());
 
                 case ServicePipeCommandKind.RotateTemporaryPassword:
                     var info = _backend.RotateTemporaryPassword();
@@ -341,8 +341,8 @@ internal sealed class NamedPipeServiceControlServer : IAsyncDisposable
                         true,
                         null,
                         ServicePipeEventKind.None,
-                        statusPayload: _backend.GetStatusSnapshot(),
-                        rotatedPassword: info);
+                        Status: _backend.GetStatusSnapshot(),
+                        TemporaryPassword: info);
 
                 case ServicePipeCommandKind.SubmitConsentDecision:
                     // A missing id is passed to the backend as an empty string, never null.
@@ -381,7 +381,7 @@ internal sealed class NamedPipeServiceControlServer : IAsyncDisposable
                         true,
                         null,
                         ServicePipeEventKind.None,
-                        statusPayload: _backend.GetStatusSnapshot());
+                        Status: _backend.GetStatusSnapshot());
 
                 case ServicePipeCommandKind.SetServiceServerUrl:
                     await _backend.SetServiceServerUrlAsync(req.ServerUrl ?? string.Empty, ct).ConfigureAwait(false);
@@ -390,7 +390,7 @@ internal sealed class NamedPipeServiceControlServer : IAsyncDisposable
                         true,
                         null,
                         ServicePipeEventKind.None,
-                        statusPayload: _backend.GetStatusSnapshot());
+                        Status: _backend.GetStatusSnapshot());
 
                 case ServicePipeCommandKind.PrepareForUninstall:
                     await _backend.PrepareForUninstallAsync(ct).ConfigureAwait(false);

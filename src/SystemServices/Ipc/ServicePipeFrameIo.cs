@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 namespace RemoteDesk.App.SystemServices.Ipc;
 
 /// <summary>
-/// Length-prefixed frame I/O shared by <see cref="ServiceControlPipeServer"/> and <see cref="NamedPipeServiceControlClient"/>.
+/// Length-prefixed frame I/O shared by <see cref="NamedPipeServiceControlServer"/> and <see cref="NamedPipeServiceControlClient"/>.
 /// </summary>
 internal static class ServicePipeFrameIo
 {

@@ -22,6 +22,9 @@ public sealed record ServiceConsentRequestEvent(
     string ControllerDisplayName,
     int TimeoutSeconds);
 
+/// <summary>
+/// Unlike the consent event, this carries an existing SessionId rather than a pending one.
+/// </summary>
 public sealed record ServiceMidSessionElevationEvent(
     string SessionId,
     string ControllerDeviceId,
@@ -45,13 +48,14 @@ public sealed record ServiceStatusSnapshot(
 public enum ServicePipeCommandKind
 {
     GetStatus = 0,
-    ApproveConsent,
-    RejectConsent,
-    CancelPendingConsent,
-    ApprovePrivilegeElevation,
-    RejectPrivilegeElevation,
-    RevokeManagement,
-    ResetUnattendedPassword
+    SubscribeEvents,
+    RotateTemporaryPassword,
+    SubmitConsentDecision,
+    SubmitMidSessionElevationDecision,
+    DisconnectActiveSession,
+    SetUnattendedPasswordVerifier,
+    SetServiceServerUrl,
+    PrepareForUninstall
 }
 
 /// <summary>
@@ -75,11 +79,10 @@ public sealed record ServicePipeRequest(
 public enum ServicePipeEventKind
 {
     None = 0,
-    ConsentRequested,
-    ConsentResolved,
-    OwnershipRevoked,
-    MidSessionElevationRequested,
-    MidSessionElevationResolved
+    StatusUpdated,
+    IncomingConsentRequested,
+    IncomingConsentCancelled,
+    MidSessionElevationRequested
 }
 
 public sealed record ServicePipeServerEnvelope(

@@ -5,6 +5,20 @@ using RemoteDesk.Protocol.Security;
 namespace RemoteDesk.App.SystemServices.Service;
 
 /// <summary>
+/// How a proof fared. The service reads three of the outcomes by other names, kept as aliases.
+/// </summary>
+internal enum MidSessionElevationAuthStatus
+{
+    Authenticated,
+    Verified = Authenticated,
+    ChallengeMissingOrExpired,
+    ChallengeInvalidOrExpired = ChallengeMissingOrExpired,
+    InvalidProof,
+    AuthenticationFailed = InvalidProof,
+    LockedOut,
+}
+
+/// <summary>
 /// Immutable result outcome of authenticating a mid-session Admin challenge proof.
 /// </summary>
 /// <param name="Status">The gate classification status.</param>
@@ -66,7 +80,7 @@ internal sealed class MidSessionElevationGate
     /// <param name="targetDeviceId">Target device identity string.</param>
     /// <param name="unattendedVerifierHex">Hex-encoded verifier.</param>
     /// <returns>Challenge metadata message containing combined nonces or failure code.</returns>
-    public ElevationChallengeMessage IssueChallenge(string sessionId, string challengeId, string targetDeviceId, string unattendedVerifierHex)
+    public ElevationChallengeMessage IssueChallenge(string sessionId, string challengeId, string targetDeviceId, string? unattendedVerifierHex)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(sessionId);
         ArgumentException.ThrowIfNullOrWhiteSpace(targetDeviceId);
@@ -124,7 +138,7 @@ internal sealed class MidSessionElevationGate
         string sessionId,
         string challengeId,
         string targetDeviceId,
-        string unattendedVerifierHex,
+        string? unattendedVerifierHex,
         IReadOnlyList<string> candidateControllerIds,
         string candidateProofHex)
     {

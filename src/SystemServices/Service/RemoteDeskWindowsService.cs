@@ -11,7 +11,6 @@ using RemoteDesk.App.SystemServices.Agent;
 using RemoteDesk.App.SystemServices.Configuration;
 using RemoteDesk.App.SystemServices.Ipc;
 using RemoteDesk.Protocol.Binary;
-using RemoteDesk.Protocol.Discovery;
 using RemoteDesk.Protocol.Enums;
 using RemoteDesk.Protocol.Identity;
 using RemoteDesk.Protocol.Messages;
@@ -204,7 +203,7 @@ internal sealed partial class RemoteDeskWindowsService : BackgroundService, ISer
         await TearDownActiveSessionAndAgentAsync().ConfigureAwait(false);
     }
 
-    public async Task SetUnattendedPasswordVerifierAsync(string verifierHex, CancellationToken ct)
+    public async Task SetUnattendedPasswordVerifierAsync(string? verifierHex, CancellationToken ct)
     {
         // A blank verifier is accepted and clears the standing password; a non-blank one must
         // parse.
@@ -279,16 +278,16 @@ internal sealed partial class RemoteDeskWindowsService : BackgroundService, ISer
     {
         lock (_stateLock)
         {
-            // ServiceInstalled is always true, because the snapshot comes from the running service
+            // IsServiceRunning is always true, because the snapshot comes from the running service
             // itself.
             return new ServiceStatusSnapshot(
-                ServiceInstalled: true,
-                RelayConnected: _isServerConnected,
+                IsServiceRunning: true,
+                IsServerConnected: _isServerConnected,
                 DeviceId: _config.DeviceId,
                 TemporaryPassword: _temporaryPassword,
-                HasUnattendedVerifier: !string.IsNullOrWhiteSpace(_config.UnattendedPasswordVerifierHex),
-                ServiceServerUrl: _config.ServerUrl,
-                Session: _activeSession,
+                HasUnattendedPassword: !string.IsNullOrWhiteSpace(_config.UnattendedPasswordVerifierHex),
+                ServerUrl: _config.ServerUrl,
+                ActiveSession: _activeSession,
                 LastError: _lastError);
         }
     }
@@ -374,7 +373,7 @@ internal sealed partial class RemoteDeskWindowsService : BackgroundService, ISer
 
                 // Binary frames that fail the direction check, or whose packet type can't be read,
                 // are dropped.
-                if (!BinaryPacketSerializer.ValidateDirection(message.Value.Span, controllerToHost: false))
+                if (!BinaryPacketSerializer.ValidateDirection(message.Value.Span, isOutbound: false))
                 {
                     continue;
                 }
@@ -489,7 +488,7 @@ internal sealed partial class RemoteDeskWindowsService : BackgroundService, ISer
                         new AgentControlEnvelope(
                             AgentControlKind.SelectMonitor,
                             MonitorIndex: selectMonitor.MonitorIndex,
-                            MonitorStreamIndices: null),
+                            MonitorIndices: null),
                         ct)
                     .ConfigureAwait(false);
                 // The choice is stored after forwarding so a replacement agent starts on the same
@@ -512,7 +511,7 @@ internal sealed partial class RemoteDeskWindowsService : BackgroundService, ISer
                 await ForwardControlToAgentAsync(
                         new AgentControlEnvelope(
                             AgentControlKind.SetMonitorStreams,
-                            MonitorStreamIndices: streamIndices),
+                            MonitorIndices: streamIndices),
                         ct)
                     .ConfigureAwait(false);
                 lock (_stateLock)
@@ -531,7 +530,7 @@ internal sealed partial class RemoteDeskWindowsService : BackgroundService, ISer
                 await ForwardControlToAgentAsync(
                         new AgentControlEnvelope(
                             AgentControlKind.SetQualityPreset,
-                            VideoPreset: quality.Preset),
+                            QualityPreset: quality.Preset),
                         ct)
                     .ConfigureAwait(false);
                 lock (_stateLock)
@@ -557,7 +556,7 @@ internal sealed partial class RemoteDeskWindowsService : BackgroundService, ISer
                                 SessionId: chat.SessionId,
                                 ChatText: chat.Text,
                                 ChatSentUnixMs: chat.SentUnixMs,
-                                ChatSenderDisplayName: string.IsNullOrWhiteSpace(chat.SenderDisplayName)
+                                ChatSenderName: string.IsNullOrWhiteSpace(chat.SenderDisplayName)
                                     ? "Đối tác"
                                     : chat.SenderDisplayName),
                             ct)
@@ -828,7 +827,7 @@ internal sealed partial class RemoteDeskWindowsService : BackgroundService, ISer
                     RequestId: prompt.PendingSessionId,
                     ControllerDeviceId: prompt.ControllerDeviceId,
                     ControllerDisplayName: prompt.ControllerDisplayName,
-                    ConsentTimeoutSeconds: timeoutSec,
+                    TimeoutSeconds: timeoutSec,
                     ClipboardText: null);
 
                 if (existing is not null && existing.Pipe is { IsConnected: true })
@@ -965,8 +964,8 @@ internal sealed partial class RemoteDeskWindowsService : BackgroundService, ISer
             msg => socket.SendControlAsync(msg, CancellationToken.None),
             bin => socket.SendBinaryAsync(bin, CancellationToken.None),
             InteractiveSessionResolver.TryResolveActiveUserProfilePath,
-            stagedPaths: null,
-            stageClipboardFilesAsync: (stagedPaths, autoPaste, stageCt) =>
+            defaultUploadDirectoryOverride: null,
+            onClipboardStageCompletedAsync: (stagedPaths, autoPaste, stageCt) =>
             {
                 // Auto-paste after staging is turned off for loopback sessions.
                 var paste = autoPaste && !isLoopbackSession;
@@ -1078,7 +1077,7 @@ internal sealed partial class RemoteDeskWindowsService : BackgroundService, ISer
                             RequestId: session.SessionId,
                             ControllerDeviceId: session.ControllerDeviceId,
                             ControllerDisplayName: session.ControllerDisplayName,
-                            ConsentTimeoutSeconds: 30),
+                            TimeoutSeconds: 30),
                         ct)
                     .ConfigureAwait(false);
             }
@@ -1429,8 +1428,8 @@ internal sealed partial class RemoteDeskWindowsService : BackgroundService, ISer
                 new AgentControlEnvelope(
                     AgentControlKind.SetClipboardFiles,
                     RequestId: requestId,
-                    StagedFilePaths: stagedPaths,
-                    AutoPasteFilesAfterStage: autoPasteAfterStage),
+                    ClipboardFilePaths: stagedPaths,
+                    AutoPasteAfterStage: autoPasteAfterStage),
                 agent.WriteLock,
                 ct).ConfigureAwait(false);
 
@@ -1520,10 +1519,10 @@ internal sealed partial class RemoteDeskWindowsService : BackgroundService, ISer
                     SessionId: remoteSessionId,
                     ControllerDeviceId: controllerDeviceId,
                     ControllerDisplayName: controllerDisplayName,
-                    GrantedPrivilege: privilege,
-                    VideoPreset: preset,
+                    Privilege: privilege,
+                    QualityPreset: preset,
                     MonitorIndex: monitorIdx,
-                    MonitorStreamIndices: monitorStreams,
+                    MonitorIndices: monitorStreams,
                     ControllerCount: participantCount,
                     ControllerDisplayNames: participantNames,
                     PrivacyScreenActive: privacyActive),
@@ -1558,7 +1557,7 @@ internal sealed partial class RemoteDeskWindowsService : BackgroundService, ISer
                 {
                     // Packets are dropped silently when the socket is closed or the header doesn't
                     // check out.
-                    if (socket.IsOpen && BinaryPacketSerializer.ValidateDirection(envelope.Value.Span, controllerToHost: true) &&
+                    if (socket.IsOpen && BinaryPacketSerializer.ValidateDirection(envelope.Value.Span, isOutbound: true) &&
                         BinaryPacketSerializer.TryPeekPacketType(envelope.Value.Span, out var peekedType))
                     {
                         // Delta and segment-repair video frames go through the conflation pump,
@@ -1898,7 +1897,7 @@ internal sealed partial class RemoteDeskWindowsService : BackgroundService, ISer
                     SessionId: msg.SessionId,
                     ControllerDeviceId: controllerDevice,
                     ControllerDisplayName: displaySummary,
-                    GrantedPrivilege: grant,
+                    Privilege: grant,
                     ControllerCount: Math.Max(1, msg.ControllerCount),
                     ControllerDisplayNames: msg.ControllerDisplayNames,
                     ForceKeyframe: msg.ForceKeyframe),
