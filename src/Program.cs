@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace RemoteDesk.App;
@@ -10,6 +11,8 @@ public static class Program
         AppCliMode? mode = ParseMode(args);
         switch (mode)
         {
+            case AppCliMode.ConfigureService:
+                return RunServiceConfigDialog(args);
             default:
                 Console.Error.WriteLine(mode is null
                     ? $"Unknown command line: {string.Join(' ', args)}"
@@ -17,6 +20,12 @@ public static class Program
                 return 2;
         }
     }
+
+    // The WPF modes run in methods of their own: Main itself then loads no WPF assembly, so an
+    // unknown flag (and the service) starts without it.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static int RunServiceConfigDialog(string[] args) =>
+        new App().RunServiceConfigDialog(ReadOptionValue(args, "--seed-config"), args.Contains("--auto-install"));
 
     /// <summary>Turns the command line into a start mode; null for an unknown flag.</summary>
     public static AppCliMode? ParseMode(string[] args) => args.FirstOrDefault() switch
@@ -27,6 +36,13 @@ public static class Program
         "--elevated-resume" => AppCliMode.ElevatedResume,
         _ => null,
     };
+
+    /// <summary>The value after a flag (<c>--seed-config &lt;path&gt;</c>); null when absent.</summary>
+    public static string? ReadOptionValue(string[] args, string flag)
+    {
+        int index = Array.IndexOf(args, flag);
+        return index >= 0 && index + 1 < args.Length ? args[index + 1] : null;
+    }
 }
 
 /// <summary>
