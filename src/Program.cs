@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using RemoteDesk.App.SystemServices.Service;
 
 namespace RemoteDesk.App;
 
@@ -10,6 +11,8 @@ public static class Program
         AppCliMode? mode = ParseMode(args);
         switch (mode)
         {
+            case AppCliMode.Service:
+                return ServiceModeRunner.Run(args);
             default:
                 Console.Error.WriteLine(mode is null
                     ? $"Unknown command line: {string.Join(' ', args)}"

@@ -1,12 +1,14 @@
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
+using System.Text;
 using Microsoft.Win32.SafeHandles;
 
 namespace RemoteDesk.App.Native.Interop;
 
 /// <summary>
 /// Service control manager, token and named-pipe client calls used by the service installer and
-/// the control pipe's client check.
+/// the control pipe's client check; session, token and process calls used to start the desktop
+/// agent in the user's session.
 /// </summary>
 internal static class Advapi32Kernel32WtsInterop
 {
@@ -40,6 +42,22 @@ internal static class Advapi32Kernel32WtsInterop
     public const int ERROR_SERVICE_ALREADY_RUNNING = 1056;
     public const int ERROR_SERVICE_DOES_NOT_EXIST = 1060;
     public const int ERROR_SERVICE_NOT_ACTIVE = 1062;
+
+    /// <summary>WTSGetActiveConsoleSessionId's answer when no session is attached to the console.</summary>
+    public const uint INVALID_SESSION_ID = 0xFFFFFFFF;
+
+    public const uint TOKEN_ASSIGN_PRIMARY = 0x0001;
+    public const uint TOKEN_DUPLICATE = 0x0002;
+    public const uint TOKEN_QUERY = 0x0008;
+    public const uint TOKEN_ADJUST_PRIVILEGES = 0x0020;
+    public const uint TOKEN_ADJUST_DEFAULT = 0x0080;
+    public const uint TOKEN_ADJUST_SESSIONID = 0x0100;
+    public const uint MAXIMUM_ALLOWED = 0x02000000;
+    public const int SecurityImpersonation = 2;
+    public const int TokenPrimary = 1;
+    public const uint SE_PRIVILEGE_ENABLED = 0x00000002;
+
+    public const uint CREATE_UNICODE_ENVIRONMENT = 0x00000400;
 
     [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     public static extern IntPtr OpenSCManagerW(string? machineName, string? databaseName, uint desiredAccess);
@@ -120,6 +138,73 @@ internal static class Advapi32Kernel32WtsInterop
 
     [DllImport("advapi32.dll")]
     public static extern IntPtr GetSidSubAuthority(IntPtr sid, uint subAuthority);
+
+    [DllImport("kernel32.dll")]
+    public static extern uint WTSGetActiveConsoleSessionId();
+
+    [DllImport("wtsapi32.dll", SetLastError = true)]
+    public static extern bool WTSQueryUserToken(uint sessionId, out SafeAccessTokenHandle token);
+
+    [DllImport("kernel32.dll")]
+    public static extern IntPtr GetCurrentProcess();
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    public static extern bool CloseHandle(IntPtr handle);
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    public static extern bool OpenProcessToken(IntPtr processHandle, uint desiredAccess, out SafeAccessTokenHandle tokenHandle);
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    public static extern bool DuplicateTokenEx(
+        SafeAccessTokenHandle existingToken,
+        uint desiredAccess,
+        IntPtr tokenAttributes,
+        int impersonationLevel,
+        int tokenType,
+        out SafeAccessTokenHandle newToken);
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    public static extern bool SetTokenInformation(
+        SafeAccessTokenHandle tokenHandle,
+        TOKEN_INFORMATION_CLASS tokenInformationClass,
+        ref uint tokenInformation,
+        uint tokenInformationLength);
+
+    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    public static extern bool LookupPrivilegeValueW(string? systemName, string name, out LUID luid);
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    public static extern bool AdjustTokenPrivileges(
+        SafeAccessTokenHandle tokenHandle,
+        bool disableAllPrivileges,
+        ref TOKEN_PRIVILEGES newState,
+        uint bufferLength,
+        IntPtr previousState,
+        IntPtr returnLength);
+
+    [DllImport("userenv.dll", SetLastError = true)]
+    public static extern bool CreateEnvironmentBlock(out IntPtr environment, SafeAccessTokenHandle token, bool inherit);
+
+    [DllImport("userenv.dll", SetLastError = true)]
+    public static extern bool DestroyEnvironmentBlock(IntPtr environment);
+
+    [DllImport("userenv.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    public static extern bool GetUserProfileDirectoryW(SafeAccessTokenHandle token, StringBuilder? profileDir, ref uint size);
+
+    /// <summary>The command line is a StringBuilder because CreateProcess may write into it.</summary>
+    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    public static extern bool CreateProcessAsUserW(
+        SafeAccessTokenHandle token,
+        string? applicationName,
+        StringBuilder commandLine,
+        IntPtr processAttributes,
+        IntPtr threadAttributes,
+        bool inheritHandles,
+        uint creationFlags,
+        IntPtr environment,
+        string? currentDirectory,
+        ref STARTUPINFOW startupInfo,
+        out PROCESS_INFORMATION processInformation);
 }
 
 [StructLayout(LayoutKind.Sequential)]
@@ -190,8 +275,57 @@ internal struct TOKEN_MANDATORY_LABEL
     public SID_AND_ATTRIBUTES Label;
 }
 
+[StructLayout(LayoutKind.Sequential)]
+internal struct LUID
+{
+    public uint LowPart;
+    public int HighPart;
+}
+
+/// <summary>One privilege only, which is all AdjustTokenPrivileges is given here.</summary>
+[StructLayout(LayoutKind.Sequential)]
+internal struct TOKEN_PRIVILEGES
+{
+    public uint PrivilegeCount;
+    public LUID Luid;
+    public uint Attributes;
+}
+
+[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+internal struct STARTUPINFOW
+{
+    public int cb;
+    public string? lpReserved;
+    public string? lpDesktop;
+    public string? lpTitle;
+    public uint dwX;
+    public uint dwY;
+    public uint dwXSize;
+    public uint dwYSize;
+    public uint dwXCountChars;
+    public uint dwYCountChars;
+    public uint dwFillAttribute;
+    public uint dwFlags;
+    public ushort wShowWindow;
+    public ushort cbReserved2;
+    public IntPtr lpReserved2;
+    public IntPtr hStdInput;
+    public IntPtr hStdOutput;
+    public IntPtr hStdError;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct PROCESS_INFORMATION
+{
+    public IntPtr hProcess;
+    public IntPtr hThread;
+    public uint dwProcessId;
+    public uint dwThreadId;
+}
+
 internal enum TOKEN_INFORMATION_CLASS
 {
+    TokenSessionId = 12,
     TokenElevation = 20,
     TokenIntegrityLevel = 25,
 }

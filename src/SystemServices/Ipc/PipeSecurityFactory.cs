@@ -64,4 +64,28 @@ internal static class PipeSecurityFactory
             outBufferSize: 0,
             security);
     }
+
+    /// <summary>
+    /// The pipe to one desktop agent: one instance, which only SYSTEM (the service, or an agent
+    /// started as SYSTEM) and <paramref name="agentUser"/> may open.
+    /// </summary>
+    public static NamedPipeServerStream CreateAgentPipeServer(string pipeName, SecurityIdentifier agentUser)
+    {
+        var security = new PipeSecurity();
+        security.AddAccessRule(new PipeAccessRule(
+            new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
+            PipeAccessRights.FullControl,
+            AccessControlType.Allow));
+        security.AddAccessRule(new PipeAccessRule(agentUser, PipeAccessRights.ReadWrite, AccessControlType.Allow));
+
+        return NamedPipeServerStreamAcl.Create(
+            pipeName,
+            PipeDirection.InOut,
+            1,
+            PipeTransmissionMode.Byte,
+            PipeOptions.Asynchronous,
+            inBufferSize: 0,
+            outBufferSize: 0,
+            security);
+    }
 }
