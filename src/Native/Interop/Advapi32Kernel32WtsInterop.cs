@@ -191,6 +191,16 @@ internal static class Advapi32Kernel32WtsInterop
     [DllImport("userenv.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     public static extern bool GetUserProfileDirectoryW(SafeAccessTokenHandle token, StringBuilder? profileDir, ref uint size);
 
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+    public static extern IntPtr GetModuleHandleW(string? moduleName);
+
+    /// <summary>
+    /// Ctrl+Alt+Del: honoured for a process running as SYSTEM once the SoftwareSASGeneration policy
+    /// lets services generate it (SoftwareSasPolicy).
+    /// </summary>
+    [DllImport("sas.dll")]
+    public static extern void SendSAS(bool asUser);
+
     /// <summary>The command line is a StringBuilder because CreateProcess may write into it.</summary>
     [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     public static extern bool CreateProcessAsUserW(

@@ -3,7 +3,8 @@ using System.Runtime.InteropServices;
 namespace RemoteDesk.App.Native.Interop;
 
 /// <summary>
-/// user32 calls used by monitor enumeration, screen capture and input injection.
+/// user32 calls used by monitor enumeration, screen capture and input injection, and by the
+/// desktop agent's privacy screen and local input block.
 /// </summary>
 internal static class User32Interop
 {
@@ -39,7 +40,27 @@ internal static class User32Interop
     public const uint KEYEVENTF_KEYUP = 0x0002;
     public const uint KEYEVENTF_UNICODE = 0x0004;
 
+    public const int GWL_EXSTYLE = -20;
+    public const long WS_EX_TRANSPARENT = 0x00000020;
+    public const long WS_EX_TOOLWINDOW = 0x00000080;
+    public const long WS_EX_NOACTIVATE = 0x08000000;
+    public static readonly IntPtr HWND_TOPMOST = new(-1);
+    public const uint SWP_NOACTIVATE = 0x0010;
+    public const uint SWP_SHOWWINDOW = 0x0040;
+
+    /// <summary>Shown on screen but left out of every capture (Windows 10 2004 and later).</summary>
+    public const uint WDA_EXCLUDEFROMCAPTURE = 0x00000011;
+
+    public const int WH_KEYBOARD_LL = 13;
+    public const int WH_MOUSE_LL = 14;
+    /// <summary>KBDLLHOOKSTRUCT.flags (offset 8): the event came from SendInput.</summary>
+    public const int LLKHF_INJECTED = 0x10;
+    /// <summary>MSLLHOOKSTRUCT.flags (offset 12): the event came from SendInput.</summary>
+    public const int LLMHF_INJECTED = 0x01;
+
     public delegate bool MonitorEnumProc(IntPtr hMonitor, IntPtr hdc, ref RECT rc, IntPtr data);
+
+    public delegate IntPtr LowLevelHookProc(int code, IntPtr wParam, IntPtr lParam);
 
     [DllImport("user32.dll")]
     public static extern bool EnumDisplayMonitors(IntPtr hdc, IntPtr lprcClip, MonitorEnumProc lpfnEnum, IntPtr dwData);
@@ -64,6 +85,27 @@ internal static class User32Interop
 
     [DllImport("user32.dll", SetLastError = true)]
     public static extern bool LockWorkStation();
+
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern IntPtr GetWindowLongPtrW(IntPtr hWnd, int index);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern IntPtr SetWindowLongPtrW(IntPtr hWnd, int index, IntPtr newLong);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern bool SetWindowPos(IntPtr hWnd, IntPtr insertAfter, int x, int y, int cx, int cy, uint flags);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern bool SetWindowDisplayAffinity(IntPtr hWnd, uint affinity);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern IntPtr SetWindowsHookExW(int hookId, LowLevelHookProc proc, IntPtr module, uint threadId);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern bool UnhookWindowsHookEx(IntPtr hook);
+
+    [DllImport("user32.dll")]
+    public static extern IntPtr CallNextHookEx(IntPtr hook, int code, IntPtr wParam, IntPtr lParam);
 }
 
 [StructLayout(LayoutKind.Sequential)]
