@@ -1,6 +1,7 @@
 using System.Buffers;
 using RemoteDesk.App.Native.Capture;
 using RemoteDesk.App.Native.Input;
+using RemoteDesk.App.Sessions.Clipboard;
 using RemoteDesk.Protocol.Binary;
 using RemoteDesk.Protocol.Enums;
 using RemoteDesk.Protocol.Messages;
@@ -10,8 +11,8 @@ namespace RemoteDesk.App.Sessions;
 /// <summary>
 /// The desktop side of one hosted session, apart from any connection: captures the screen into
 /// video packets paced by the viewers' frame acks, plays their mouse and keyboard packets and the
-/// special actions that are input, and follows the monitor selection, monitor streams and quality
-/// preset. The portable host drives it from the relay connection; the desktop agent can drive it
+/// special actions that are input, follows the monitor selection, monitor streams and quality
+/// preset, and carries the clipboard both ways. The portable host drives it from the relay connection; the desktop agent can drive it
 /// from the agent pipe.
 /// </summary>
 public sealed class HostDesktopSession : IAsyncDisposable
@@ -39,6 +40,7 @@ public sealed class HostDesktopSession : IAsyncDisposable
 
     private readonly IInputInjector _inputInjector;
     private readonly Action<byte[], int> _sendVideoPacket;
+    private readonly SafeClipboardSynchronizer? _clipboardSynchronizer;
     private readonly MultiMonitorCaptureGroup _capture;
     private readonly SemaphoreSlim _ackSignal = new(0);
     private readonly CancellationTokenSource _cts = new();
@@ -49,6 +51,7 @@ public sealed class HostDesktopSession : IAsyncDisposable
     private uint _lastAckedFrameSeq;
     private long _lastAckTick;
     private int _forceKeyframe;
+    private IReadOnlyList<string> _localClipboardFiles = [];
     private int _disposed;
 
     /// <param name="sendVideoPacket">
@@ -56,7 +59,12 @@ public sealed class HostDesktopSession : IAsyncDisposable
     /// of the given length, and returns it to the pool once sent or dropped (as
     /// PriorityWebSocketChannel.EnqueueVideoFrame does).
     /// </param>
-    public HostDesktopSession(Func<IScreenCapturer> capturerFactory, IInputInjector inputInjector, Action<byte[], int> sendVideoPacket)
+    /// <param name="clipboardSynchronizer">This desktop's clipboard; null leaves the clipboard out.</param>
+    public HostDesktopSession(
+        Func<IScreenCapturer> capturerFactory,
+        IInputInjector inputInjector,
+        Action<byte[], int> sendVideoPacket,
+        SafeClipboardSynchronizer? clipboardSynchronizer = null)
     {
         ArgumentNullException.ThrowIfNull(capturerFactory);
         ArgumentNullException.ThrowIfNull(inputInjector);
@@ -66,10 +74,25 @@ public sealed class HostDesktopSession : IAsyncDisposable
         _sendVideoPacket = sendVideoPacket;
         _capture = new MultiMonitorCaptureGroup(capturerFactory);
         _capture.DisplayConfigurationChanged += OnDisplayConfigurationChanged;
+        _clipboardSynchronizer = clipboardSynchronizer;
+        if (clipboardSynchronizer is not null)
+        {
+            clipboardSynchronizer.LocalClipboardReadyToSend += OnLocalClipboardReadyToSend;
+            clipboardSynchronizer.LocalClipboardFilesChanged += OnLocalClipboardFilesChanged;
+        }
     }
 
     /// <summary>Raised after <see cref="Start"/> and whenever the monitor layout changes.</summary>
     public event EventHandler? MonitorsChanged;
+
+    /// <summary>Text copied here (while the synchronizer's auto sync is on), capped at 131072 UTF-8 bytes.</summary>
+    public event EventHandler<string>? LocalClipboardTextChanged;
+
+    /// <summary>Files copied here, or null once the clipboard holds none.</summary>
+    public event EventHandler<IReadOnlyList<string>?>? LocalClipboardFilesChanged;
+
+    /// <summary>The files last copied here during the session.</summary>
+    public IReadOnlyList<string> LocalClipboardFiles => Volatile.Read(ref _localClipboardFiles);
 
     public IReadOnlyList<MonitorDescriptor> GetMonitors() => _capture.GetMonitors();
 
@@ -167,6 +190,46 @@ public sealed class HostDesktopSession : IAsyncDisposable
         }
     }
 
+    public Task ApplyRemoteClipboardTextAsync(string text) =>
+        _clipboardSynchronizer?.ApplyRemoteClipboardTextAsync(text) ?? Task.CompletedTask;
+
+    /// <summary>
+    /// Puts files received from a viewer on the clipboard; with auto-paste, Ctrl+V then pastes them
+    /// into the focused window.
+    /// </summary>
+    public async Task StageClipboardFilesAsync(IReadOnlyList<string> stagedPaths, bool autoPasteAfterStage, CancellationToken ct)
+    {
+        if (_clipboardSynchronizer is null || stagedPaths.Count == 0)
+        {
+            return;
+        }
+
+        await _clipboardSynchronizer.ApplyRemoteClipboardFilesAsync(stagedPaths, ct).ConfigureAwait(false);
+        if (autoPasteAfterStage)
+        {
+            _inputInjector.InjectKeyboard(new KeyboardInputPacket(KeyboardAction.KeyDown, 0x11));
+            _inputInjector.InjectKeyboard(new KeyboardInputPacket(KeyboardAction.KeyDown, 'V'));
+            _inputInjector.InjectKeyboard(new KeyboardInputPacket(KeyboardAction.KeyUp, 'V'));
+            _inputInjector.InjectKeyboard(new KeyboardInputPacket(KeyboardAction.KeyUp, 0x11));
+        }
+    }
+
+    private void OnLocalClipboardReadyToSend(object? sender, string text)
+    {
+        // The viewer caps what it sends the same way.
+        var payload = ClipboardEchoGuard.TruncateToMaxUtf8Boundary(text, 131072);
+        if (payload.Length > 0)
+        {
+            LocalClipboardTextChanged?.Invoke(this, payload);
+        }
+    }
+
+    private void OnLocalClipboardFilesChanged(object? sender, IReadOnlyList<string>? paths)
+    {
+        Volatile.Write(ref _localClipboardFiles, paths ?? []);
+        LocalClipboardFilesChanged?.Invoke(this, paths);
+    }
+
     private async Task RunCaptureLoopAsync(CancellationToken ct)
     {
         var jpeg = new ArrayBufferWriter<byte>(256 * 1024);
@@ -237,7 +300,10 @@ public sealed class HostDesktopSession : IAsyncDisposable
         MonitorsChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    /// <summary>Stops the capture loop, lets go of every key and button still held, and frees the capturers.</summary>
+    /// <summary>
+    /// Stops the capture loop, lets go of every key and button still held, leaves the clipboard and
+    /// frees the capturers.
+    /// </summary>
     public async ValueTask DisposeAsync()
     {
         if (Interlocked.Exchange(ref _disposed, 1) != 0)
@@ -252,6 +318,12 @@ public sealed class HostDesktopSession : IAsyncDisposable
         }
 
         _inputInjector.ReleaseAll();
+        if (_clipboardSynchronizer is not null)
+        {
+            _clipboardSynchronizer.LocalClipboardReadyToSend -= OnLocalClipboardReadyToSend;
+            _clipboardSynchronizer.LocalClipboardFilesChanged -= OnLocalClipboardFilesChanged;
+        }
+
         _capture.DisplayConfigurationChanged -= OnDisplayConfigurationChanged;
         _capture.Dispose();
         _cts.Dispose();

@@ -54,7 +54,6 @@ public sealed class PortableHostSessionOrchestrator : IHostSessionOrchestrator
     private ActiveHostSessionInfo? _activeSession;
     private HostDesktopSession? _activeDesktop;
     private HostFileTransferManager? _activeFileTransferManager;
-    private IReadOnlyList<string>? _localClipboardFiles;
 
     // Set by RunPortableHostLoopAsync for its run.
     private string _deviceId = string.Empty;
@@ -79,11 +78,6 @@ public sealed class PortableHostSessionOrchestrator : IHostSessionOrchestrator
         _elevationCoordinator = elevationCoordinator;
         _overlayPresenter = overlayPresenter;
         _clipboardSynchronizer = clipboardSynchronizer;
-        if (clipboardSynchronizer is not null)
-        {
-            clipboardSynchronizer.LocalClipboardReadyToSend += OnLocalClipboardReadyToSend;
-            clipboardSynchronizer.LocalClipboardFilesChanged += OnLocalClipboardFilesChanged;
-        }
     }
 
     public event EventHandler? StatusChanged;
@@ -202,12 +196,6 @@ public sealed class PortableHostSessionOrchestrator : IHostSessionOrchestrator
 
     public async ValueTask DisposeAsync()
     {
-        if (_clipboardSynchronizer is not null)
-        {
-            _clipboardSynchronizer.LocalClipboardReadyToSend -= OnLocalClipboardReadyToSend;
-            _clipboardSynchronizer.LocalClipboardFilesChanged -= OnLocalClipboardFilesChanged;
-        }
-
         await TearDownActiveSessionAsync().ConfigureAwait(false);
     }
 
@@ -371,9 +359,9 @@ public sealed class PortableHostSessionOrchestrator : IHostSessionOrchestrator
                 break;
 
             case ClipboardSyncMessage clip:
-                if (_clipboardSynchronizer is not null && desktop is not null)
+                if (desktop is not null)
                 {
-                    await _clipboardSynchronizer.ApplyRemoteClipboardTextAsync(clip.Text).ConfigureAwait(false);
+                    await desktop.ApplyRemoteClipboardTextAsync(clip.Text).ConfigureAwait(false);
                 }
 
                 break;
@@ -581,6 +569,7 @@ public sealed class PortableHostSessionOrchestrator : IHostSessionOrchestrator
         await TearDownActiveSessionAsync().ConfigureAwait(false);
 
         var sessionId = started.SessionId;
+        var desktop = new HostDesktopSession(_screenCapturerFactory, _inputInjector, channel.EnqueueVideoFrame, _clipboardSynchronizer);
         var fileMgr = new HostFileTransferManager(
             sessionId,
             msg =>
@@ -595,8 +584,7 @@ public sealed class PortableHostSessionOrchestrator : IHostSessionOrchestrator
             },
             onClipboardStageCompletedAsync: (stagedPaths, autoPaste, stageCt) =>
                 // Auto-paste after staging is turned off for loopback sessions, as in the service.
-                StageClipboardFilesAsync(stagedPaths, autoPaste && !started.IsLoopback, stageCt));
-        var desktop = new HostDesktopSession(_screenCapturerFactory, _inputInjector, channel.EnqueueVideoFrame);
+                desktop.StageClipboardFilesAsync(stagedPaths, autoPaste && !started.IsLoopback, stageCt));
         var session = new ActiveHostSessionInfo(
             sessionId,
             started.ControllerDeviceId,
@@ -618,85 +606,37 @@ public sealed class PortableHostSessionOrchestrator : IHostSessionOrchestrator
 
         // A new session begins with the Balanced preset on monitor 0, as in the service.
         desktop.MonitorsChanged += (_, _) => SendMonitorList(channel, sessionId, desktop);
+        desktop.LocalClipboardTextChanged += (_, text) => channel.EnqueueControl(new ClipboardSyncMessage(sessionId, text));
+        desktop.LocalClipboardFilesChanged += (_, paths) =>
+        {
+            // The controllers learn what a pull would bring, as the agent announces it to the service.
+            var (names, totalBytes) = HostFileTransferManager.SummarizeClipboardPaths(paths);
+            channel.EnqueueControl(new HostClipboardFilesAvailableMessage(sessionId, names, totalBytes));
+        };
         desktop.Start();
         ShowSessionBar(session);
         StatusChanged?.Invoke(this, EventArgs.Empty);
-    }
-
-    private async Task StageClipboardFilesAsync(IReadOnlyList<string> stagedPaths, bool autoPasteAfterStage, CancellationToken ct)
-    {
-        if (_clipboardSynchronizer is null || stagedPaths.Count == 0)
-        {
-            return;
-        }
-
-        await _clipboardSynchronizer.ApplyRemoteClipboardFilesAsync(stagedPaths, ct).ConfigureAwait(false);
-        if (autoPasteAfterStage)
-        {
-            // Ctrl+V into the focused window.
-            _inputInjector.InjectKeyboard(new KeyboardInputPacket(KeyboardAction.KeyDown, 0x11));
-            _inputInjector.InjectKeyboard(new KeyboardInputPacket(KeyboardAction.KeyDown, 'V'));
-            _inputInjector.InjectKeyboard(new KeyboardInputPacket(KeyboardAction.KeyUp, 'V'));
-            _inputInjector.InjectKeyboard(new KeyboardInputPacket(KeyboardAction.KeyUp, 0x11));
-        }
     }
 
     private async Task HandlePullHostClipboardFilesAsync(PullHostClipboardFilesRequestMessage req, CancellationToken ct)
     {
         HostFileTransferManager? fileMgr;
         string? activeId;
-        IReadOnlyList<string>? paths;
+        HostDesktopSession? desktop;
         lock (_stateLock)
         {
             fileMgr = _activeFileTransferManager;
             activeId = _activeSession?.SessionId;
-            paths = _localClipboardFiles;
+            desktop = _activeDesktop;
         }
 
-        if (fileMgr is null || activeId is null || !string.Equals(activeId, req.SessionId, StringComparison.Ordinal))
+        if (fileMgr is null || desktop is null || activeId is null || !string.Equals(activeId, req.SessionId, StringComparison.Ordinal))
         {
             return;
         }
 
         // The files last copied here; none gives the manager's "nothing copied" answer.
-        await fileMgr.HandleClipboardFilesPullAsync(req.TransferId, paths ?? Array.Empty<string>(), ct).ConfigureAwait(false);
-    }
-
-    private void OnLocalClipboardReadyToSend(object? sender, string text)
-    {
-        PriorityWebSocketChannel? channel;
-        string? sessionId;
-        lock (_stateLock)
-        {
-            channel = _activeChannel;
-            sessionId = _activeSession?.SessionId;
-        }
-
-        // Capped at 131072 UTF-8 bytes, as the viewer caps what it sends.
-        var payload = ClipboardEchoGuard.TruncateToMaxUtf8Boundary(text, 131072);
-        if (sessionId is not null && channel is not null && payload.Length > 0)
-        {
-            channel.EnqueueControl(new ClipboardSyncMessage(sessionId, payload));
-        }
-    }
-
-    private void OnLocalClipboardFilesChanged(object? sender, IReadOnlyList<string>? paths)
-    {
-        PriorityWebSocketChannel? channel;
-        string? sessionId;
-        lock (_stateLock)
-        {
-            _localClipboardFiles = paths;
-            channel = _activeChannel;
-            sessionId = _activeSession?.SessionId;
-        }
-
-        // The controllers learn what a pull would bring, as the agent announces it to the service.
-        if (sessionId is not null && channel is not null)
-        {
-            var (names, totalBytes) = HostFileTransferManager.SummarizeClipboardPaths(paths);
-            channel.EnqueueControl(new HostClipboardFilesAvailableMessage(sessionId, names, totalBytes));
-        }
+        await fileMgr.HandleClipboardFilesPullAsync(req.TransferId, desktop.LocalClipboardFiles, ct).ConfigureAwait(false);
     }
 
     private static void SendMonitorList(PriorityWebSocketChannel channel, string sessionId, HostDesktopSession desktop)
