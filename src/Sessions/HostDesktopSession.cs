@@ -12,8 +12,8 @@ namespace RemoteDesk.App.Sessions;
 /// The desktop side of one hosted session, apart from any connection: captures the screen into
 /// video packets paced by the viewers' frame acks, plays their mouse and keyboard packets and the
 /// special actions that are input, follows the monitor selection, monitor streams and quality
-/// preset, and carries the clipboard both ways. The portable host drives it from the relay connection; the desktop agent can drive it
-/// from the agent pipe.
+/// preset, and carries the clipboard both ways. The portable host drives it from the relay
+/// connection; the desktop agent can drive it from the agent pipe.
 /// </summary>
 public sealed class HostDesktopSession : IAsyncDisposable
 {
