@@ -183,22 +183,22 @@ public partial class RemoteViewerWindow : Window
             CompanionMonitorViewModel compVm = new CompanionMonitorViewModel(
                 _viewModel.Session,
                 remoteMon,
-                onOpenFileTransfer: () => OnViewModelRequestOpenFileTransferWindow(this, EventArgs.Empty),
-                onRemoteClipboardMergeRequested: MergeCompanionWindowsToSingleAsync,
-                onDuplicateDropRequested: async (files) =>
+                openFileTransferAction: () => OnViewModelRequestOpenFileTransferWindow(this, EventArgs.Empty),
+                mergeMonitorsCallbackAsync: MergeCompanionWindowsToSingleAsync,
+                dropFilesCallbackAsync: async (files) =>
                 {
                     await _viewModel.UploadDroppedFilesAsync(files).ConfigureAwait(true);
                 },
-                onCopyCutCaptureNotify: () =>
+                notifyRemoteCopyCutAction: () =>
                 {
                     _viewModel.NotifyRemoteCopyCutShortcutSent();
                 },
-                getPendingLocalFilesProvider: () =>
+                tryGetSmartPasteFilesFunc: () =>
                 {
                     bool hasPending = _viewModel.TryGetPendingLocalClipboardFilesForSmartPaste(out IReadOnlyList<string>? files);
                     return (hasPending, files);
                 },
-                smartPasteFilesAsyncCallback: async (paths) =>
+                executeSmartPasteCallbackAsync: async (paths) =>
                 {
                     await _viewModel.ExecuteSmartPasteLocalFilesToRemoteAsync(paths).ConfigureAwait(true);
                 });
@@ -548,7 +548,7 @@ public partial class RemoteViewerWindow : Window
         e.Handled = true;
 
         IReadOnlyList<RemoteDesk.Protocol.Binary.MouseInputPacket> packets =
-            _viewModel.InputTracker.RecordMouseWheel(e.Delta, horizontal: false, normX, normY);
+            _viewModel.InputTracker.RecordMouseWheel(e.Delta, isHorizontal: false, normX, normY);
         foreach (RemoteDesk.Protocol.Binary.MouseInputPacket packet in packets)
         {
             _ = _viewModel.SendPrimaryViewportMouseAsync(packet);
@@ -569,7 +569,7 @@ public partial class RemoteViewerWindow : Window
                 // processing continues.
                 handled = true;
                 IReadOnlyList<RemoteDesk.Protocol.Binary.MouseInputPacket> packets =
-                    _viewModel.InputTracker.RecordMouseWheel(delta, horizontal: true, normX, normY);
+                    _viewModel.InputTracker.RecordMouseWheel(delta, isHorizontal: true, normX, normY);
                 foreach (RemoteDesk.Protocol.Binary.MouseInputPacket packet in packets)
                 {
                     _ = _viewModel.SendPrimaryViewportMouseAsync(packet);

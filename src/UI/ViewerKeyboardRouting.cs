@@ -5,6 +5,16 @@ using RemoteDesk.App.Sessions.Safety;
 
 namespace RemoteDesk.App.UI;
 
+/// <summary>What the viewer's <c>PreviewKeyDown</c> handler does with a key.</summary>
+public enum ViewerKeyDownRoute
+{
+    Ignore,
+    EmergencyRelease,
+    LocalControlOwnsKey,
+    OpenFileTransfer,
+    ForwardCandidate
+}
+
 /// <summary>Pure routing decision for the viewer's <c>PreviewKeyDown</c> handler. A local text/selection
 /// control is dispatched BEFORE a remote forward, so the file-transfer open chord is not delivered to both
 /// the remote machine and the local panel.</summary>
