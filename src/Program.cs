@@ -1,5 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
+using RemoteDesk.App.SystemServices;
 using RemoteDesk.App.SystemServices.Service;
+using RemoteDesk.App.UI;
 
 namespace RemoteDesk.App;
 
@@ -13,6 +15,13 @@ public static class Program
         {
             case AppCliMode.Service:
                 return ServiceModeRunner.Run(args);
+            case AppCliMode.DesktopAgent:
+                // The form the service's agent spawner writes: --desktop-agent --pipe <name> --mode
+                // User|System. The overlay factory runs on the agent's own STA thread.
+                return DesktopAgentRunner.Run(
+                    args[Array.IndexOf(args, "--pipe") + 1],
+                    Enum.Parse<DesktopAgentExecutionMode>(args[Array.IndexOf(args, "--mode") + 1]),
+                    () => new WpfHostOverlayPresenter());
             default:
                 Console.Error.WriteLine(mode is null
                     ? $"Unknown command line: {string.Join(' ', args)}"
@@ -28,6 +37,7 @@ public static class Program
         "--service" => AppCliMode.Service,
         "--configure-service" => AppCliMode.ConfigureService,
         "--elevated-resume" => AppCliMode.ElevatedResume,
+        "--desktop-agent" => AppCliMode.DesktopAgent,
         _ => null,
     };
 }

@@ -12,6 +12,7 @@ public class StartupAndRulesTests
     [InlineData(new[] { "--service" }, AppCliMode.Service)]
     [InlineData(new[] { "--configure-service", "--seed-config", "c:\\x.json", "--auto-install" }, AppCliMode.ConfigureService)]
     [InlineData(new[] { "--elevated-resume", "token", "--server", "ws://127.0.0.1:5080/ws" }, AppCliMode.ElevatedResume)]
+    [InlineData(new[] { "--desktop-agent", "--pipe", "RemoteDesk.Agent.x", "--mode", "System" }, AppCliMode.DesktopAgent)]
     public void ParseMode_MapsEachFormToItsMode(string[] args, AppCliMode expected)
     {
         Assert.Equal(expected, Program.ParseMode(args));
