@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 using Microsoft.Extensions.DependencyInjection;
+using RemoteDesk.App.SystemServices;
+using RemoteDesk.App.SystemServices.Service;
+using RemoteDesk.App.UI;
 
 namespace RemoteDesk.App;
 
@@ -11,6 +14,15 @@ public static class Program
         AppCliMode? mode = ParseMode(args);
         switch (mode)
         {
+            case AppCliMode.Service:
+                return ServiceModeRunner.Run(args);
+            case AppCliMode.DesktopAgent:
+                // The form the service's agent spawner writes: --desktop-agent --pipe <name> --mode
+                // User|System. The overlay factory runs on the agent's own STA thread.
+                return DesktopAgentRunner.Run(
+                    args[Array.IndexOf(args, "--pipe") + 1],
+                    Enum.Parse<DesktopAgentExecutionMode>(args[Array.IndexOf(args, "--mode") + 1]),
+                    () => new WpfHostOverlayPresenter());
             case AppCliMode.ConfigureService:
                 return RunServiceConfigDialog(args);
             default:
@@ -34,6 +46,7 @@ public static class Program
         "--service" => AppCliMode.Service,
         "--configure-service" => AppCliMode.ConfigureService,
         "--elevated-resume" => AppCliMode.ElevatedResume,
+        "--desktop-agent" => AppCliMode.DesktopAgent,
         _ => null,
     };
 
