@@ -14,6 +14,11 @@ public static class Program
         AppCliMode? mode = ParseMode(args);
         switch (mode)
         {
+            // The admin relaunch (no arguments) and the elevated resume start the same main window;
+            // the relay URL comes from the config store.
+            case AppCliMode.InteractiveUi:
+            case AppCliMode.ElevatedResume:
+                return RunInteractiveUi();
             case AppCliMode.Service:
                 return ServiceModeRunner.Run(args);
             case AppCliMode.DesktopAgent:
@@ -35,6 +40,9 @@ public static class Program
 
     // The WPF modes run in methods of their own: Main itself then loads no WPF assembly, so an
     // unknown flag (and the service) starts without it.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static int RunInteractiveUi() => new App().RunInteractiveUi();
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static int RunServiceConfigDialog(string[] args) =>
         new App().RunServiceConfigDialog(ReadOptionValue(args, "--seed-config"), args.Contains("--auto-install"));
