@@ -35,14 +35,28 @@ public sealed class App : Application
         var overlayPresenter = new WpfHostOverlayPresenter();
         // The portable host's side of the clipboard; it listens on the main window once that has a handle.
         var hostClipboard = new SafeClipboardSynchronizer { AutoSyncEnabled = true };
+        var portableHost = new PortableHostSessionOrchestrator(
+            dependencies.ScreenCapturerFactory,
+            dependencies.InputInjector,
+            dependencies.ElevationCoordinator,
+            overlayPresenter,
+            hostClipboard);
+        // The host user's side of the session chat, as the desktop agent shows it in service mode.
+        HostChatWindow? chatWindow = null;
+        portableHost.ChatMessageReceived += (_, chat) => Dispatcher.InvokeAsync(() =>
+        {
+            if (chatWindow is null)
+            {
+                chatWindow = new HostChatWindow(text => _ = portableHost.SendChatMessageAsync(text));
+                chatWindow.Closed += (_, _) => chatWindow = null;
+            }
+
+            chatWindow.AppendMessage(chat.SenderDisplayName, chat.Text, DateTimeOffset.FromUnixTimeMilliseconds(chat.SentUnixMs));
+            chatWindow.Show();
+        });
         var hostCoordinator = new HostModeCoordinator(
             configStore,
-            new PortableHostSessionOrchestrator(
-                dependencies.ScreenCapturerFactory,
-                dependencies.InputInjector,
-                dependencies.ElevationCoordinator,
-                overlayPresenter,
-                hostClipboard),
+            portableHost,
             dependencies.ServiceControlClient,
             dependencies.ServiceInstaller,
             dependencies.ElevationCoordinator,

@@ -25,15 +25,13 @@ public static class Program
                 // The form the service's agent spawner writes: --desktop-agent --pipe <name> --mode
                 // User|System. The overlay factory runs on the agent's own STA thread.
                 return DesktopAgentRunner.Run(
-                    args[Array.IndexOf(args, "--pipe") + 1],
-                    Enum.Parse<DesktopAgentExecutionMode>(args[Array.IndexOf(args, "--mode") + 1]),
+                    ReadOptionValue(args, "--pipe")!,
+                    Enum.Parse<DesktopAgentExecutionMode>(ReadOptionValue(args, "--mode")!),
                     () => new WpfHostOverlayPresenter());
             case AppCliMode.ConfigureService:
                 return RunServiceConfigDialog(args);
             default:
-                Console.Error.WriteLine(mode is null
-                    ? $"Unknown command line: {string.Join(' ', args)}"
-                    : $"The {mode} mode is not part of this build.");
+                Console.Error.WriteLine($"Unknown command line: {string.Join(' ', args)}");
                 return 2;
         }
     }

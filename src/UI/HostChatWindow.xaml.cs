@@ -3,8 +3,8 @@ using System.Windows;
 namespace RemoteDesk.App.UI;
 
 /// <summary>
-/// The session chat for the host user in service mode, shown by the desktop agent when a
-/// controller's message arrives; what the user sends goes to the controllers.
+/// The session chat for the host user, shown by the desktop agent (service mode) or the App
+/// (portable host) when a controller's message arrives; what the user sends goes to the controllers.
 /// </summary>
 public partial class HostChatWindow : Window
 {
