@@ -220,6 +220,24 @@ public class PortableHostTests(RelayFixture relay) : IClassFixture<RelayFixture>
     }
 
     [Fact]
+    public async Task ViewOnly_DropsInputButLetsKeyReleasesThrough()
+    {
+        await using var host = await StartHostAsync();
+        await using var viewer = await ConnectAsync(host, TempPassword);
+        viewer.IsViewOnly = true;
+
+        await viewer.SendMouseInputAsync(new MouseInputPacket(MouseAction.ButtonDown, MouseButtonKind.Left, 0.5f, 0.5f));
+        await viewer.SendKeyboardInputAsync(new KeyboardInputPacket(KeyboardAction.KeyDown, 0x41));
+        await viewer.SendKeyboardInputAsync(new KeyboardInputPacket(KeyboardAction.KeyUp, 0x41));
+        await viewer.SendKeyboardInputAsync(new KeyboardInputPacket(KeyboardAction.ReleaseAll));
+        await WaitUntil(() => host.Injector.Played.Count == 2);
+
+        Assert.Equal<object>(
+            [new KeyboardInputPacket(KeyboardAction.KeyUp, 0x41), new KeyboardInputPacket(KeyboardAction.ReleaseAll)],
+            host.Injector.Played);
+    }
+
+    [Fact]
     public async Task UploadAndDownload_GoThroughTheHost()
     {
         await using var host = await StartHostAsync();
