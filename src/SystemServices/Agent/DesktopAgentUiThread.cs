@@ -101,6 +101,13 @@ internal sealed class DesktopAgentUiThread : IDisposable
             return true;
         }
 
+        // Before Windows 10 2004 SetWindowDisplayAffinity takes WDA_EXCLUDEFROMCAPTURE as WDA_MONITOR
+        // and succeeds, which would show the controller black covers.
+        if (!OperatingSystem.IsWindowsVersionAtLeast(10, 0, 19041))
+        {
+            return false;
+        }
+
         foreach (var monitor in MonitorEnumerator.EnumerateMonitors())
         {
             var cover = new Window
