@@ -102,6 +102,10 @@ public class AgentTests
         Assert.True(BinaryPacketSerializer.TryReadVideoFrame((await ReadAsync(null)).Binary, out var header, out _));
         Assert.Equal(1920, header.Width);
 
+        // A controller joining the session learns the monitors too.
+        await Send(new AgentControlEnvelope(AgentControlKind.UpdateSessionParticipants, ControllerCount: 2, ForceKeyframe: true));
+        Assert.Equal(2, (await ReadAsync(AgentControlKind.MonitorsUpdated)).Control!.Monitors!.Count);
+
         // Monitor 1 is selected, then a click lands on its bounds; the query after them shows both
         // were handled.
         await Send(new AgentControlEnvelope(AgentControlKind.SelectMonitor, MonitorIndex: 1));

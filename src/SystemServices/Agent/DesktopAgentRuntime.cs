@@ -250,7 +250,7 @@ internal sealed class DesktopAgentRuntime : IDisposable
 
     /// <summary>
     /// A controller joined or left: the bar names the newest one (or the service's summary), and a
-    /// joining viewer gets a keyframe.
+    /// joining viewer gets a keyframe and the monitor list.
     /// </summary>
     private void UpdateSessionParticipants(AgentControlEnvelope update)
     {
@@ -267,9 +267,13 @@ internal sealed class DesktopAgentRuntime : IDisposable
             session.Privilege,
             OnSessionBarDisconnectClicked);
         _overlayPresenter.UpdateSessionBarParticipants(Math.Max(1, update.ControllerCount), update.ControllerDisplayNames ?? []);
-        if (update.ForceKeyframe)
+        if (update.ForceKeyframe && _desktop is { } desktop)
         {
-            _desktop?.ForceKeyframe();
+            desktop.ForceKeyframe();
+            _ = SendControlAsync(new AgentControlEnvelope(
+                AgentControlKind.MonitorsUpdated,
+                Monitors: desktop.GetMonitors(),
+                MonitorIndex: desktop.ActiveMonitorIndex));
         }
     }
 
