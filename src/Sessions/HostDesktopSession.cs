@@ -79,6 +79,9 @@ public sealed class HostDesktopSession : IAsyncDisposable
         {
             clipboardSynchronizer.LocalClipboardReadyToSend += OnLocalClipboardReadyToSend;
             clipboardSynchronizer.LocalClipboardFilesChanged += OnLocalClipboardFilesChanged;
+            // The portable host keeps one synchronizer across sessions: files an earlier session
+            // saw are news to this one when copied again.
+            clipboardSynchronizer.MarkLocalClipboardFilesConsumedOrOverridden();
         }
     }
 
