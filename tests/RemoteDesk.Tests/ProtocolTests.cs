@@ -47,9 +47,11 @@ public class ProtocolTests
     [Fact]
     public void ClipboardText_KeepsItsUtf8SizeOnTheWire()
     {
-        var text = string.Concat(Enumerable.Repeat("Xin chào thế giới \"ổn\" ", 5000));
+        var text = string.Concat(Enumerable.Repeat("Xin chào 😀 \"ổn\" ", 5000));
         var bytes = ControlPacketSerializer.SerializeToUtf8Bytes(new ClipboardSyncMessage("s", text));
         Assert.True(bytes.Length < Encoding.UTF8.GetByteCount(text) + 5000 * 2 + 100);
+        Assert.True(ControlPacketSerializer.TryDeserialize(bytes, out var back));
+        Assert.Equal(text, ((ClipboardSyncMessage)back).Text);
     }
 
     [Fact]
