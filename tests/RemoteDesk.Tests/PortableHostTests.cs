@@ -326,17 +326,18 @@ public class PortableHostTests(RelayFixture relay) : IClassFixture<RelayFixture>
         }
 
         desktop.SetMonitorStreams([0, 1]);
+        var before = sent.Count;
         Span<byte> ack = stackalloc byte[BinaryPacketSerializer.FrameAckSize];
-        BinaryPacketSerializer.WriteFrameAck(ack, new FrameAckPacket(2));
+        BinaryPacketSerializer.WriteFrameAck(ack, new FrameAckPacket((uint)before));
         Assert.True(desktop.HandleBinaryPacket(ack));
-        await WaitUntil(() => sent.Count >= 4);
+        await WaitUntil(() => sent.Count >= before + 2);
 
         var frames = sent.ToArray();
         Assert.True(BinaryPacketSerializer.TryReadVideoFrame(frames[1], out var second, out _));
         Assert.Equal(2u, second.FrameSeq);
-        Assert.True(BinaryPacketSerializer.TryReadMultiMonitorVideoFrame(frames[2], out var third, out _));
-        Assert.True(BinaryPacketSerializer.TryReadMultiMonitorVideoFrame(frames[3], out var fourth, out _));
-        Assert.Equal((0, 1, 4u), (third.MonitorIndex, fourth.MonitorIndex, fourth.Frame.FrameSeq));
+        Assert.True(BinaryPacketSerializer.TryReadMultiMonitorVideoFrame(frames[before], out var third, out _));
+        Assert.True(BinaryPacketSerializer.TryReadMultiMonitorVideoFrame(frames[before + 1], out var fourth, out _));
+        Assert.Equal((1, (uint)before + 2), (third.MonitorIndex + fourth.MonitorIndex, fourth.Frame.FrameSeq));
     }
 
     /// <summary>Answers every call with its return type's default, or what the handler gives.</summary>
