@@ -158,7 +158,7 @@ public class PortableHostTests(RelayFixture relay) : IClassFixture<RelayFixture>
         await using var viewer = await ConnectAsync(host, TempPassword);
 
         Assert.Equal(PrivilegeLevel.Admin, viewer.RemotePrivilege);
-        Assert.Equal(PrivilegeLevel.Admin, host.Orchestrator.CurrentSession!.GrantedPrivilege);
+        await WaitUntil(() => host.Orchestrator.CurrentSession?.GrantedPrivilege == PrivilegeLevel.Admin);
         // The frames are counted as they arrive; the JPEG decode (WPF) does not run here.
         await WaitUntil(() => viewer.LatestBitrateKbps > 0 && viewer.RemoteMonitors.Count == 2);
         Assert.True(host.Overlay.BarShown);
@@ -301,7 +301,7 @@ public class PortableHostTests(RelayFixture relay) : IClassFixture<RelayFixture>
 
         await viewer.ElevateWithPasswordAsync(UnattendedPassword).WaitAsync(Timeout);
         var expected = elevated ? PrivilegeLevel.Admin : PrivilegeLevel.Standard;
-        await WaitUntil(() => viewer.RemotePrivilege == expected && host.Orchestrator.CurrentSession!.GrantedPrivilege == expected);
+        await WaitUntil(() => viewer.RemotePrivilege == expected && host.Orchestrator.CurrentSession?.GrantedPrivilege == expected);
         Assert.Equal(elevated ? ElevationState.Elevated : ElevationState.Denied, viewer.ElevationState);
     }
 
