@@ -130,7 +130,7 @@ internal sealed class Relay
                 await ForwardToViewersAsync(host, new PrivilegeUpdatedMessage(changed.SessionId, changed.Privilege, changed.HostMode, epoch), default);
                 break;
             case SessionEndMessage end:
-                await EndHostSessionAsync(host, end);
+                await EndHostSessionAsync(host, end.Reason == SessionEndReason.NormalClose ? end with { Reason = SessionEndReason.Kicked } : end);
                 break;
             default:
                 await ForwardToViewersAsync(host, message, default);
@@ -327,7 +327,7 @@ internal sealed class Relay
         await EndHostSessionAsync(host, null);
     }
 
-    /// <summary>The viewers get the host's SessionEnd (or HostDisconnected) before their sockets close.</summary>
+    /// <summary>The viewers get the host's SessionEnd (a NormalClose as Kicked, or HostDisconnected) before their sockets close.</summary>
     private async Task EndHostSessionAsync(Host host, SessionEndMessage? end)
     {
         Session? session;

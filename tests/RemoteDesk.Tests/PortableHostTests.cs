@@ -165,6 +165,7 @@ public class PortableHostTests(RelayFixture relay) : IClassFixture<RelayFixture>
 
         host.Overlay.BarDisconnect!();
         await WaitUntil(() => viewer.State == ClientSessionState.Disconnected && host.Orchestrator.CurrentSession is null && !host.Overlay.BarShown);
+        Assert.Equal(SessionEndReason.Kicked, viewer.EndReason);
     }
 
     [Fact]
