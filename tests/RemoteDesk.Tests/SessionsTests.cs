@@ -33,11 +33,15 @@ public class SessionsTests
         {
             ClientDir = Directory.CreateDirectory(Path.Combine(_root, "viewer")).FullName;
             HostDir = Directory.CreateDirectory(Path.Combine(_root, "host")).FullName;
-            Client = new ClientFileTransferManager("s1", m => SendText(_toHost, m), p => SendBinary(_toHost, p), ClientDir);
+            // The viewer's control sends take a moment, as a socket's do.
+            Client = new ClientFileTransferManager("s1", async m => { await Task.Delay(1); await SendText(_toHost, m); },
+                p => SendBinary(_toHost, p), ClientDir);
             Host = new HostFileTransferManager("s1", m => SendText(_toClient, m),
                 p => DropHostBinary ? ValueTask.CompletedTask : SendBinary(_toClient, p), defaultUploadDirectoryOverride: HostDir);
             _pumps = Task.WhenAll(
-                Pump(_toHost, Host.TryHandleControlMessageAsync, Host.TryHandleBinaryPacketAsync),
+                Pump(_toHost, (m, ct) => m is PullHostClipboardFilesRequestMessage pull
+                    ? Host.HandleClipboardFilesPullAsync(pull.TransferId, HostClipboardFiles, ct).ContinueWith(_ => true)
+                    : Host.TryHandleControlMessageAsync(m, ct), Host.TryHandleBinaryPacketAsync),
                 Pump(_toClient, Client.TryHandleControlMessageAsync, Client.TryHandleBinaryPacketAsync));
         }
 
@@ -47,6 +51,7 @@ public class SessionsTests
         public string HostDir { get; }
         public string Source => Directory.CreateDirectory(Path.Combine(_root, "source")).FullName;
         public volatile bool DropHostBinary;
+        public IReadOnlyList<string>? HostClipboardFiles;
 
         private static ValueTask SendText(Channel<(bool, byte[])> c, ControlMessage m)
         {
@@ -130,6 +135,26 @@ public class SessionsTests
         Assert.Equal(remote, File.ReadAllBytes(Path.Combine(wire.ClientDir, "report_2.bin")));
         Assert.Empty(File.ReadAllBytes(Path.Combine(wire.ClientDir, "empty.txt")));
         Assert.Equal(3, Directory.GetFiles(wire.ClientDir).Length);
+    }
+
+    [Fact]
+    public async Task ClipboardFilesPull_ReturnsEveryStagedPathWithItsBytes_EveryTime()
+    {
+        await using var wire = new FileWire();
+        var file = WriteRandomFile(Path.Combine(wire.HostDir, "a.bin"), 90_000);
+        var nested = WriteRandomFile(Path.Combine(wire.HostDir, "Docs", "b.txt"), 40_000);
+        wire.HostClipboardFiles = [Path.Combine(wire.HostDir, "a.bin"), Path.Combine(wire.HostDir, "Docs")];
+
+        // Pulls in a row: each finds its paths, however its wait and the receive path interleave.
+        for (var i = 0; i < 6; i++)
+        {
+            var paths = await wire.Client.PullRemoteClipboardFilesToLocalClipboardAsync().WaitAsync(Timeout);
+
+            Assert.Equal(["Docs", "a.bin"], paths.Select(Path.GetFileName).Order(StringComparer.Ordinal));
+            Assert.Equal(file, File.ReadAllBytes(paths.Single(p => Path.GetFileName(p) == "a.bin")));
+            Assert.Equal(nested, File.ReadAllBytes(Path.Combine(paths.Single(p => Path.GetFileName(p) == "Docs"), "b.txt")));
+            Directory.Delete(Path.GetDirectoryName(paths[0])!, recursive: true);
+        }
     }
 
     [Fact]

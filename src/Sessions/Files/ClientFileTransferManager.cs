@@ -718,14 +718,6 @@ public sealed class ClientFileTransferManager : IAsyncDisposable
                     or FileTransferStatus.Failed
                     or FileTransferStatus.Cancelled)
                 {
-                    // Committed paths are kept only for a completed transfer that wrote at least
-                    // one file. They are what PullRemoteClipboardFilesToLocalClipboardAsync picks
-                    // up after its wait.
-                    if (sink.LatestSnapshot.Status == FileTransferStatus.Completed && sink.FinalCommittedPaths.Count > 0)
-                    {
-                        _completedStagedLocalPaths[chunk.TransferId] = sink.FinalCommittedPaths;
-                    }
-
                     _inboundDownloads.TryRemove(chunk.TransferId, out _);
                     await sink.DisposeAsync().ConfigureAwait(false);
                 }
@@ -848,6 +840,16 @@ public sealed class ClientFileTransferManager : IAsyncDisposable
         // calling GetTransfersSnapshot, and WaitForTransferCompletionAsync's history check,
         // already see the new status.
         _history[snapshot.TransferId] = snapshot;
+
+        // Committed paths are kept only for a completed download that wrote at least one file,
+        // before the waiter is released: they are what PullRemoteClipboardFilesToLocalClipboardAsync
+        // picks up after its wait.
+        if (snapshot.Status == FileTransferStatus.Completed && Guid.TryParse(snapshot.TransferId, out var guid) &&
+            _inboundDownloads.TryGetValue(guid, out var sink) && sink.FinalCommittedPaths.Count > 0)
+        {
+            _completedStagedLocalPaths[guid] = sink.FinalCommittedPaths;
+        }
+
         TransferProgressChanged?.Invoke(this, snapshot);
 
         if (snapshot.Status == FileTransferStatus.Completed ||
