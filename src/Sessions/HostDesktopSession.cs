@@ -41,6 +41,7 @@ public sealed class HostDesktopSession : IAsyncDisposable
     private readonly IInputInjector _inputInjector;
     private readonly Action<byte[], int> _sendVideoPacket;
     private readonly SafeClipboardSynchronizer? _clipboardSynchronizer;
+    private readonly Func<bool>? _followInputDesktop;
     private readonly MultiMonitorCaptureGroup _capture;
     private readonly SemaphoreSlim _ackSignal = new(0);
     private readonly CancellationTokenSource _cts = new();
@@ -60,11 +61,16 @@ public sealed class HostDesktopSession : IAsyncDisposable
     /// PriorityWebSocketChannel.EnqueueVideoFrame does).
     /// </param>
     /// <param name="clipboardSynchronizer">This desktop's clipboard; null leaves the clipboard out.</param>
+    /// <param name="followInputDesktop">
+    /// Moves the calling thread to the input desktop and says whether that is the secure desktop;
+    /// the SYSTEM agent's, called before each capture and before input is played.
+    /// </param>
     public HostDesktopSession(
         Func<IScreenCapturer> capturerFactory,
         IInputInjector inputInjector,
         Action<byte[], int> sendVideoPacket,
-        SafeClipboardSynchronizer? clipboardSynchronizer = null)
+        SafeClipboardSynchronizer? clipboardSynchronizer = null,
+        Func<bool>? followInputDesktop = null)
     {
         ArgumentNullException.ThrowIfNull(capturerFactory);
         ArgumentNullException.ThrowIfNull(inputInjector);
@@ -75,6 +81,7 @@ public sealed class HostDesktopSession : IAsyncDisposable
         _capture = new MultiMonitorCaptureGroup(capturerFactory);
         _capture.DisplayConfigurationChanged += OnDisplayConfigurationChanged;
         _clipboardSynchronizer = clipboardSynchronizer;
+        _followInputDesktop = followInputDesktop;
         if (clipboardSynchronizer is not null)
         {
             clipboardSynchronizer.LocalClipboardReadyToSend += OnLocalClipboardReadyToSend;
@@ -149,7 +156,11 @@ public sealed class HostDesktopSession : IAsyncDisposable
     /// Plays the special actions that are input (see <see cref="IInputInjector.TryInjectSpecialAction"/>);
     /// false for the others.
     /// </summary>
-    public bool TryPlaySpecialAction(SpecialActionKind action) => _inputInjector.TryInjectSpecialAction(action);
+    public bool TryPlaySpecialAction(SpecialActionKind action)
+    {
+        FollowInputDesktop();
+        return _inputInjector.TryInjectSpecialAction(action);
+    }
 
     /// <summary>
     /// Takes a viewer's frame ack, mouse or keyboard packet; false for any other packet. A plain
@@ -177,14 +188,17 @@ public sealed class HostDesktopSession : IAsyncDisposable
                 return true;
 
             case BinaryPacketType.MouseInput when BinaryPacketSerializer.TryReadMouseInput(packet, out var mouse):
+                FollowInputDesktop();
                 _inputInjector.InjectMouse(mouse, _capture.ActiveMonitorBounds);
                 return true;
 
             case BinaryPacketType.TargetedMouseInput when BinaryPacketSerializer.TryReadTargetedMouseInput(packet, out var targeted):
+                FollowInputDesktop();
                 _inputInjector.InjectMouse(targeted.Packet, _capture.GetMonitorBounds(targeted.MonitorIndex));
                 return true;
 
             case BinaryPacketType.KeyboardInput when BinaryPacketSerializer.TryReadKeyboardInput(packet, out var key):
+                FollowInputDesktop();
                 _inputInjector.InjectKeyboard(key);
                 return true;
 
@@ -210,6 +224,7 @@ public sealed class HostDesktopSession : IAsyncDisposable
         await _clipboardSynchronizer.ApplyRemoteClipboardFilesAsync(stagedPaths, ct).ConfigureAwait(false);
         if (autoPasteAfterStage)
         {
+            FollowInputDesktop();
             _inputInjector.InjectKeyboard(new KeyboardInputPacket(KeyboardAction.KeyDown, 0x11));
             _inputInjector.InjectKeyboard(new KeyboardInputPacket(KeyboardAction.KeyDown, 'V'));
             _inputInjector.InjectKeyboard(new KeyboardInputPacket(KeyboardAction.KeyUp, 'V'));
@@ -267,6 +282,7 @@ public sealed class HostDesktopSession : IAsyncDisposable
 
     private void CaptureAndSendFrame(ArrayBufferWriter<byte> jpeg)
     {
+        FollowInputDesktop();
         jpeg.ResetWrittenCount();
         var preset = _preset;
         var multiStream = _capture.IsMultiStreamActive;
@@ -298,6 +314,18 @@ public sealed class HostDesktopSession : IAsyncDisposable
         _sendVideoPacket(packet, length);
     }
 
+    /// <summary>
+    /// With <c>followInputDesktop</c>, the calling thread captures and plays input on the input
+    /// desktop, and the capture marks its frames while that is the secure desktop.
+    /// </summary>
+    private void FollowInputDesktop()
+    {
+        if (_followInputDesktop is not null)
+        {
+            _capture.SetSecureDesktopHint(_followInputDesktop());
+        }
+    }
+
     private void OnDisplayConfigurationChanged(object? sender, EventArgs e)
     {
         MonitorsChanged?.Invoke(this, EventArgs.Empty);
@@ -320,6 +348,7 @@ public sealed class HostDesktopSession : IAsyncDisposable
             await _captureTask.ConfigureAwait(false);
         }
 
+        FollowInputDesktop();
         _inputInjector.ReleaseAll();
         if (_clipboardSynchronizer is not null)
         {

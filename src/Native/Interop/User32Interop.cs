@@ -4,7 +4,7 @@ namespace RemoteDesk.App.Native.Interop;
 
 /// <summary>
 /// user32 calls used by monitor enumeration, screen capture and input injection, and by the
-/// desktop agent's privacy screen and local input block.
+/// desktop agent's privacy screen, local input block and move to the input desktop.
 /// </summary>
 internal static class User32Interop
 {
@@ -58,6 +58,8 @@ internal static class User32Interop
     /// <summary>MSLLHOOKSTRUCT.flags (offset 12): the event came from SendInput.</summary>
     public const int LLMHF_INJECTED = 0x01;
 
+    public const int UOI_NAME = 2;
+
     public delegate bool MonitorEnumProc(IntPtr hMonitor, IntPtr hdc, ref RECT rc, IntPtr data);
 
     public delegate IntPtr LowLevelHookProc(int code, IntPtr wParam, IntPtr lParam);
@@ -106,6 +108,18 @@ internal static class User32Interop
 
     [DllImport("user32.dll")]
     public static extern IntPtr CallNextHookEx(IntPtr hook, int code, IntPtr wParam, IntPtr lParam);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern IntPtr OpenInputDesktop(uint flags, bool inherit, uint desiredAccess);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern bool SetThreadDesktop(IntPtr hDesktop);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern bool CloseDesktop(IntPtr hDesktop);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    public static extern bool GetUserObjectInformationW(IntPtr hObj, int index, [Out] char[] info, int length, out int lengthNeeded);
 }
 
 [StructLayout(LayoutKind.Sequential)]

@@ -25,6 +25,15 @@ internal sealed class DesktopAgentRuntime : IDisposable
     /// <summary>The service creates the pipe before it starts the agent, so it is there at once.</summary>
     private const int PipeConnectTimeoutMs = 10_000;
 
+    /// <summary>The user's desktop in winsta0; the others (Winlogon, Screen-saver) are secure.</summary>
+    private const string UserDesktopName = "Default";
+
+    /// <summary>The input desktop the calling thread was moved to by <see cref="FollowInputDesktop"/>, and its handle.</summary>
+    [ThreadStatic]
+    private static string? _threadDesktopName;
+    [ThreadStatic]
+    private static IntPtr _threadDesktop;
+
     private readonly string _agentPipeName;
     private readonly DesktopAgentExecutionMode _mode;
     private readonly Func<IScreenCapturer> _capturerFactory;
@@ -216,7 +225,8 @@ internal sealed class DesktopAgentRuntime : IDisposable
         }
 
         _session = start;
-        var desktop = new HostDesktopSession(_capturerFactory, _inputInjector, SendVideoPacket, _uiThread?.Clipboard);
+        var desktop = new HostDesktopSession(_capturerFactory, _inputInjector, SendVideoPacket, _uiThread?.Clipboard,
+            _mode == DesktopAgentExecutionMode.System ? FollowInputDesktop : null);
         // Subscribed before Start, which reports the monitors for the first time.
         desktop.MonitorsChanged += (_, _) => _ = SendControlAsync(new AgentControlEnvelope(
             AgentControlKind.MonitorsUpdated,
@@ -384,6 +394,35 @@ internal sealed class DesktopAgentRuntime : IDisposable
                 RequestId: stage.RequestId,
                 Approved: staged))
             .ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// SYSTEM mode, right before a capture and before input is played: the calling thread (a pool
+    /// thread, which owns no windows or hooks, unlike the UI thread) moves to the input desktop when
+    /// that has changed, so the lock screen, the Ctrl+Alt+Del screen and UAC prompts are captured and
+    /// get the input. True while the input desktop is not the user's Default desktop.
+    /// </summary>
+    private static bool FollowInputDesktop()
+    {
+        var desktop = User32Interop.OpenInputDesktop(0, false, Advapi32Kernel32WtsInterop.MAXIMUM_ALLOWED);
+        if (desktop != IntPtr.Zero)
+        {
+            var name = new char[64];
+            if (User32Interop.GetUserObjectInformationW(desktop, User32Interop.UOI_NAME, name, name.Length * sizeof(char), out _) &&
+                new string(name, 0, Array.IndexOf(name, '\0')) is var desktopName && desktopName != _threadDesktopName &&
+                User32Interop.SetThreadDesktop(desktop))
+            {
+                // The handle the thread leaves is the one closed below.
+                (desktop, _threadDesktop, _threadDesktopName) = (_threadDesktop, desktop, desktopName);
+            }
+
+            if (desktop != IntPtr.Zero)
+            {
+                User32Interop.CloseDesktop(desktop);
+            }
+        }
+
+        return !string.Equals(_threadDesktopName ?? UserDesktopName, UserDesktopName, StringComparison.OrdinalIgnoreCase);
     }
 
     private void OnSessionBarDisconnectClicked()
