@@ -97,28 +97,38 @@ public class ServicesTests
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public async Task Pipe_RotatingThePasswordNeedsAnElevatedAdmin(bool elevatedAdmin)
+    public async Task Pipe_RotatingThePasswordAndPreparingUninstallNeedAnElevatedAdmin(bool elevatedAdmin)
     {
         await using var pipe = new Pipe(elevatedAdmin);
         await pipe.ConnectAsync();
         if (elevatedAdmin)
         {
             Assert.Equal("222222", await pipe.Client.RotateTemporaryPasswordAsync(default).WaitAsync(Timeout));
+            await pipe.Client.PrepareForUninstallAsync().WaitAsync(Timeout);
             return;
         }
 
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => pipe.Client.RotateTemporaryPasswordAsync(default).WaitAsync(Timeout));
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => pipe.Client.SetServiceServerUrlAsync("ws://other/ws").WaitAsync(Timeout));
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => pipe.Client.PrepareForUninstallAsync().WaitAsync(Timeout));
         Assert.Equal("111111", pipe.Backend.Status.TemporaryPassword);
     }
 
     [Fact]
-    public void ConfigStore_CreatesOnceAndReplacesAnUnreadableFile()
+    public void ConfigStore_CreatesOnceKeepsALockedFileAndReplacesABrokenOne()
     {
         var dir = Directory.CreateTempSubdirectory("rd-svc-").FullName;
         var created = new ServiceConfigStore(dir).LoadOrCreateDefault();
         Assert.Equal(created, new ServiceConfigStore(dir).LoadOrCreateDefault());
         Assert.Equal(ServiceConfigStore.GetDefaultServerUrl(), created.ServerUrl);
+
+        // Another writer holds the file: the read fails and the stored identity stays.
+        using (new FileStream(Path.Combine(dir, "service-config.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            Assert.ThrowsAny<IOException>(() => new ServiceConfigStore(dir).LoadOrCreateDefault());
+        }
+
+        Assert.Equal(created, new ServiceConfigStore(dir).LoadOrCreateDefault());
 
         File.WriteAllText(Path.Combine(dir, "service-config.json"), "{broken");
         Assert.NotEqual(created.DeviceSecret, new ServiceConfigStore(dir).LoadOrCreateDefault().DeviceSecret);

@@ -79,8 +79,9 @@ public sealed class ServiceConfigStore
     public string ConfigFilePath => _filePath;
 
     /// <summary>
-    /// Any failure replaces the stored file with a new device id and secret, including missing
-    /// file, bad JSON, invalid id, or a secret that is empty or fails to unprotect. A verifier that
+    /// A missing file, bad JSON, invalid id, or a secret that is empty or fails to unprotect is
+    /// replaced with a new device id and secret. A file that exists but cannot be read (sharing
+    /// violation, access denied) throws instead, so the stored identity is kept. A verifier that
     /// fails to unprotect only becomes null, and a bad ServerUrl falls back to the default.
     /// </summary>
     public ServicePersistedConfig LoadOrCreateDefault()
@@ -129,7 +130,7 @@ public sealed class ServiceConfigStore
                         verifier);
                 }
             }
-            catch
+            catch (JsonException)
             {
             }
         }

@@ -75,9 +75,10 @@ public sealed class NamedPipeServiceControlClient : IServiceControlClient, IAsyn
 
             _pipe = client;
             _readerCts = new CancellationTokenSource();
-            // The loop gets this specific client, so after a reconnect an old loop never reads
-            // from the new stream.
-            _readerTask = Task.Run(() => ReadLoopAsync(client, _readerCts.Token));
+            // The loop gets this specific client and token, so after a teardown or reconnect an old
+            // loop never reads from the new stream or a cleared field.
+            var readerToken = _readerCts.Token;
+            _readerTask = Task.Run(() => ReadLoopAsync(client, readerToken));
         }
         finally
         {

@@ -288,11 +288,12 @@ internal sealed class NamedPipeServiceControlServer : IAsyncDisposable
         ServicePipeRequest req,
         CancellationToken ct)
     {
-        // These three commands require an elevated admin regardless of session. Every other
+        // These four commands require an elevated admin regardless of session. Every other
         // command, including unknown ones, goes through the session check instead.
         if (req.Command is ServicePipeCommandKind.RotateTemporaryPassword or
             ServicePipeCommandKind.SetUnattendedPasswordVerifier or
-            ServicePipeCommandKind.SetServiceServerUrl)
+            ServicePipeCommandKind.SetServiceServerUrl or
+            ServicePipeCommandKind.PrepareForUninstall)
         {
             if (!clientIdentity.IsElevatedAdmin)
             {

@@ -119,6 +119,7 @@ internal sealed partial class RemoteDeskWindowsService : BackgroundService, ISer
                 }
                 catch (Exception ex)
                 {
+                    // The error stays readable until the next registration succeeds.
                     SetConnectionState(false, ex.Message);
                     _logger.LogWarning(ex, "Relay connection loop interrupted; retrying shortly.");
                 }
@@ -126,7 +127,7 @@ internal sealed partial class RemoteDeskWindowsService : BackgroundService, ISer
                 {
                     // This runs on every exit, so each relay disconnect also ends the active
                     // session and its agent.
-                    SetConnectionState(false, null);
+                    SetConnectionState(false, _lastError);
                     await TearDownActiveSessionAndAgentAsync().ConfigureAwait(false);
                 }
 
@@ -1105,6 +1106,16 @@ internal sealed partial class RemoteDeskWindowsService : BackgroundService, ISer
                 return;
             }
 
+            // The session may have ended while the prompt was open; no SYSTEM agent is started
+            // for it then.
+            lock (_stateLock)
+            {
+                if (_activeSession?.SessionId != session.SessionId)
+                {
+                    return;
+                }
+            }
+
             var adminState = InteractiveSessionResolver.TryResolveActiveSession();
             if (adminState is null)
             {
@@ -1150,7 +1161,8 @@ internal sealed partial class RemoteDeskWindowsService : BackgroundService, ISer
         }
         finally
         {
-            _pendingElevations.TryRemove(session.SessionId, out _);
+            // Only this request's own waiter is removed; a newer one for the session stays.
+            _pendingElevations.TryRemove(KeyValuePair.Create(session.SessionId, waiter));
         }
     }
 
