@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 
 namespace RemoteDesk.App;
@@ -97,7 +98,7 @@ public sealed class CollaborationChannel : IDisposable
             // failure path before it is stored in source.
             if (stream.Length > MaxFileSize) { stream.Dispose(); throw new IOException("İlk sürümde dosya sınırı 100 MB."); }
             try { sendId = Guid.NewGuid().ToString("N"); Queue(new SessionMessage("offer", sendId, name, stream.Length)); }
-            catch { stream.Dispose(); throw; }
+            catch { sendId = ""; stream.Dispose(); throw; }
             // The sending state is set only after the offer was queued, so a full queue leaves no
             // half-started transfer.
             source = stream; sendSize = stream.Length; sent = 0; accepted = finished = false;
@@ -167,7 +168,12 @@ public sealed class CollaborationChannel : IDisposable
         }
     }
 
-    public static byte[] Encode(SessionMessage message) => JsonSerializer.SerializeToUtf8Bytes(message);
+    /// <summary>
+    /// The relaxed encoder leaves '+' unescaped, so the Base64 of a full chunk keeps one byte per
+    /// character and stays under MaxPacket. The receiver reads either form.
+    /// </summary>
+    private static readonly JsonSerializerOptions EncodeOptions = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    public static byte[] Encode(SessionMessage message) => JsonSerializer.SerializeToUtf8Bytes(message, EncodeOptions);
 
     public static void ValidateName(string name)
     {

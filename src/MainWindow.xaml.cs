@@ -351,6 +351,11 @@ public partial class MainWindow
                 // the session ends resolves to Deny.
                 await Task.Run(() => InternetLink.ConnectAsync(server, target, password, channel, request =>
                                     ChooseAccessAsync(request, cancellation.Token)));
+                // The password is remembered only after the connection succeeded.
+                if (passwordToRemember != null)
+                {
+                    StoreConnectionPassword(server, target, passwordToRemember);
+                }
             }
         }
         catch (Exception ex)

@@ -46,6 +46,10 @@ public partial class MainWindow : Window
         {
             // Do not call StopPresencePolling() here: the next MainWindow can start polling before this
             // window's Closed handler runs (e.g. switch to fullscreen), which would stop the new timer.
+            // The view model outlives this window, so its handlers are removed.
+            viewModel.PropertyChanged -= OnViewModelPropertyChanged;
+            viewModel.RequestFocusTargetPassword -= OnRequestFocusTargetPassword;
+            viewModel.RequestFocusPromptPassword -= OnRequestFocusPromptPassword;
         };
     }
 

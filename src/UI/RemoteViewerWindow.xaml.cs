@@ -169,6 +169,8 @@ public partial class RemoteViewerWindow : Window
         // The split state is set before any window is moved or created, and only when at least one
         // placement exists.
         await _viewModel.SetMultiMonitorSplitStateAsync(true, remoteIndices).ConfigureAwait(true);
+        // The window may have begun closing during the await; no companion is created then.
+        if (_isClosingCleanly) return;
 
         // Đưa cửa sổ chính chiếm vị trí vùng [0]
         RemoteWindowPlacement mainPlacement = placements[0];

@@ -314,7 +314,7 @@ public sealed class FileTransferViewModel : ObservableObject, IDisposable
         }
 
         if (folderCount == 0)
-            return $"Đã bắt đầu gửi {localPaths.Count} tệp sang máy đối tác.";
+            return $"Đã bắt đầu gửi {fileCount} tệp sang máy đối tác.";
 
         string folderLine = $"{folderCount} thư mục (giữ nguyên toàn bộ thư mục con)";
         string mixed = fileCount > 0

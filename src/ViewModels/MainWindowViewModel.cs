@@ -834,17 +834,18 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private async Task RunPresencePollingLoopAsync(CancellationToken ct)
     {
         // One refresh runs immediately, then one every 20 seconds. A refresh that outlasts the
-        // interval delays the next tick instead of overlapping it.
-        await RefreshRecentHostsPresenceAsync(ct).ConfigureAwait(false);
+        // interval delays the next tick instead of overlapping it. The loop resumes on the
+        // starting (UI) thread, which owns the RecentSessions each refresh enumerates.
+        await RefreshRecentHostsPresenceAsync(ct).ConfigureAwait(true);
 
         using var timer = new PeriodicTimer(PresencePollInterval, _timeProvider);
         try
         {
             // Cancelling ct ends WaitForNextTickAsync with OperationCanceledException, which is
             // caught below as a normal shutdown.
-            while (await timer.WaitForNextTickAsync(ct).ConfigureAwait(false))
+            while (await timer.WaitForNextTickAsync(ct).ConfigureAwait(true))
             {
-                await RefreshRecentHostsPresenceAsync(ct).ConfigureAwait(false);
+                await RefreshRecentHostsPresenceAsync(ct).ConfigureAwait(true);
             }
         }
         catch (OperationCanceledException)

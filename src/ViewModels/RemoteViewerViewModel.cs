@@ -1350,8 +1350,9 @@ public sealed class RemoteViewerViewModel : ObservableObject, IAsyncDisposable
         catch (OperationCanceledException)
         {
         }
-        catch
+        catch (Exception ex)
         {
+            DispatchToUi(() => ShowBanner(UserFacingErrorFormatter.FormatException(ex, "Không thể tải tệp từ Clipboard máy đối tác."), true));
         }
     }
 

@@ -319,7 +319,14 @@ public sealed class ServiceConfigViewModel : ObservableObject
             {
                 // A short 1.5 s connect attempt, so an unresponsive service delays the uninstall
                 // only briefly.
-                isConnected = await _serviceClient.TryConnectAndSubscribeAsync(TimeSpan.FromSeconds(1.5)).ConfigureAwait(true);
+                try
+                {
+                    isConnected = await _serviceClient.TryConnectAndSubscribeAsync(TimeSpan.FromSeconds(1.5)).ConfigureAwait(true);
+                }
+                catch
+                {
+                    // A subscribe that fails throws; the service then counts as not reached.
+                }
             }
 
             // Preparing the service for uninstall is best effort. Stop and uninstall below run

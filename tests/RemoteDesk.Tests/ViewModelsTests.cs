@@ -1,5 +1,7 @@
 using RemoteDesk.App.Sessions.Clipboard;
 using RemoteDesk.App.Sessions.Configuration;
+using RemoteDesk.App.SystemServices.Installation;
+using RemoteDesk.App.SystemServices.Ipc;
 using RemoteDesk.App.ViewModels;
 using RemoteDesk.Protocol.Enums;
 using RemoteDesk.Protocol.Identity;
@@ -118,5 +120,25 @@ public sealed class ViewModelsTests : IDisposable
         var result = SafeClipboardSynchronizer.NormalizeExistingFileOrDirectoryPaths(
             [" " + file + " ", "", Path.Combine(_dir, "missing.txt"), _dir + Path.DirectorySeparatorChar, file]);
         Assert.Equal([file, _dir], result);
+    }
+
+    [Fact]
+    public async Task ServiceConfig_Uninstall_GoesOn_WhenTheServiceConnectAttemptThrows()
+    {
+        var uninstalled = false;
+        var installer = PortableHostTests.Stub<IServiceInstaller>.Create((name, _) =>
+        {
+            uninstalled |= name == nameof(IServiceInstaller.StopAndUninstallAsync);
+            return null;
+        });
+        // An unresponsive service: the pipe connects, the subscribe fails and throws.
+        var client = PortableHostTests.Stub<IServiceControlClient>.Create((name, _) =>
+            name == nameof(IServiceControlClient.TryConnectAndSubscribeAsync) ? Task.FromException<bool>(new IOException("no answer")) : null);
+        var vm = new ServiceConfigViewModel(new ClientConfigStore(ConfigPath), installer, client, () => { });
+
+        await vm.UninstallServiceCommand.ExecuteAsync(null);
+
+        Assert.True(uninstalled);
+        Assert.False(vm.IsError);
     }
 }

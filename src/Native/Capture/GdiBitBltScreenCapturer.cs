@@ -317,173 +317,180 @@ public sealed class GdiBitBltScreenCapturer : IScreenCapturer
         if (!OperatingSystem.IsWindows()) return false;
 
         bool configChanged = false;
-        lock (_sync)
+        try
         {
-            if (_disposed) return false;
-
-            long now = Environment.TickCount64;
-            // Monitors are re-enumerated at most every 1.5 s. While the list is empty they are
-            // re-enumerated on every call, so capture resumes as soon as a display appears.
-            if (now - _lastMonitorCheckTick >= 1500 || _monitors.Count == 0)
+            lock (_sync)
             {
-                var latest = MonitorEnumerator.EnumerateMonitors();
-                if (!AreMonitorListsEqual(_monitors, latest))
+                if (_disposed) return false;
+
+                long now = Environment.TickCount64;
+                // Monitors are re-enumerated at most every 1.5 s. While the list is empty they are
+                // re-enumerated on every call, so capture resumes as soon as a display appears.
+                if (now - _lastMonitorCheckTick >= 1500 || _monitors.Count == 0)
                 {
-                    _monitors = latest;
-                    // If the layout shrinks, an out-of-range single-monitor index falls back to 0,
-                    // while composite (-1) is kept.
-                    if (_activeMonitorIndex != -1 && _monitors.Count > 0 && _activeMonitorIndex >= _monitors.Count)
-                        _activeMonitorIndex = 0;
-                    configChanged = true;
+                    var latest = MonitorEnumerator.EnumerateMonitors();
+                    if (!AreMonitorListsEqual(_monitors, latest))
+                    {
+                        _monitors = latest;
+                        // If the layout shrinks, an out-of-range single-monitor index falls back to 0,
+                        // while composite (-1) is kept.
+                        if (_activeMonitorIndex != -1 && _monitors.Count > 0 && _activeMonitorIndex >= _monitors.Count)
+                            _activeMonitorIndex = 0;
+                        configChanged = true;
+                    }
+                    _lastMonitorCheckTick = now;
                 }
-                _lastMonitorCheckTick = now;
-            }
-            if (_monitors.Count == 0) return false;
+                if (_monitors.Count == 0) return false;
 
-            bool isComposite = _activeMonitorIndex == -1;
-            int captureTarget = isComposite ? -1 : Math.Clamp(_activeMonitorIndex, 0, _monitors.Count - 1);
-            var bounds = ResolveBoundsLocked(captureTarget);
+                bool isComposite = _activeMonitorIndex == -1;
+                int captureTarget = isComposite ? -1 : Math.Clamp(_activeMonitorIndex, 0, _monitors.Count - 1);
+                var bounds = ResolveBoundsLocked(captureTarget);
 
-            // Effective source dimensions.
-            int srcW = Math.Clamp(bounds.Width, 2, ushort.MaxValue);
-            int srcH = Math.Clamp(bounds.Height, 2, ushort.MaxValue);
+                // Effective source dimensions.
+                int srcW = Math.Clamp(bounds.Width, 2, ushort.MaxValue);
+                int srcH = Math.Clamp(bounds.Height, 2, ushort.MaxValue);
 
-            // Ensure source surface is large enough (allocate ONCE per resolution change).
-            nint hdcScreen = User32Interop.GetDC(IntPtr.Zero);
-            if (hdcScreen == IntPtr.Zero) return false;
-            try
-            {
-                if (!EnsureSourceSurface(hdcScreen, srcW, srcH)) return false;
-
-                bool blitOk = Gdi32Interop.BitBlt(_srcMemDc, 0, 0, srcW, srcH, hdcScreen, bounds.Left, bounds.Top, Gdi32Interop.SRCCOPY);
-                if (!blitOk) return false;
-
-                // Read the cursor in source coordinates; its position is scaled below.
-                bool hasCursor = TryReadCursorInBounds(bounds, srcW, srcH,
-                    out _, out int relX, out int relY);
-
-                // The hash is taken over the unscaled source surface, so its pixel part does not
-                // depend on the output size chosen below.
-                ulong currentChangeHash = ComputeFramebufferStrideHash(
-                    _srcBits, srcW, srcH,
-                    captureTarget, preset, _isSecureDesktopHint);
-                // When the gate declines, nothing is written to jpegOutput, metadata stays
-                // default, and the committed baseline is untouched.
-                if (!_adaptiveGate.TryBeginFrame(
-                    currentChangeHash,
-                    captureTarget,
-                    srcW,
-                    srcH,
-                    preset,
-                    maxStaticIntervalMs,
-                    now,
-                    out bool useMotionAdaptiveQuality,
-                    out long jpegQuality,
-                    out skippedUnchanged,
-                    out bool isStillSharpenFrame))
+                // Ensure source surface is large enough (allocate ONCE per resolution change).
+                nint hdcScreen = User32Interop.GetDC(IntPtr.Zero);
+                if (hdcScreen == IntPtr.Zero) return false;
+                try
                 {
-                    return false; // unchanged screen frame was skipped
-                }
+                    if (!EnsureSourceSurface(hdcScreen, srcW, srcH)) return false;
 
-                var (dstW, dstH) = ComputeOutputDimensions(
-                    srcW, srcH, preset, isComposite,
-                    isStillSharpenFrame, useMotionAdaptiveQuality);
+                    bool blitOk = Gdi32Interop.BitBlt(_srcMemDc, 0, 0, srcW, srcH, hdcScreen, bounds.Left, bounds.Top, Gdi32Interop.SRCCOPY);
+                    if (!blitOk) return false;
 
-                // Build cursor shape flags in output coordinates.
-                var flags = (VideoFrameFlags)(_isSecureDesktopHint ? (byte)VideoFrameFlags.SecureDesktop : (byte)0);
-                short cursorX = 0, cursorY = 0;
-                if (hasCursor)
-                    ResolveScaledCursorPosition(relX, relY, srcW, srcH, dstW, dstH,
-                        ref flags, out cursorX, out cursorY);
+                    // Read the cursor in source coordinates; its position is scaled below.
+                    bool hasCursor = TryReadCursorInBounds(bounds, srcW, srcH,
+                        out _, out int relX, out int relY);
 
-                // When output is scaled, stretch the source surface into the
-                // cached scaled surface and encode from its Bitmap wrapper.
-                Bitmap captureBitmap;
-                if (dstW != srcW || dstH != srcH)
-                {
-                    if (!EnsureScaledSurface(hdcScreen, dstW, dstH))
-                        return false;
-                    int stretchMode = ResolveStretchBltMode(
+                    // The hash is taken over the unscaled source surface, so its pixel part does not
+                    // depend on the output size chosen below.
+                    ulong currentChangeHash = ComputeFramebufferStrideHash(
+                        _srcBits, srcW, srcH,
+                        captureTarget, preset, _isSecureDesktopHint);
+                    // When the gate declines, nothing is written to jpegOutput, metadata stays
+                    // default, and the committed baseline is untouched.
+                    if (!_adaptiveGate.TryBeginFrame(
+                        currentChangeHash,
+                        captureTarget,
+                        srcW,
+                        srcH,
                         preset,
-                        useMotionAdaptiveQuality,
-                        isStillSharpenFrame);
-                    Gdi32Interop.SetStretchBltMode(_scaledMemDc, stretchMode);
-                    // Win32 requires the brush origin to be set after choosing HALFTONE, or the
-                    // halftone pattern can be misaligned.
-                    if (stretchMode == Gdi32Interop.HALFTONE)
-                        Gdi32Interop.SetBrushOrgEx(
-                            _scaledMemDc,
-                            0,
-                            0,
-                            System.IntPtr.Zero);
-                    bool stretchOk = Gdi32Interop.StretchBlt(
-                        _scaledMemDc, 0, 0, dstW, dstH,
-                        _srcMemDc, 0, 0, srcW, srcH,
-                        Gdi32Interop.SRCCOPY);
-                    if (!stretchOk) return false;
-                    captureBitmap = _scaledWrapperBitmap;
+                        maxStaticIntervalMs,
+                        now,
+                        out bool useMotionAdaptiveQuality,
+                        out long jpegQuality,
+                        out skippedUnchanged,
+                        out bool isStillSharpenFrame))
+                    {
+                        return false; // unchanged screen frame was skipped
+                    }
+
+                    var (dstW, dstH) = ComputeOutputDimensions(
+                        srcW, srcH, preset, isComposite,
+                        isStillSharpenFrame, useMotionAdaptiveQuality);
+
+                    // Build cursor shape flags in output coordinates.
+                    var flags = (VideoFrameFlags)(_isSecureDesktopHint ? (byte)VideoFrameFlags.SecureDesktop : (byte)0);
+                    short cursorX = 0, cursorY = 0;
+                    if (hasCursor)
+                        ResolveScaledCursorPosition(relX, relY, srcW, srcH, dstW, dstH,
+                            ref flags, out cursorX, out cursorY);
+
+                    // When output is scaled, stretch the source surface into the
+                    // cached scaled surface and encode from its Bitmap wrapper.
+                    Bitmap captureBitmap;
+                    if (dstW != srcW || dstH != srcH)
+                    {
+                        if (!EnsureScaledSurface(hdcScreen, dstW, dstH))
+                            return false;
+                        int stretchMode = ResolveStretchBltMode(
+                            preset,
+                            useMotionAdaptiveQuality,
+                            isStillSharpenFrame);
+                        Gdi32Interop.SetStretchBltMode(_scaledMemDc, stretchMode);
+                        // Win32 requires the brush origin to be set after choosing HALFTONE, or the
+                        // halftone pattern can be misaligned.
+                        if (stretchMode == Gdi32Interop.HALFTONE)
+                            Gdi32Interop.SetBrushOrgEx(
+                                _scaledMemDc,
+                                0,
+                                0,
+                                System.IntPtr.Zero);
+                        bool stretchOk = Gdi32Interop.StretchBlt(
+                            _scaledMemDc, 0, 0, dstW, dstH,
+                            _srcMemDc, 0, 0, srcW, srcH,
+                            Gdi32Interop.SRCCOPY);
+                        if (!stretchOk) return false;
+                        captureBitmap = _scaledWrapperBitmap;
+                    }
+                    else
+                    {
+                        captureBitmap = _srcWrapperBitmap;
+                    }
+
+                    // Encode JPEG directly from the reused Bitmap view over the DIB.
+                    var encParams = _qualityParamCache[jpegQuality];
+                    // Both resets are needed. Resetting only Position would leave the tail of a longer
+                    // previous frame in the buffer.
+                    _reusableJpegStream.Position = 0;
+                    _reusableJpegStream.SetLength(0);
+                    captureBitmap.Save(_reusableJpegStream, JpegCodec, encParams);
+
+                    // TryGetBuffer succeeds because the stream was made with the capacity constructor.
+                    // The segment covers only the bytes of this frame.
+                    if (!_reusableJpegStream.TryGetBuffer(out ArraySegment<byte> jpegBytes)
+                        || jpegBytes.Count < 2 || jpegBytes.Array == null)
+                    {
+                        return false;
+                    }
+
+                    Span<byte> dest = jpegOutput.GetSpan(jpegBytes.Count);
+                    jpegBytes.AsSpan().CopyTo(dest);
+                    jpegOutput.Advance(jpegBytes.Count);
+
+                    ushort w = (ushort)dstW;
+                    ushort h = (ushort)dstH;
+
+                    // The first emitted frame gets no flag, since the width starts at 0 and every
+                    // emitted width is at least 2. After that, a change of output size or capture
+                    // target sets ResolutionChanged.
+                    if (_lastEmittedWidth != 0)
+                    {
+                        if (_lastEmittedWidth != w || _lastEmittedHeight != h ||
+                            _lastEmittedMonitorIndex != captureTarget)
+                            flags |= VideoFrameFlags.ResolutionChanged;
+                    }
+                    _lastEmittedWidth = w;
+                    _lastEmittedHeight = h;
+                    _lastEmittedMonitorIndex = captureTarget;
+                    // The baseline is committed only after the JPEG has been copied out, so a frame
+                    // that fails to blit, scale or encode never becomes the comparison point.
+                    _adaptiveGate.CommitEncodedFrame(
+                        currentChangeHash,
+                        captureTarget,
+                        srcW,
+                        srcH,
+                        preset,
+                        now);
+
+                    metadata = new CapturedFrameMetadata(w, h, cursorX, cursorY, flags, _isSecureDesktopHint);
                 }
-                else
+                finally
                 {
-                    captureBitmap = _srcWrapperBitmap;
+                    User32Interop.ReleaseDC(IntPtr.Zero, hdcScreen);
                 }
-
-                // Encode JPEG directly from the reused Bitmap view over the DIB.
-                var encParams = _qualityParamCache[jpegQuality];
-                // Both resets are needed. Resetting only Position would leave the tail of a longer
-                // previous frame in the buffer.
-                _reusableJpegStream.Position = 0;
-                _reusableJpegStream.SetLength(0);
-                captureBitmap.Save(_reusableJpegStream, JpegCodec, encParams);
-
-                // TryGetBuffer succeeds because the stream was made with the capacity constructor.
-                // The segment covers only the bytes of this frame.
-                if (!_reusableJpegStream.TryGetBuffer(out ArraySegment<byte> jpegBytes)
-                    || jpegBytes.Count < 2 || jpegBytes.Array == null)
-                {
-                    return false;
-                }
-
-                Span<byte> dest = jpegOutput.GetSpan(jpegBytes.Count);
-                jpegBytes.AsSpan().CopyTo(dest);
-                jpegOutput.Advance(jpegBytes.Count);
-
-                ushort w = (ushort)dstW;
-                ushort h = (ushort)dstH;
-
-                // The first emitted frame gets no flag, since the width starts at 0 and every
-                // emitted width is at least 2. After that, a change of output size or capture
-                // target sets ResolutionChanged.
-                if (_lastEmittedWidth != 0)
-                {
-                    if (_lastEmittedWidth != w || _lastEmittedHeight != h ||
-                        _lastEmittedMonitorIndex != captureTarget)
-                        flags |= VideoFrameFlags.ResolutionChanged;
-                }
-                _lastEmittedWidth = w;
-                _lastEmittedHeight = h;
-                _lastEmittedMonitorIndex = captureTarget;
-                // The baseline is committed only after the JPEG has been copied out, so a frame
-                // that fails to blit, scale or encode never becomes the comparison point.
-                _adaptiveGate.CommitEncodedFrame(
-                    currentChangeHash,
-                    captureTarget,
-                    srcW,
-                    srcH,
-                    preset,
-                    now);
-
-                metadata = new CapturedFrameMetadata(w, h, cursorX, cursorY, flags, _isSecureDesktopHint);
-            }
-            finally
-            {
-                User32Interop.ReleaseDC(IntPtr.Zero, hdcScreen);
             }
         }
+        finally
+        {
+            // The event is raised after _sync is released, so handlers never run while the lock is
+            // held. It is raised on every exit, also a failed or skipped capture, because the new
+            // monitor list is already stored and a later call would not see the change again.
+            if (configChanged) DisplayConfigurationChanged?.Invoke(this, EventArgs.Empty);
+        }
 
-        // The event is raised after _sync is released, so handlers never run while the lock is
-        // held.
-        if (configChanged) DisplayConfigurationChanged?.Invoke(this, EventArgs.Empty);
         return true;
     }
     internal static int ResolveStretchBltMode(
