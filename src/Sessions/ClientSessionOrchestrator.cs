@@ -245,13 +245,23 @@ public sealed class ClientSessionOrchestrator : IClientSessionOrchestrator, IAsy
         var authMode = passwordProvided ? AuthMode.Password : AuthMode.ApprovalOnly;
         SetState(passwordProvided ? ClientSessionState.WaitingChallenge : ClientSessionState.WaitingApproval);
 
-        await _channel.SendControlImmediateAsync(new ConnectRequestMessage(
-            TargetDeviceId: normalizedTarget,
-            InitiatorDeviceId: normalizedLocal,
-            InitiatorDisplayName: safeDisplayName,
-            PreferredAuthMode: authMode,
-            AllowLoopback: allowLoopback,
-            ProtocolVersion: 1), ct).ConfigureAwait(false);
+        try
+        {
+            await _channel.SendControlImmediateAsync(new ConnectRequestMessage(
+                TargetDeviceId: normalizedTarget,
+                InitiatorDeviceId: normalizedLocal,
+                InitiatorDisplayName: safeDisplayName,
+                PreferredAuthMode: authMode,
+                AllowLoopback: allowLoopback,
+                ProtocolVersion: 1), ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            // A request that fails or is canceled while sending ends the attempt as a disconnect
+            // does: socket, loops and verifier are released.
+            await DisconnectAsync().ConfigureAwait(false);
+            throw;
+        }
 
         // Cancellation is only hooked after the request is sent. Firing it runs the handshake
         // cleanup in the background, which sends ConnectCancel, and then fails the wait below.
@@ -901,12 +911,13 @@ public sealed class ClientSessionOrchestrator : IClientSessionOrchestrator, IAsy
         ZeroPendingVerifier();
         _connectTcs?.TrySetException(new InvalidOperationException(_lastErrorMessage ?? "Kết nối đã đóng trước khi phiên bắt đầu."));
 
-        // Only pre-session states are moved to Disconnected here. A Connected state is left
-        // unchanged on a clean close.
+        // Pre-session states and a session that ended without a SessionEnd message are moved to
+        // Disconnected here.
         if (_state == ClientSessionState.Connecting
             || _state == ClientSessionState.WaitingApproval
             || _state == ClientSessionState.WaitingChallenge
-            || _state == ClientSessionState.Authenticating)
+            || _state == ClientSessionState.Authenticating
+            || _state == ClientSessionState.Connected)
         {
             _endReason ??= SessionEndReason.PeerClosed;
             SetState(ClientSessionState.Disconnected);

@@ -413,6 +413,8 @@ public sealed class HostModeCoordinator : IAsyncDisposable
                     _isUsingServiceBackend = true;
                     // Quiet down portable host loop to prevent competing server registrations
                     await StopPortableHostLoopAsync().ConfigureAwait(false);
+                    // The sync above ran before the flag was set; the service's session bar shows now.
+                    SyncServiceOverlayBar(_latestServiceSnapshot);
                     stateChanged = true;
                 }
 
@@ -454,7 +456,8 @@ public sealed class HostModeCoordinator : IAsyncDisposable
         }
 
         var cts = new CancellationTokenSource();
-        _portableLoopCts = cts;
+        // A loop that a refresh started while a restart was stopping is canceled here, not orphaned.
+        Interlocked.Exchange(ref _portableLoopCts, cts)?.Cancel();
 
         var deviceId = _configStore.DeviceId;
         var registrationToken = _configStore.ComputeRegistrationToken();

@@ -41,7 +41,8 @@ public static class UserFacingErrorFormatter
             return FormatException(aggregate.Flatten().InnerExceptions[0], fallbackVietnameseMessage);
         }
 
-        if (exception is Win32Exception win32)
+        // Socket and WebSocket exceptions derive from Win32Exception; they get the network checks below.
+        if (exception is Win32Exception win32 and not SocketException and not WebSocketException)
         {
             return win32.NativeErrorCode switch
             {

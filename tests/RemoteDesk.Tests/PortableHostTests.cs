@@ -1,8 +1,10 @@
 using System.Buffers;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Net.WebSockets;
 using System.Reflection;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using RemoteDesk.App.Native.Capture;
 using RemoteDesk.App.Native.Input;
 using RemoteDesk.App.Sessions;
@@ -15,6 +17,7 @@ using RemoteDesk.Protocol.Binary;
 using RemoteDesk.Protocol.Enums;
 using RemoteDesk.Protocol.Messages;
 using RemoteDesk.Protocol.Security;
+using RemoteDesk.Protocol.Transport;
 using RemoteDesk.RelayServer;
 
 namespace RemoteDesk.Tests;
@@ -341,6 +344,31 @@ public class PortableHostTests(RelayFixture relay) : IClassFixture<RelayFixture>
         Assert.Equal((1, (uint)before + 2), (third.MonitorIndex + fourth.MonitorIndex, fourth.Frame.FrameSeq));
     }
 
+    [Fact]
+    public async Task RelayClosingTheSocketCleanlyMidSession_EndsTheViewersSession()
+    {
+        // A relay that starts the session, then closes the socket without a SessionEnd.
+        await using var app = WebApplication.Create(["--urls", "http://127.0.0.1:0"]);
+        app.UseWebSockets();
+        app.Map("/ws", async (HttpContext context) =>
+        {
+            await using var socket = new FramedWebSocket(await context.WebSockets.AcceptWebSocketAsync());
+            using (await socket.ReceiveMessageAsync()) { }
+            await socket.SendControlAsync(new SessionStartedMessage("s1", "111222333", "Viewer", "PC-A", PrivilegeLevel.Admin,
+                HostExecutionMode.ForegroundUser, 1, false, false));
+            await socket.CloseGracefullyAsync(WebSocketCloseStatus.NormalClosure, "Relay stopping");
+            while (await socket.ReceiveMessageAsync() is { } rest) rest.Dispose();
+        });
+        await app.StartAsync();
+        await using var viewer = new ClientSessionOrchestrator();
+
+        await viewer.ConnectAsync(new Uri(app.Urls.First().Replace("http://", "ws://") + "/ws"), "111222333", "Viewer", "123456789",
+            null, false, false, (_, _) => ValueTask.CompletedTask).WaitAsync(Timeout);
+
+        await WaitUntil(() => viewer.State == ClientSessionState.Disconnected);
+        Assert.Equal(SessionEndReason.PeerClosed, viewer.EndReason);
+    }
+
     /// <summary>Answers every call with its return type's default, or what the handler gives.</summary>
     public class Stub<T> : DispatchProxy where T : class
     {
@@ -401,6 +429,44 @@ public class PortableHostTests(RelayFixture relay) : IClassFixture<RelayFixture>
             Assert.Equal(AuthCrypto.ComputePasswordVerifier(store.DeviceId, coordinator.EffectiveTemporaryPassword), verifier());
             await coordinator.RotateTemporaryPasswordAsync();
             Assert.Equal(AuthCrypto.ComputePasswordVerifier(store.DeviceId, coordinator.EffectiveTemporaryPassword), verifier());
+        }
+        finally
+        {
+            await coordinator.DisposeAsync();
+            Directory.Delete(dir, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task Coordinator_RetryWhileARefreshRuns_LeavesOnlyTheLastLoopUncanceled()
+    {
+        var dir = Directory.CreateTempSubdirectory("rd-hmc-").FullName;
+        var store = new ClientConfigStore(Path.Combine(dir, "client-config.json"));
+        var tokens = new ConcurrentQueue<CancellationToken>();
+        var release = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        // Each loop runs until canceled and then ends once the test releases it.
+        var portableHost = Stub<IHostSessionOrchestrator>.Create((name, args) =>
+        {
+            if (name != nameof(IHostSessionOrchestrator.RunPortableHostLoopAsync)) return null;
+            tokens.Enqueue((CancellationToken)args[5]!);
+            return Task.Delay(System.Threading.Timeout.Infinite, (CancellationToken)args[5]!).ContinueWith(_ => release.Task).Unwrap();
+        });
+        var coordinator = new HostModeCoordinator(store, portableHost, Stub<IServiceControlClient>.Create((_, _) => null),
+            new FakeInstaller(ServiceInstallState.NotInstalled), new FakeElevation(false), new FakeOverlay());
+        try
+        {
+            await coordinator.StartAsync();
+            await WaitUntil(() => tokens.Count == 1);
+
+            // The retry waits for the first loop to end; a refresh (as the monitor's tick) starts one meanwhile.
+            var retry = coordinator.RetryConnectionNowAsync();
+            await WaitUntil(() => coordinator.RefreshAfterServiceConfigurationAsync().IsCompleted && tokens.Count == 2);
+            release.SetResult();
+            await retry.WaitAsync(Timeout);
+            await WaitUntil(() => tokens.Count >= 3);
+
+            Assert.All(tokens.SkipLast(1), t => Assert.True(t.IsCancellationRequested));
+            Assert.False(tokens.Last().IsCancellationRequested);
         }
         finally
         {

@@ -129,6 +129,14 @@ public sealed class ZeroAllocFrameDecoder : IAsyncDisposable
         bool signaled = false;
         using (_queueLock.EnterScope())
         {
+            // Rechecked under the lock so that a frame queued after DisposeAsync drained the queue
+            // is not left unreturned.
+            if (Volatile.Read(ref _disposed) != 0)
+            {
+                ArrayPool<byte>.Shared.Return(rentedJpeg);
+                return;
+            }
+
             // A forced keyframe makes every queued frame obsolete. They are returned to the pool
             // without being counted as drops, and the watermark restarts at 0.
             if (header.Flags.HasFlag(VideoFrameFlags.ForceKeyframe))
@@ -158,7 +166,15 @@ public sealed class ZeroAllocFrameDecoder : IAsyncDisposable
         // again.
         if (signaled)
         {
-            _frameSignal.Release();
+            // Release can race with DisposeAsync disposing the semaphore; the frame was drained
+            // by then.
+            try
+            {
+                _frameSignal.Release();
+            }
+            catch (ObjectDisposedException)
+            {
+            }
         }
     }
 
@@ -277,6 +293,11 @@ public sealed class ZeroAllocFrameDecoder : IAsyncDisposable
                         await _sendFrameAckCallback(item.Header.FrameSeq)
                             .ConfigureAwait(false);
                     }
+                }
+                catch
+                {
+                    // A failing ack or render callback drops only this frame; the loop decodes the
+                    // next one.
                 }
                 finally
                 {
