@@ -181,6 +181,44 @@ public class SessionsTests
         Assert.Empty(Directory.GetFileSystemEntries(wire.HostDir));
     }
 
+    [Fact]
+    public async Task UploadWhoseOfferCannotBeSent_StopsItsTransfer()
+    {
+        var dir = Directory.CreateTempSubdirectory("rd-offer-").FullName;
+        WriteRandomFile(Path.Combine(dir, "a.bin"), 1000);
+        await using (var client = new ClientFileTransferManager("s1",
+            m => m is FileTransferOfferMessage ? ValueTask.FromException(new IOException("closed")) : ValueTask.CompletedTask,
+            _ => ValueTask.CompletedTask, dir))
+        {
+            await Assert.ThrowsAsync<IOException>(() => client.StartUploadFilesAsync([Path.Combine(dir, "a.bin")]));
+
+            // Its pump stops at once instead of waiting 30 s for an accept that cannot come.
+            Assert.Equal(FileTransferStatus.Cancelled, Assert.Single(client.GetTransfersSnapshot()).Status);
+        }
+        Directory.Delete(dir, recursive: true);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task DownloadCancelledBeforeItsOffer_EndsItsWait(bool byHost)
+    {
+        var dir = Directory.CreateTempSubdirectory("rd-cancel-").FullName;
+        // The host has not answered yet: nothing comes back on this wire.
+        await using (var client = new ClientFileTransferManager("s1", _ => ValueTask.CompletedTask, _ => ValueTask.CompletedTask, dir))
+        {
+            var id = await client.RequestDownloadFilesAsync(["/remote/a.bin"]);
+            if (byHost)
+                await client.TryHandleControlMessageAsync(new FileTransferCancelMessage("s1", id, "Đã hủy"));
+            else
+                await client.CancelTransferAsync(id, "Đã hủy");
+
+            await client.WaitForTransferCompletionAsync(id).WaitAsync(Timeout);
+            Assert.Equal(FileTransferStatus.Cancelled, Assert.Single(client.GetTransfersSnapshot()).Status);
+        }
+        Directory.Delete(dir, recursive: true);
+    }
+
     [Theory]
     [InlineData("..")]
     [InlineData("..\\evil.txt")]

@@ -183,8 +183,10 @@ public sealed class ClientFileTransferManager : IAsyncDisposable
         catch
         {
             // This undoes whatever registrations StartOutboundOfferAsync made before a failure,
-            // such as the offer send throwing. Removing keys that were never added has no effect.
-            _outboundUploads.TryRemove(transferGuid, out _);
+            // such as the offer send throwing, and disposes a context whose pump already started.
+            // Removing keys that were never added has no effect.
+            if (_outboundUploads.TryRemove(transferGuid, out var started))
+                await started.DisposeAsync().ConfigureAwait(false);
             _transferCompletionWaiters.TryRemove(transferId, out _);
             FilePathSafetyValidator.TryDeleteDirectorySafe(tempZipDir);
             throw;
@@ -249,7 +251,8 @@ public sealed class ClientFileTransferManager : IAsyncDisposable
         }
         catch
         {
-            _outboundUploads.TryRemove(transferGuid, out _);
+            if (_outboundUploads.TryRemove(transferGuid, out var started))
+                await started.DisposeAsync().ConfigureAwait(false);
             _transferCompletionWaiters.TryRemove(transferId, out _);
             FilePathSafetyValidator.TryDeleteDirectorySafe(tempZipDir);
             throw;
@@ -652,6 +655,13 @@ public sealed class ClientFileTransferManager : IAsyncDisposable
                 }
                 else if (!done.Success)
                 {
+                    // A download already receiving is closed first, so its open part file is deleted.
+                    if (_inboundDownloads.TryRemove(gidDone, out var failedSink))
+                    {
+                        await failedSink.CancelAndCleanupAsync(done.ErrorMessage).ConfigureAwait(false);
+                        await failedSink.DisposeAsync().ConfigureAwait(false);
+                    }
+
                     var snapshot = new FileTransferProgressSnapshot(
                         done.TransferId,
                         FileTransferDirection.ServerToClient,
@@ -828,6 +838,24 @@ public sealed class ClientFileTransferManager : IAsyncDisposable
         {
             await down.CancelAndCleanupAsync(reason).ConfigureAwait(false);
             await down.DisposeAsync().ConfigureAwait(false);
+        }
+
+        // A download cancelled before its offer arrived has no sink yet, so this terminal snapshot
+        // is what ends its wait.
+        if (up is null && down is null && _transferCompletionWaiters.ContainsKey(transferId))
+        {
+            OnTransferProgress(new FileTransferProgressSnapshot(
+                transferId,
+                FileTransferDirection.ServerToClient,
+                FileTransferStatus.Cancelled,
+                string.Empty,
+                0,
+                0,
+                0,
+                0,
+                0,
+                null,
+                reason ?? "Đã hủy nhận tệp."));
         }
     }
 

@@ -492,6 +492,10 @@ public sealed class HostFileTransferManager : IAsyncDisposable
         }
         catch (Exception ex)
         {
+            if (_outboundTransfers.TryRemove(transferGuid, out var unsent))
+            {
+                await unsent.DisposeAsync().ConfigureAwait(false);
+            }
             TryDeleteDirectorySafe(tempZipDir);
             await _sendControlAsync(new FileTransferCompleteMessage(_sessionId, transferId, false, null, "Không thể đóng gói tệp từ Clipboard máy tính: " + ex.Message)).ConfigureAwait(false);
         }

@@ -301,6 +301,10 @@ internal sealed class InboundFileTransferSink : IAsyncDisposable
                 
                 PublishProgress(_latestSnapshot);
 
+                // Signalled before the notice: the sink is already closed, so a failed send must not
+                // leave it unsignalled. TrySetResult tolerates completion already having been signalled.
+                _completedTcs.TrySetResult();
+
                 await _sendControlAsync(new FileTransferCompleteMessage(
                     _sessionId,
                     _transferId,
@@ -308,9 +312,6 @@ internal sealed class InboundFileTransferSink : IAsyncDisposable
                     _targetDirectory,
                     ErrorMessage: null,
                     StagedCustomClipboardPaths: _reportStagedClipboardPaths ? extractedPaths : null)).ConfigureAwait(false);
-
-                // TrySetResult tolerates completion already having been signalled.
-                _completedTcs.TrySetResult();
             }
             else
             {

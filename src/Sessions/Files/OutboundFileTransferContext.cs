@@ -351,6 +351,11 @@ internal sealed class OutboundFileTransferContext : IAsyncDisposable
                 if ((int)(_lastSentChunkSeq - _lastAckedChunkSeq) < 8)
                     return;
 
+                // A full window after the peer's completion report never frees: the transfer is
+                // over, and the completed signal left in place would only spin this loop.
+                if (_latestSnapshot.Status is FileTransferStatus.Completed or FileTransferStatus.Failed or FileTransferStatus.Cancelled)
+                    throw new OperationCanceledException();
+
                 signal = _windowSignal.Task;
             }
 
