@@ -281,6 +281,14 @@ public sealed class PriorityWebSocketChannel : IAsyncDisposable
         bool shouldRelease = false;
         using (_videoSlotLock.EnterScope())
         {
+            // Rechecked under the lock so that a frame stored after DisposeAsync emptied the queue
+            // is not left unreturned.
+            if (Volatile.Read(ref _disposed) != 0)
+            {
+                ArrayPool<byte>.Shared.Return(rentedBuffer);
+                return;
+            }
+
             // Keeps at most one frame. Any unsent frame is dropped and counted, so only the newest
             // is sent.
             while (_videoQueue.Count >= 1)
