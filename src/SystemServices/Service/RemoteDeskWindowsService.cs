@@ -709,23 +709,22 @@ internal sealed partial class RemoteDeskWindowsService : BackgroundService, ISer
         }
 
         ServicePersistedConfig cfg;
-        string temp;
+        string temporaryPassword;
         lock (_stateLock)
         {
             cfg = _config;
-            temp = _temporaryPassword;
+            temporaryPassword = _temporaryPassword;
         }
 
-        var deviceIdBytes = cfg.DeviceId;
         // The verifier is built from the current temporary password, so a proof made with a
         // password from before RotateTemporaryPassword no longer matches.
-        var tempVerifier = AuthCrypto.ComputePasswordVerifier(deviceIdBytes, temp);
+        var tempVerifier = AuthCrypto.ComputePasswordVerifier(cfg.DeviceId, temporaryPassword);
 
         bool unattendedReady = AuthCrypto.TryParseVerifierHex(cfg.UnattendedPasswordVerifierHex, out var unattendedBytes);
 
         var credential = AuthCrypto.EvaluateDualCredentials(
             tempVerifier.AsSpan(),
-            tempSecretWasGenerated: !string.IsNullOrEmpty(temp),
+            tempSecretWasGenerated: !string.IsNullOrEmpty(temporaryPassword),
             unattendedBytes.AsSpan(),
             unattendedReady,
             resp.PendingSessionId,
