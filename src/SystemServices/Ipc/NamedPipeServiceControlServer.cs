@@ -336,14 +336,14 @@ internal sealed class NamedPipeServiceControlServer : IAsyncDisposable
                         Status: _backend.GetStatusSnapshot());
 
                 case ServicePipeCommandKind.RotateTemporaryPassword:
-                    var info = _backend.RotateTemporaryPassword();
+                    var temporaryPassword = _backend.RotateTemporaryPassword();
                     return new ServicePipeServerEnvelope(
                         req.RequestId,
                         true,
                         null,
                         ServicePipeEventKind.None,
                         Status: _backend.GetStatusSnapshot(),
-                        TemporaryPassword: info);
+                        TemporaryPassword: temporaryPassword);
 
                 case ServicePipeCommandKind.SubmitConsentDecision:
                     // A missing id is passed to the backend as an empty string, never null.
