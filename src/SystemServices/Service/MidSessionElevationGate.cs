@@ -92,9 +92,9 @@ internal sealed class MidSessionElevationGate
         // removed. A later proof then gets ChallengeMissingOrExpired.
         bool hasVerifier = AuthCrypto.TryParseVerifierHex(unattendedVerifierHex, out _);
         
-        string targetNonceA = AuthCrypto.GenerateNonceHex(16);
-        string clientNonceB = AuthCrypto.GenerateNonceHex(16);
-        string combinedNonce = AuthCrypto.CombineNonces(targetNonceA, clientNonceB);
+        string firstNonce = AuthCrypto.GenerateNonceHex(16);
+        string secondNonce = AuthCrypto.GenerateNonceHex(16);
+        string combinedNonce = AuthCrypto.CombineNonces(firstNonce, secondNonce);
 
         string challengeKey = BuildChallengeKey(sessionId, challengeId);
         if (hasVerifier)
