@@ -201,13 +201,13 @@ public static class PipeClientAuthorizer
             }
 
             // 4. Retrieve the RID (the last sub-authority)
-            var rridPtr = Advapi32Kernel32WtsInterop.GetSidSubAuthority(label.Label.Sid, subAuthorityCount - 1u);
-            if (rridPtr == IntPtr.Zero)
+            var ridPtr = Advapi32Kernel32WtsInterop.GetSidSubAuthority(label.Label.Sid, subAuthorityCount - 1u);
+            if (ridPtr == IntPtr.Zero)
             {
                 return 0;
             }
 
-            return Marshal.ReadInt32(rridPtr);
+            return Marshal.ReadInt32(ridPtr);
         }
         finally
         {
