@@ -1,5 +1,4 @@
 using System.Buffers;
-using LockType = System.Threading.Lock;
 
 namespace RemoteDesk.App.SystemServices.Service;
 
@@ -15,7 +14,7 @@ internal sealed class ConflatedVideoSendPump : IAsyncDisposable
     /// </summary>
     private readonly Func<ReadOnlyMemory<byte>, CancellationToken, ValueTask> _sendFrameAsync;
     private readonly CancellationToken _pumpToken;
-    private readonly LockType _sync = new();
+    private readonly Lock _sync = new();
 
     private byte[]? _pendingPooledBuffer;
     private int _pendingLength;
