@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Security.Principal;
+using RemoteDesk.App.Sessions;
 using RemoteDesk.Protocol.Enums;
 
 namespace RemoteDesk.App.SystemServices.Elevation;
@@ -101,7 +102,7 @@ public sealed class UacElevationCoordinator : IElevationCoordinator
                     "Failed to start elevated host process.")
                 : new ElevationLaunchResult(ElevationLaunchStatus.Started, process);
         }
-        catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
+        catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == UserFacingErrorFormatter.Win32ErrorCancelled)
         {
             return new ElevationLaunchResult(
                 ElevationLaunchStatus.CancelledByUser,
@@ -149,7 +150,7 @@ public sealed class UacElevationCoordinator : IElevationCoordinator
         {
             proc = Process.Start(startInfo);
         }
-        catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
+        catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == UserFacingErrorFormatter.Win32ErrorCancelled)
         {
             return null;
         }
