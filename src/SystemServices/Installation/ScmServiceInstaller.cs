@@ -267,7 +267,7 @@ public sealed class ScmServiceInstaller : IServiceInstaller
 
         // Best-effort: ask the supervisor to wind down child agents BEFORE forcibly stopping
         // the SCM service.
-        await using (var pipeClient = new NamedPipeServiceControlClient("RemoteDesk.Service.Control", TokenImpersonationLevel.Impersonation))
+        await using (var pipeClient = new NamedPipeServiceControlClient(NamedPipeServiceControlClient.DefaultControlPipeName, TokenImpersonationLevel.Impersonation))
         {
             try
             {
