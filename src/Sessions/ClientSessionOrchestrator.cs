@@ -967,14 +967,14 @@ public sealed class ClientSessionOrchestrator : IClientSessionOrchestrator, IAsy
                 break;
             case BinaryPacketType.FileTransferChunk:
             case BinaryPacketType.FileTransferEnd:
-                var busServer = _fileTransferManager;
-                if (busServer is not null)
+                var fileManager = _fileTransferManager;
+                if (fileManager is not null)
                 {
                     // The span points into a pooled buffer that is released once this message is
                     // disposed, while the file handler may still be running. The packet is
                     // therefore copied to its own array.
                     byte[] copy = span.ToArray();
-                    return busServer.TryHandleBinaryPacketAsync(copy, ct);
+                    return fileManager.TryHandleBinaryPacketAsync(copy, ct);
                 }
                 break;
         }
@@ -1282,16 +1282,16 @@ public sealed class ClientSessionOrchestrator : IClientSessionOrchestrator, IAsy
         // same instance twice.
         var ch = Interlocked.Exchange(ref _channel, null);
         var decoder = Interlocked.Exchange(ref _frameDecoder, null);
-        var busCleanup = Interlocked.Exchange(ref _fileTransferManager, null);
+        var fileManager = Interlocked.Exchange(ref _fileTransferManager, null);
         var cts = Interlocked.Exchange(ref _sessionCts, null);
         var receiveTask = Interlocked.Exchange(ref _receiveTask, null);
         var pingTask = Interlocked.Exchange(ref _pingTask, null);
 
-        if (busCleanup is not null)
+        if (fileManager is not null)
         {
             try
             {
-                await busCleanup.DisposeAsync().ConfigureAwait(false);
+                await fileManager.DisposeAsync().ConfigureAwait(false);
             }
             catch
             {
@@ -1392,10 +1392,10 @@ public sealed class ClientSessionOrchestrator : IClientSessionOrchestrator, IAsy
     private void ZeroPendingVerifier()
     {
         // The exchange ensures the array is detached and zeroed only once.
-        var v = Interlocked.Exchange(ref _pendingPasswordVerifier, null);
-        if (v is not null)
+        var verifier = Interlocked.Exchange(ref _pendingPasswordVerifier, null);
+        if (verifier is not null)
         {
-            CryptographicOperations.ZeroMemory(v);
+            CryptographicOperations.ZeroMemory(verifier);
         }
     }
 
