@@ -286,7 +286,7 @@ public sealed class ClientSessionOrchestrator : IClientSessionOrchestrator, IAsy
         }
 
         // The buffer lives on the stack, so it is only valid for the duration of the enqueue call.
-        Span<byte> buffer = stackalloc byte[5];
+        Span<byte> buffer = stackalloc byte[BinaryPacketSerializer.FrameAckSize];
         var ack = new FrameAckPacket(lastRenderedFrameSeq);
         BinaryPacketSerializer.WriteFrameAck(buffer, ack);
         ch.EnqueueHighPriorityBinary(buffer);
@@ -301,7 +301,7 @@ public sealed class ClientSessionOrchestrator : IClientSessionOrchestrator, IAsy
             return ValueTask.CompletedTask;
         }
 
-        Span<byte> buffer = stackalloc byte[15];
+        Span<byte> buffer = stackalloc byte[BinaryPacketSerializer.MouseInputSize];
         BinaryPacketSerializer.WriteMouseInput(buffer, packet);
         // Only move events go through the coalescing path. Clicks, wheel and other actions go high
         // priority so they are never merged with later moves.
@@ -324,7 +324,7 @@ public sealed class ClientSessionOrchestrator : IClientSessionOrchestrator, IAsy
             return ValueTask.CompletedTask;
         }
 
-        Span<byte> buffer = stackalloc byte[16];
+        Span<byte> buffer = stackalloc byte[BinaryPacketSerializer.TargetedMouseInputSize];
         var targeted = new TargetedMouseInputPacket(monitorIndex, packet);
         BinaryPacketSerializer.WriteTargetedMouseInput(buffer, targeted);
         if (packet.Action == MouseAction.Move)
@@ -962,7 +962,7 @@ public sealed class ClientSessionOrchestrator : IClientSessionOrchestrator, IAsy
                     _frameDecoder?.SubmitCompressedFrame(
                         multiMonitorHeader.Frame,
                         multiMonitorPayload,
-                        (int)multiMonitorHeader.MonitorIndex);
+                        multiMonitorHeader.MonitorIndex);
                 }
                 break;
             case BinaryPacketType.FileTransferChunk:
