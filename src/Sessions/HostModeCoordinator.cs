@@ -402,8 +402,7 @@ public sealed class HostModeCoordinator : IAsyncDisposable
             {
                 try
                 {
-                    var snapshot = await _serviceClient.GetStatusAsync(ct).ConfigureAwait(false);
-                    _latestServiceSnapshot = snapshot;
+                    _latestServiceSnapshot = await _serviceClient.GetStatusAsync(ct).ConfigureAwait(false);
                     SyncServiceOverlayBar(_latestServiceSnapshot);
                 }
                 catch { }
