@@ -40,7 +40,7 @@ public static class ServerUriHelper
         var builder = new UriBuilder(parsed)
         {
             Scheme = normalizedScheme,
-            Port = parsed.IsDefaultPort ? parsed.Port : parsed.Port
+            Port = parsed.Port
         };
 
         if (string.IsNullOrWhiteSpace(builder.Path) || builder.Path == "/")
