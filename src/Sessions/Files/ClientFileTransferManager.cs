@@ -719,7 +719,7 @@ public sealed class ClientFileTransferManager : IAsyncDisposable
             {
                 // The chunk payload is everything after the first 25 bytes of the received packet,
                 // passed as a slice of the same memory.
-                await sink.ProcessChunkAsync(chunk, packet[25..], ct).ConfigureAwait(false);
+                await sink.ProcessChunkAsync(chunk, packet[BinaryPacketSerializer.FileChunkHeaderSize..], ct).ConfigureAwait(false);
 
                 // After every chunk, a terminal status ends the inbound transfer. The sink is
                 // removed before disposal, so later chunks for the same id find no sink and are

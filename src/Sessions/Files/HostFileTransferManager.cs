@@ -142,7 +142,7 @@ public sealed class HostFileTransferManager : IAsyncDisposable
 
             if (_inboundTransfers.TryGetValue(chunkHeader.TransferId, out var sink))
             {
-                await sink.ProcessChunkAsync(chunkHeader, packet[25..], ct).ConfigureAwait(false);
+                await sink.ProcessChunkAsync(chunkHeader, packet[BinaryPacketSerializer.FileChunkHeaderSize..], ct).ConfigureAwait(false);
 
                 if (sink.LatestSnapshot.Status is FileTransferStatus.Completed or FileTransferStatus.Failed or FileTransferStatus.Canceled)
                 {

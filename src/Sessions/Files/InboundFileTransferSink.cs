@@ -191,13 +191,13 @@ internal sealed class InboundFileTransferSink : IAsyncDisposable
 
             // Gửi ACK
             var ack = new FileChunkAckPacket(_transferGuid, header.ChunkSeq);
-            var ackBuffer = new byte[21];
+            var ackBuffer = new byte[BinaryPacketSerializer.FileChunkAckSize];
             BinaryPacketSerializer.WriteFileChunkAck(ackBuffer, ref ack);
             await _sendBinaryAsync(ackBuffer).ConfigureAwait(false);
 
             // Flag bit 0x01 closes the current file; bit 0x02 is tested below as the last chunk of
             // the transfer.
-            bool isFileEnd = ((int)header.Flags & 0x01) != 0;
+            bool isFileEnd = (header.Flags & FileChunkFlags.Data) != 0;
 
             if (isFileEnd)
             {
@@ -229,7 +229,7 @@ internal sealed class InboundFileTransferSink : IAsyncDisposable
                 _activeFileIndex = -1;
             }
 
-            bool isLatestChunk = ((int)header.Flags & 0x02) != 0;
+            bool isLatestChunk = (header.Flags & FileChunkFlags.IsLastFile) != 0;
             // Elapsed time is floored at 1 ms so the speed division never divides by zero.
             double elapsedSeconds = Math.Max(0.001, Stopwatch.GetElapsedTime(_startTimestamp).TotalSeconds);
             double speed = _totalBytesReceived / elapsedSeconds;

@@ -211,7 +211,7 @@ internal sealed class OutboundFileTransferContext : IAsyncDisposable
             var startTimestamp = System.Diagnostics.Stopwatch.GetTimestamp();
             // A buffer of 25 header bytes plus 64 KiB of payload. Payload is read at offset 25 so
             // the header can be written in front without copying.
-            chunkBuffer = ArrayPool<byte>.Shared.Rent(65536 + 25);
+            chunkBuffer = ArrayPool<byte>.Shared.Rent(65536 + BinaryPacketSerializer.FileChunkHeaderSize);
 
             for (var i = 0; i < _files.Count; i++)
             {
@@ -246,7 +246,7 @@ internal sealed class OutboundFileTransferContext : IAsyncDisposable
                         ct.ThrowIfCancellationRequested();
                         await WaitForSlidingWindowSlotAsync(ct).ConfigureAwait(false);
 
-                        var bytesRead = await fs.ReadAsync(chunkBuffer.AsMemory(25, 65536), ct).ConfigureAwait(false);
+                        var bytesRead = await fs.ReadAsync(chunkBuffer.AsMemory(BinaryPacketSerializer.FileChunkHeaderSize, 65536), ct).ConfigureAwait(false);
                         // The end is reached when a read returns nothing or the position reaches
                         // the length at this moment.
                         var reachedEnd = bytesRead == 0 || fs.Position >= fs.Length;
@@ -273,9 +273,9 @@ internal sealed class OutboundFileTransferContext : IAsyncDisposable
                         var header = new FileChunkHeader(_transferGuid, (ushort)i, currentSeq, flags);
                         // Only the header is written here, because the payload already sits at
                         // offset 25.
-                        BinaryPacketSerializer.WriteFileChunkHeader(chunkBuffer.AsSpan(0, 25), ref header);
+                        BinaryPacketSerializer.WriteFileChunkHeader(chunkBuffer.AsSpan(0, BinaryPacketSerializer.FileChunkHeaderSize), ref header);
                         
-                        int totalChunkSize = 25 + bytesRead;
+                        int totalChunkSize = BinaryPacketSerializer.FileChunkHeaderSize + bytesRead;
                         await _sendBinaryAsync(chunkBuffer.AsMemory(0, totalChunkSize)).ConfigureAwait(false);
 
                         ReportInProgress(relPath, i, startTimestamp);
