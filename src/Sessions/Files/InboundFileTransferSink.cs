@@ -126,8 +126,7 @@ internal sealed class InboundFileTransferSink : IAsyncDisposable
                 return;
             }
 
-            // The index is range-checked before it is cast to int and used on _expectedFiles and
-            // _committedRawPaths.
+            // The index is range-checked before it is used on _expectedFiles and _committedRawPaths.
             if (header.FileIndex >= _expectedFiles.Count)
             {
                 await FailAndCleanupLockedAsync($"Chỉ số tệp không hợp lệ ({header.FileIndex}).").ConfigureAwait(false);
@@ -137,7 +136,7 @@ internal sealed class InboundFileTransferSink : IAsyncDisposable
             // The counter advances only after both checks pass.
             _expectedNextChunkSeq++;
 
-            var (safeName, expectedBytes, _) = _expectedFiles[(int)header.FileIndex];
+            var (safeName, expectedBytes, _) = _expectedFiles[header.FileIndex];
 
             // Files must arrive one after another. If a new index appears while a part stream is
             // still open, the previous file never got its EndOfFile flag.
@@ -151,11 +150,11 @@ internal sealed class InboundFileTransferSink : IAsyncDisposable
 
                 FilePathSafetyValidator.EnsureSafeWriteDirectory(_targetDirectory);
                 
-                string uuidPrefix = _transferGuid.ToString("N");
+                string guidHex = _transferGuid.ToString("N");
                 // The leading dot, the transfer GUID and the index keep part files apart across
                 // transfers and repeated names. For example, "a.txt" at index 2 becomes
                 // ".a.txt.<32 hex digits>.2.part".
-                string partFileName = $".{safeName}.{uuidPrefix}.{header.FileIndex}.part";
+                string partFileName = $".{safeName}.{guidHex}.{header.FileIndex}.part";
                 _currentPartPath = Path.Combine(_targetDirectory, partFileName);
 
                 // FileMode.Create truncates any existing file at this path. FileShare.None keeps
@@ -168,7 +167,7 @@ internal sealed class InboundFileTransferSink : IAsyncDisposable
                     65536,
                     FileOptions.Asynchronous);
 
-                _activeFileIndex = (int)header.FileIndex;
+                _activeFileIndex = header.FileIndex;
                 _currentFileBytesWritten = 0;
             }
 
@@ -229,14 +228,14 @@ internal sealed class InboundFileTransferSink : IAsyncDisposable
                 _activeFileIndex = -1;
             }
 
-            bool isLatestChunk = (header.Flags & FileChunkFlags.IsLastFile) != 0;
+            bool isLastChunk = (header.Flags & FileChunkFlags.IsLastFile) != 0;
             // Elapsed time is floored at 1 ms so the speed division never divides by zero.
             double elapsedSeconds = Math.Max(0.001, Stopwatch.GetElapsedTime(_startTimestamp).TotalSeconds);
             double speed = _totalBytesReceived / elapsedSeconds;
 
             // && binds tighter than ||. The transfer finishes on a final chunk that also ends a
             // file, or once every declared file is committed.
-            if (isLatestChunk && isFileEnd || _completedFileCount >= _expectedFiles.Count)
+            if (isLastChunk && isFileEnd || _completedFileCount >= _expectedFiles.Count)
             {
                 // A final flag before all files are committed is treated as a truncated transfer.
                 if (_completedFileCount < _expectedFiles.Count)
@@ -260,11 +259,9 @@ internal sealed class InboundFileTransferSink : IAsyncDisposable
                         // and the item's flag are set.
                         if (_extractDirectoryArchives && _expectedFiles[i].IsDirectoryArchive)
                         {
-                            var extractedRemotePaths = FilePathSafetyValidator.ExtractDirectoryArchiveSafely(
+                            extractedPaths.AddRange(FilePathSafetyValidator.ExtractDirectoryArchiveSafely(
                                 rawCommittedPath,
-                                _targetDirectory);
-
-                            extractedPaths.AddRange(extractedRemotePaths);
+                                _targetDirectory));
                         }
                         else
                         {
@@ -292,7 +289,7 @@ internal sealed class InboundFileTransferSink : IAsyncDisposable
                     _direction,
                     FileTransferStatus.Completed,
                     safeName,
-                    (int)header.FileIndex,
+                    header.FileIndex,
                     _expectedFiles.Count,
                     _totalBytesReceived,
                     _totalBytes,
@@ -320,7 +317,7 @@ internal sealed class InboundFileTransferSink : IAsyncDisposable
                     _direction,
                     FileTransferStatus.InProgress,
                     safeName,
-                    (int)header.FileIndex,
+                    header.FileIndex,
                     _expectedFiles.Count,
                     _totalBytesReceived,
                     _totalBytes,
