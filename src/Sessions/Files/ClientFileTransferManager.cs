@@ -201,9 +201,7 @@ public sealed class ClientFileTransferManager : IAsyncDisposable
         bool autoPasteAfterStage,
         CancellationToken ct = default)
     {
-        // The cast to string? makes this call resolve to the four-argument overload. Without it,
-        // the call could bind back to this same overload and recurse.
-        return StartClipboardPasteToRemoteAsync(localFileOrFolderPaths, autoPasteAfterStage, (string?)null, ct);
+        return StartClipboardPasteToRemoteAsync(localFileOrFolderPaths, autoPasteAfterStage, null, ct);
     }
 
     /// <summary>
@@ -401,8 +399,6 @@ public sealed class ClientFileTransferManager : IAsyncDisposable
         // completion arriving at any later point finds it.
         _transferCompletionWaiters[transferId] = waiter;
 
-        var capturedTempZipDir = tempZipDir;
-
         var ctx = new OutboundFileTransferContext(
             _sessionId,
             transferGuid,
@@ -413,8 +409,8 @@ public sealed class ClientFileTransferManager : IAsyncDisposable
             _sendControlAsync,
             _sendBinaryAsync,
             OnTransferProgress,
-            capturedTempZipDir is not null
-                ? () => FilePathSafetyValidator.TryDeleteDirectorySafe(capturedTempZipDir)
+            tempZipDir is not null
+                ? () => FilePathSafetyValidator.TryDeleteDirectorySafe(tempZipDir)
                 : null);
 
         // The context is registered and pumping before the offer is sent, so the peer's Accept and
@@ -643,20 +639,20 @@ public sealed class ClientFileTransferManager : IAsyncDisposable
 
         if (message is FileTransferCompleteMessage done)
         {
-            if (Guid.TryParse(done.TransferId, out var gidDone))
+            if (Guid.TryParse(done.TransferId, out var guid))
             {
                 // The save directory is dropped whatever the direction of the completed transfer.
-                _requestedDownloadSaveDirs.TryRemove(gidDone, out _);
+                _requestedDownloadSaveDirs.TryRemove(guid, out _);
 
-                if (_outboundUploads.TryRemove(gidDone, out var ctxOut))
+                if (_outboundUploads.TryRemove(guid, out var uploadCtx))
                 {
-                    ctxOut.OnPeerCompleted(done.Success, done.SavedDirectoryPath, done.ErrorMessage);
-                    await ctxOut.DisposeAsync().ConfigureAwait(false);
+                    uploadCtx.OnPeerCompleted(done.Success, done.SavedDirectoryPath, done.ErrorMessage);
+                    await uploadCtx.DisposeAsync().ConfigureAwait(false);
                 }
                 else if (!done.Success)
                 {
                     // A download already receiving is closed first, so its open part file is deleted.
-                    if (_inboundDownloads.TryRemove(gidDone, out var failedSink))
+                    if (_inboundDownloads.TryRemove(guid, out var failedSink))
                     {
                         await failedSink.CancelAndCleanupAsync(done.ErrorMessage).ConfigureAwait(false);
                         await failedSink.DisposeAsync().ConfigureAwait(false);
