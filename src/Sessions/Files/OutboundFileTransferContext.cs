@@ -181,7 +181,7 @@ internal sealed class OutboundFileTransferContext : IAsyncDisposable
         byte[]? chunkBuffer = null;
         try
         {
-            // 1. Chờ accept
+            // Chờ accept
             if (autoProceedIfNoAcceptWithin150Ms)
             {
                 // If 150 ms pass without a decision, sending starts anyway. A later rejection
