@@ -63,7 +63,7 @@ public readonly record struct DecodedStagingFrame(
             }
 
             // Marks the whole frame as changed so WPF redraws it after Unlock.
-            targetBitmap.AddDirtyRect(new Int32Rect(0, 0, (int)Header.Width, (int)Header.Height));
+            targetBitmap.AddDirtyRect(new Int32Rect(0, 0, Header.Width, Header.Height));
         }
         finally
         {
