@@ -1131,7 +1131,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                 ShowTransientFeedback("Đã hủy hộp thoại cấp quyền Quản trị viên (UAC) — tiếp tục chạy ở quyền thường.");
             }
         }
-        catch (Win32Exception ex) when (ex.NativeErrorCode == 1223) // 1223 = ERROR_CANCELLED
+        catch (Win32Exception ex) when (ex.NativeErrorCode == UserFacingErrorFormatter.Win32ErrorCancelled)
         {
             ShowTransientFeedback("Đã hủy hộp thoại cấp quyền Quản trị viên (UAC) — tiếp tục chạy ở quyền thường.");
         }
