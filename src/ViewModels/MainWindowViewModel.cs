@@ -35,10 +35,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private static readonly TimeSpan TwoStepConfirmDuration = TimeSpan.FromSeconds(3.5);
     private static readonly TimeSpan PresencePollInterval = TimeSpan.FromSeconds(20.0);
 
-    private readonly RemoteDesk.App.Sessions.Configuration.IClientConfigStore _configStore;
-    private readonly RemoteDesk.App.Sessions.HostModeCoordinator _hostCoordinator;
+    private readonly IClientConfigStore _configStore;
+    private readonly HostModeCoordinator _hostCoordinator;
     private readonly IElevationCoordinator _elevationCoordinator;
-    private readonly RemoteDesk.App.SystemServices.Installation.IServiceInstaller? _serviceInstaller;
+    private readonly IServiceInstaller? _serviceInstaller;
     private readonly Func<IClientSessionOrchestrator> _clientOrchestratorFactory;
     private readonly Func<IClientSessionOrchestrator, SelfConnectionPolicy, CancellationToken, Task> _openViewerWindowAsync;
     private readonly Action _openLocalElevatedServiceDialogAction;
@@ -90,17 +90,17 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     public event EventHandler? RequestFocusPromptPassword;
 
     public MainWindowViewModel(
-        RemoteDesk.App.Sessions.Configuration.IClientConfigStore configStore,
-        RemoteDesk.App.Sessions.HostModeCoordinator hostCoordinator,
-        RemoteDesk.App.SystemServices.Elevation.IElevationCoordinator elevationCoordinator,
-        Func<RemoteDesk.App.Sessions.IClientSessionOrchestrator> clientOrchestratorFactory,
-        Func<RemoteDesk.App.Sessions.IClientSessionOrchestrator, RemoteDesk.App.Sessions.Safety.SelfConnectionPolicy, System.Threading.CancellationToken, System.Threading.Tasks.Task> openViewerWindowAsync,
+        IClientConfigStore configStore,
+        HostModeCoordinator hostCoordinator,
+        IElevationCoordinator elevationCoordinator,
+        Func<IClientSessionOrchestrator> clientOrchestratorFactory,
+        Func<IClientSessionOrchestrator, SelfConnectionPolicy, CancellationToken, Task> openViewerWindowAsync,
         Action openLocalElevatedServiceDialogAction,
         TimeProvider? timeProvider = null,
         HttpClient? httpClient = null,
         Func<bool>? tryLaunchSelfAsAdminOverride = null,
         Action? shutdownCurrentAppAction = null,
-        RemoteDesk.App.SystemServices.Installation.IServiceInstaller? serviceInstaller = null)
+        IServiceInstaller? serviceInstaller = null)
     {
         ArgumentNullException.ThrowIfNull(configStore);
         ArgumentNullException.ThrowIfNull(hostCoordinator);

@@ -476,9 +476,9 @@ public sealed class RemoteViewerViewModel : ObservableObject, IAsyncDisposable
     /// </summary>
     public bool CanRequestElevation => IsSessionLive
         && _session.RemotePrivilege == PrivilegeLevel.Standard
-        && _session.ElevationState != Protocol.Enums.ElevationState.Pending;
+        && _session.ElevationState != ElevationState.Pending;
 
-    public bool IsElevationPending => _session.ElevationState == Protocol.Enums.ElevationState.Pending;
+    public bool IsElevationPending => _session.ElevationState == ElevationState.Pending;
 
     public string ElevationButtonText => IsElevationPending ? "Đang chờ xác nhận UAC..." : "Yêu cầu quyền Admin";
 
