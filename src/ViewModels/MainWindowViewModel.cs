@@ -295,8 +295,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
             return _hostCoordinator.CurrentProcessPrivilege switch
             {
-                PrivilegeLevel.UserAgent => "Quyền Quản trị viên",
-                PrivilegeLevel.ServiceHelper => "Quyền Hệ thống",
+                PrivilegeLevel.Admin => "Quyền Quản trị viên",
+                PrivilegeLevel.System => "Quyền Hệ thống",
                 _ => "Chế độ chạy ngay"
             };
         }
@@ -417,8 +417,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
             string accessLevel = active.GrantedPrivilege switch
             {
-                PrivilegeLevel.UserAgent => "Quản trị viên (Admin)",
-                PrivilegeLevel.ServiceHelper => "Hệ thống (SYSTEM)",
+                PrivilegeLevel.Admin => "Quản trị viên (Admin)",
+                PrivilegeLevel.System => "Hệ thống (SYSTEM)",
                 _ => "Quyền thường"
             };
 
