@@ -378,13 +378,13 @@ public sealed class ServiceConfigViewModel : ObservableObject
             // The service is updated only when it is Running and the pipe connects. Otherwise only
             // the local store changes, and a later sync re-pushes the stored verifier if the
             // service has none.
-            var isService = InstallState == ServiceInstallState.Running;
-            if (isService)
+            var serviceReachable = InstallState == ServiceInstallState.Running;
+            if (serviceReachable)
             {
-                isService = await EnsurePipeConnectedAsync().ConfigureAwait(true);
+                serviceReachable = await EnsurePipeConnectedAsync().ConfigureAwait(true);
             }
 
-            if (isService)
+            if (serviceReachable)
             {
                 await _serviceClient.SetUnattendedPasswordVerifierAsync(verifierHex).ConfigureAwait(true);
             }
@@ -412,13 +412,13 @@ public sealed class ServiceConfigViewModel : ObservableObject
             // the error is shown but the store stays cleared.
             _seedConfigStore.SetUnattendedPassword(null);
 
-            var isService = InstallState == ServiceInstallState.Running;
-            if (isService)
+            var serviceReachable = InstallState == ServiceInstallState.Running;
+            if (serviceReachable)
             {
-                isService = await EnsurePipeConnectedAsync().ConfigureAwait(true);
+                serviceReachable = await EnsurePipeConnectedAsync().ConfigureAwait(true);
             }
 
-            if (isService)
+            if (serviceReachable)
             {
                 await _serviceClient.SetUnattendedPasswordVerifierAsync(null).ConfigureAwait(true);
             }
@@ -452,13 +452,13 @@ public sealed class ServiceConfigViewModel : ObservableObject
             ServerUrl = canonicalUri.ToString();
             _seedConfigStore.SetServerUrl(ServerUrl);
 
-            var isService = InstallState == ServiceInstallState.Running;
-            if (isService)
+            var serviceReachable = InstallState == ServiceInstallState.Running;
+            if (serviceReachable)
             {
-                isService = await EnsurePipeConnectedAsync().ConfigureAwait(true);
+                serviceReachable = await EnsurePipeConnectedAsync().ConfigureAwait(true);
             }
 
-            if (isService)
+            if (serviceReachable)
             {
                 await _serviceClient.SetServiceServerUrlAsync(ServerUrl).ConfigureAwait(true);
             }
