@@ -618,7 +618,7 @@ public sealed class RemoteViewerViewModel : ObservableObject, IAsyncDisposable
         get
         {
             var rtt = _session.LatestRttMs;
-            var action = _session.IsLatestRttEndToEnd ? $"E2E {rtt} ms" : $"{rtt} ms";
+            var latencyText = _session.IsLatestRttEndToEnd ? $"E2E {rtt} ms" : $"{rtt} ms";
             var mbps = _session.LatestBitrateKbps / 1000.0;
             // Very low rates get two decimals, so 50 kbps shows as 0.05 Mbps instead of rounding
             // to 0.1.
@@ -631,11 +631,11 @@ public sealed class RemoteViewerViewModel : ObservableObject, IAsyncDisposable
                 var fpsText = _measuredFps >= 3.0
                     ? $"{_measuredFps:0} FPS"
                     : _lastActiveFps >= 3.0 ? $"{_lastActiveFps:0} FPS (Tĩnh)" : "Tĩnh";
-                return $"{_frameWidth}×{_frameHeight} • {fpsText} • {action} • {bandwidth}";
+                return $"{_frameWidth}×{_frameHeight} • {fpsText} • {latencyText} • {bandwidth}";
             }
 
             // An RTT of 0 or below means no measurement yet, so only the waiting text shows.
-            return rtt <= 0 ? "Đang nhận hình ảnh..." : $"Đang nhận hình ảnh... • {action} • {bandwidth}";
+            return rtt <= 0 ? "Đang nhận hình ảnh..." : $"Đang nhận hình ảnh... • {latencyText} • {bandwidth}";
         }
     }
 
