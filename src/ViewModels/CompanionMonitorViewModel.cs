@@ -61,8 +61,8 @@ public sealed class CompanionMonitorViewModel : ObservableObject, IAsyncDisposab
         _tryGetSmartPasteFilesFunc = tryGetSmartPasteFilesFunc;
         _executeSmartPasteCallbackAsync = executeSmartPasteCallbackAsync;
 
-        InputTracker = new PressedInputTracker(null, 12);
-        SelfGuard = new SelfConnectionGuard(null);
+        InputTracker = new PressedInputTracker();
+        SelfGuard = new SelfConnectionGuard();
 
         // Enabled only while the session is Connected. OnSessionStateChanged re-evaluates it.
         OpenFileTransferCommand = new RelayCommand(_openFileTransferAction, () => IsSessionLive);
