@@ -35,10 +35,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private static readonly TimeSpan TwoStepConfirmDuration = TimeSpan.FromSeconds(3.5);
     private static readonly TimeSpan PresencePollInterval = TimeSpan.FromSeconds(20.0);
 
-    private readonly RemoteDesk.App.Sessions.Configuration.IClientConfigStore _configStore;
-    private readonly RemoteDesk.App.Sessions.HostModeCoordinator _hostCoordinator;
+    private readonly IClientConfigStore _configStore;
+    private readonly HostModeCoordinator _hostCoordinator;
     private readonly IElevationCoordinator _elevationCoordinator;
-    private readonly RemoteDesk.App.SystemServices.Installation.IServiceInstaller? _serviceInstaller;
+    private readonly IServiceInstaller? _serviceInstaller;
     private readonly Func<IClientSessionOrchestrator> _clientOrchestratorFactory;
     private readonly Func<IClientSessionOrchestrator, SelfConnectionPolicy, CancellationToken, Task> _openViewerWindowAsync;
     private readonly Action _openLocalElevatedServiceDialogAction;
@@ -90,17 +90,17 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     public event EventHandler? RequestFocusPromptPassword;
 
     public MainWindowViewModel(
-        RemoteDesk.App.Sessions.Configuration.IClientConfigStore configStore,
-        RemoteDesk.App.Sessions.HostModeCoordinator hostCoordinator,
-        RemoteDesk.App.SystemServices.Elevation.IElevationCoordinator elevationCoordinator,
-        Func<RemoteDesk.App.Sessions.IClientSessionOrchestrator> clientOrchestratorFactory,
-        Func<RemoteDesk.App.Sessions.IClientSessionOrchestrator, RemoteDesk.App.Sessions.Safety.SelfConnectionPolicy, System.Threading.CancellationToken, System.Threading.Tasks.Task> openViewerWindowAsync,
+        IClientConfigStore configStore,
+        HostModeCoordinator hostCoordinator,
+        IElevationCoordinator elevationCoordinator,
+        Func<IClientSessionOrchestrator> clientOrchestratorFactory,
+        Func<IClientSessionOrchestrator, SelfConnectionPolicy, CancellationToken, Task> openViewerWindowAsync,
         Action openLocalElevatedServiceDialogAction,
         TimeProvider? timeProvider = null,
         HttpClient? httpClient = null,
         Func<bool>? tryLaunchSelfAsAdminOverride = null,
         Action? shutdownCurrentAppAction = null,
-        RemoteDesk.App.SystemServices.Installation.IServiceInstaller? serviceInstaller = null)
+        IServiceInstaller? serviceInstaller = null)
     {
         ArgumentNullException.ThrowIfNull(configStore);
         ArgumentNullException.ThrowIfNull(hostCoordinator);
@@ -295,8 +295,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
             return _hostCoordinator.CurrentProcessPrivilege switch
             {
-                PrivilegeLevel.UserAgent => "Quyền Quản trị viên",
-                PrivilegeLevel.ServiceHelper => "Quyền Hệ thống",
+                PrivilegeLevel.Admin => "Quyền Quản trị viên",
+                PrivilegeLevel.System => "Quyền Hệ thống",
                 _ => "Chế độ chạy ngay"
             };
         }
@@ -417,8 +417,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
             string accessLevel = active.GrantedPrivilege switch
             {
-                PrivilegeLevel.UserAgent => "Quản trị viên (Admin)",
-                PrivilegeLevel.ServiceHelper => "Hệ thống (SYSTEM)",
+                PrivilegeLevel.Admin => "Quản trị viên (Admin)",
+                PrivilegeLevel.System => "Hệ thống (SYSTEM)",
                 _ => "Quyền thường"
             };
 
@@ -1131,7 +1131,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                 ShowTransientFeedback("Đã hủy hộp thoại cấp quyền Quản trị viên (UAC) — tiếp tục chạy ở quyền thường.");
             }
         }
-        catch (Win32Exception ex) when (ex.NativeErrorCode == 1223) // 1223 = ERROR_CANCELLED
+        catch (Win32Exception ex) when (ex.NativeErrorCode == UserFacingErrorFormatter.Win32ErrorCancelled)
         {
             ShowTransientFeedback("Đã hủy hộp thoại cấp quyền Quản trị viên (UAC) — tiếp tục chạy ở quyền thường.");
         }
