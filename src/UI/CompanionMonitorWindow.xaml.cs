@@ -398,12 +398,10 @@ public partial class CompanionMonitorWindow : Window
             // The high word of wParam holds the signed wheel delta, and the short cast keeps its
             // sign. For example, a high word of 0xFF88 gives -120.
             var delta = unchecked((short)((wParam.ToInt64() >> 16) & 0xFFFF));
-            // Despite the variable name, this position is relative to ViewportContainer, as the
-            // mapper expects.
-            var screenPt = Mouse.GetPosition(ViewportContainer);
+            var viewportPt = Mouse.GetPosition(ViewportContainer);
 
             if (delta != 0 &&
-                TryMapMouseEventPosition(screenPt, clampOutsideContent: false, out var normalizedX, out var normalizedY))
+                TryMapMouseEventPosition(viewportPt, clampOutsideContent: false, out var normalizedX, out var normalizedY))
             {
                 // handled stops WPF from processing the message further. It is set only when
                 // packets are produced.
