@@ -319,11 +319,11 @@ public partial class RemoteViewerWindow : Window
     {
         // While Alt is held, WPF reports Key.System and puts the real key in SystemKey, so the
         // effective key must be resolved before routing.
-        Key eff = PressedInputTracker.ResolveEffectiveKey(e.Key, e.SystemKey);
+        Key effectiveKey = PressedInputTracker.ResolveEffectiveKey(e.Key, e.SystemKey);
 
         ViewerKeyDownRoute route = ViewerKeyboardRouting.ClassifyPreviewKeyDown(
             _viewModel.IsSessionLive,
-            eff,
+            effectiveKey,
             Keyboard.Modifiers,
             e.OriginalSource);
 
@@ -364,11 +364,11 @@ public partial class RemoteViewerWindow : Window
         // CTRL+C / CTRL+X — ghi nhận thao tác sao chép/cắt gửi sang máy từ xa; CTRL+V — dán tệp cục bộ
         if (Keyboard.Modifiers == ModifierKeys.Control && !e.IsRepeat)
         {
-            if (eff == Key.C || eff == Key.X)
+            if (effectiveKey == Key.C || effectiveKey == Key.X)
             {
                 _viewModel.NotifyRemoteCopyCutShortcutSent();
             }
-            else if (eff == Key.V &&
+            else if (effectiveKey == Key.V &&
                      _viewModel.TryGetPendingLocalClipboardFilesForSmartPaste(out IReadOnlyList<string>? localFilePaths))
             {
                 e.Handled = true;
@@ -395,10 +395,10 @@ public partial class RemoteViewerWindow : Window
             return;
         }
 
-        Key effUp = PressedInputTracker.ResolveEffectiveKey(e.Key, e.SystemKey);
+        Key effectiveKey = PressedInputTracker.ResolveEffectiveKey(e.Key, e.SystemKey);
         // The key-down of the emergency chord was handled locally, so its key-up is swallowed too
         // and never forwarded.
-        if (SelfConnectionGuard.IsEmergencyReleaseChord(effUp, Keyboard.Modifiers))
+        if (SelfConnectionGuard.IsEmergencyReleaseChord(effectiveKey, Keyboard.Modifiers))
         {
             e.Handled = true;
             return;
