@@ -269,8 +269,8 @@ public sealed class GdiBitBltScreenCapturer : IScreenCapturer
         // With no monitors known, a fixed 1920×1080 rectangle at the origin is used.
         if (_monitors.Count == 0) return new PixelRect(0, 0, MaxBalancedWidth, MaxBalancedHeight);
         int idx = Math.Clamp(monitorIndex, 0, _monitors.Count - 1);
-        var m = _monitors[idx];
-        return new PixelRect(m.Left, m.Top, m.Width, m.Height);
+        var monitor = _monitors[idx];
+        return new PixelRect(monitor.Left, monitor.Top, monitor.Width, monitor.Height);
     }
 
     /// <summary>
@@ -392,7 +392,7 @@ public sealed class GdiBitBltScreenCapturer : IScreenCapturer
                         isStillSharpenFrame, useMotionAdaptiveQuality);
 
                     // Build cursor shape flags in output coordinates.
-                    var flags = (VideoFrameFlags)(_isSecureDesktopHint ? (byte)VideoFrameFlags.SecureDesktop : (byte)0);
+                    var flags = _isSecureDesktopHint ? VideoFrameFlags.SecureDesktop : VideoFrameFlags.None;
                     short cursorX = 0, cursorY = 0;
                     if (hasCursor)
                         ResolveScaledCursorPosition(relX, relY, srcW, srcH, dstW, dstH,
@@ -785,9 +785,9 @@ public sealed class GdiBitBltScreenCapturer : IScreenCapturer
 
     private static EncoderParameters CreateQualityParam(long quality)
     {
-        var p = new EncoderParameters(1);
-        p.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, quality);
-        return p;
+        var parameters = new EncoderParameters(1);
+        parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, quality);
+        return parameters;
     }
 
     public void Dispose()
