@@ -115,8 +115,8 @@ public sealed class MultiMonitorCaptureGroup : IDisposable
                 // Out-of-range indices clamp: index 5 with two monitors returns monitor 1, and -3
                 // returns monitor 0.
                 int idx = Math.Clamp(monitorIndex, 0, monitors.Count - 1);
-                MonitorDescriptor d = monitors[idx];
-                return new PixelRect(d.Left, d.Top, d.Width, d.Height);
+                MonitorDescriptor monitor = monitors[idx];
+                return new PixelRect(monitor.Left, monitor.Top, monitor.Width, monitor.Height);
             }
 
             // Reached only when enumeration returned no monitors.
@@ -193,7 +193,7 @@ public sealed class MultiMonitorCaptureGroup : IDisposable
             }
 
             int available = _primaryCapturer.GetMonitors().Count;
-            var uniqueSorted = new List<int>(monitorIndices.Count);
+            var uniqueIndices = new List<int>(monitorIndices.Count);
             foreach (int index in monitorIndices)
             {
                 // Indices outside 0..255 are dropped because the per-frame monitor index is
@@ -211,18 +211,18 @@ public sealed class MultiMonitorCaptureGroup : IDisposable
 
                 // Duplicates are dropped; first-seen order is kept and becomes the round-robin
                 // order.
-                if (!uniqueSorted.Contains(index))
+                if (!uniqueIndices.Contains(index))
                 {
-                    uniqueSorted.Add(index);
+                    uniqueIndices.Add(index);
                 }
             }
 
             // Fewer than two valid indices means single-monitor capture, defaulting to monitor 0
             // when none remain.
-            if (uniqueSorted.Count <= 1)
+            if (uniqueIndices.Count <= 1)
             {
                 ClearStreamCapturersLocked();
-                _primaryCapturer.SelectMonitor(uniqueSorted.Count == 1 ? uniqueSorted[0] : 0);
+                _primaryCapturer.SelectMonitor(uniqueIndices.Count == 1 ? uniqueIndices[0] : 0);
                 return;
             }
 
@@ -230,14 +230,14 @@ public sealed class MultiMonitorCaptureGroup : IDisposable
             // including their change-detection baseline.
             foreach (int staleIndex in _streamCapturers.Keys.ToArray())
             {
-                if (!uniqueSorted.Contains(staleIndex))
+                if (!uniqueIndices.Contains(staleIndex))
                 {
                     _streamCapturers[staleIndex].Dispose();
                     _ = _streamCapturers.Remove(staleIndex);
                 }
             }
 
-            foreach (int monitorIndex in uniqueSorted)
+            foreach (int monitorIndex in uniqueIndices)
             {
                 if (!_streamCapturers.TryGetValue(monitorIndex, out IScreenCapturer? capturer))
                 {
@@ -254,7 +254,7 @@ public sealed class MultiMonitorCaptureGroup : IDisposable
                 }
             }
 
-            _subscribedIndices = uniqueSorted.ToArray();
+            _subscribedIndices = uniqueIndices.ToArray();
             // Any change to the subscription restarts the rotation at the first subscribed
             // monitor.
             _roundRobinOffset = 0;
@@ -316,7 +316,7 @@ public sealed class MultiMonitorCaptureGroup : IDisposable
             }
 
             int count = _subscribedIndices.Length;
-            bool any = false;
+            bool anySkipped = false;
             for (int attempt = 0; attempt < count; attempt++)
             {
                 int slot = (_roundRobinOffset + attempt) % count;
@@ -330,11 +330,11 @@ public sealed class MultiMonitorCaptureGroup : IDisposable
                         preset,
                         maxStaticIntervalMs,
                         jpegOutput,
-                        out CapturedFrameMetadata md,
+                        out CapturedFrameMetadata frameMetadata,
                         out bool skip))
                 {
                     monitorIndex = (byte)monIdx;
-                    metadata = md;
+                    metadata = frameMetadata;
                     _roundRobinOffset = (slot + 1) % count;
                     return true;
                 }
@@ -343,14 +343,14 @@ public sealed class MultiMonitorCaptureGroup : IDisposable
                 // reported an unchanged skip.
                 if (skip)
                 {
-                    any = true;
+                    anySkipped = true;
                 }
             }
 
             // Even when nothing is captured, the offset advances by one so the next pass starts on
             // another monitor.
             _roundRobinOffset = (_roundRobinOffset + 1) % count;
-            allSkippedUnchanged = any;
+            allSkippedUnchanged = anySkipped;
             return false;
         }
     }
