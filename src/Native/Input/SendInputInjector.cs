@@ -81,8 +81,8 @@ public sealed class SendInputInjector : IInputInjector
         PixelRect? bounds = null;
         if (monitors.Count > 0)
         {
-            MonitorDescriptor d = monitors[Math.Min(packet.MonitorIndex, monitors.Count - 1)];
-            bounds = new PixelRect(d.Left, d.Top, d.Width, d.Height);
+            MonitorDescriptor monitor = monitors[Math.Min(packet.MonitorIndex, monitors.Count - 1)];
+            bounds = new PixelRect(monitor.Left, monitor.Top, monitor.Width, monitor.Height);
         }
 
         InjectMouse(packet.Packet, bounds);
