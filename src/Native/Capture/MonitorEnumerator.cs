@@ -48,9 +48,9 @@ public static class MonitorEnumerator
         // the primary screen and at least 1x1.
         if (rawList.Count == 0)
         {
-            int fw = Math.Max(1, User32Interop.GetSystemMetrics(User32Interop.SM_CXSCREEN));
-            int fh = Math.Max(1, User32Interop.GetSystemMetrics(User32Interop.SM_CYSCREEN));
-            return [new MonitorDescriptor(0, @"\\.\DISPLAY1", $"Display 1 ({fw}x{fh})", 0, 0, fw, fh, true, 1.0)];
+            int width = Math.Max(1, User32Interop.GetSystemMetrics(User32Interop.SM_CXSCREEN));
+            int height = Math.Max(1, User32Interop.GetSystemMetrics(User32Interop.SM_CYSCREEN));
+            return [new MonitorDescriptor(0, @"\\.\DISPLAY1", $"Display 1 ({width}x{height})", 0, 0, width, height, true, 1.0)];
         }
 
         // The primary monitor comes first, then the rest left to right, with ties ordered top to
