@@ -251,7 +251,7 @@ internal sealed class DeskRtAdaptiveFrameGate
         {
             VideoQualityPreset.Low => true,
             VideoQualityPreset.Medium => true,
-            VideoQualityPreset.High => srcW > 2560 || srcH > 1440,
+            VideoQualityPreset.High => srcW > GdiBitBltScreenCapturer.MaxHighWidth || srcH > GdiBitBltScreenCapturer.MaxHighHeight,
             _ => false,
         };
     }
