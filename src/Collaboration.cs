@@ -73,7 +73,7 @@ public sealed class CollaborationChannel : IDisposable
     /// The outgoing queue holds at most 64 messages. Callers get an IOException instead of
     /// unbounded memory growth when Next is not drained.
     /// </summary>
-    private void Queue(SessionMessage m) { if (pending.Count >= 64) throw new IOException("Gönderim kuyruğu dolu; biraz bekleyin."); pending.Enqueue(m); }
+    private void Queue(SessionMessage message) { if (pending.Count >= 64) throw new IOException("Gönderim kuyruğu dolu; biraz bekleyin."); pending.Enqueue(message); }
     private void RequireReady() { if (!enabled || disposed) throw new IOException("Bu bağlantıda sohbet/dosya aktarımı kullanılamıyor."); }
 
     public void SendChat(string text)
@@ -191,91 +191,91 @@ public sealed class CollaborationChannel : IDisposable
     public void Receive(byte[] packet)
     {
         if (packet.Length > MaxPacket) throw new InvalidDataException("İleti boyutu aşıldı.");
-        var m = JsonSerializer.Deserialize<SessionMessage>(packet) ?? throw new InvalidDataException();
+        var message = JsonSerializer.Deserialize<SessionMessage>(packet) ?? throw new InvalidDataException();
         // JSON can leave non-nullable record members null. Rejecting nulls here lets later code
         // call Length, Guid parsing and Base64 decoding on them without null checks. Author is
         // allowed to be null.
-        if (m.Kind is null || m.Id is null || m.Text is null || m.Data is null) throw new InvalidDataException();
+        if (message.Kind is null || message.Id is null || message.Text is null || message.Data is null) throw new InvalidDataException();
         lock (sync)
         {
             RequireReady();
-            if (m.Kind == "none") return;
-            if (ReceiveTools(m)) return;
-            if (m.Kind == "privacy-request")
+            if (message.Kind == "none") return;
+            if (ReceiveTools(message)) return;
+            if (message.Kind == "privacy-request")
             {
                 // Only the host may act on a request, and only with full control. Each value other
                 // than "on" or "off" is a protocol error.
-                if (!privacySupported || !privacyHost || !privacyControl || m.Text is not ("on" or "off")) throw new InvalidDataException("Ekran örtüsü isteğine izin yok.");
-                PrivacyRequest?.Invoke(m.Text == "on"); return;
+                if (!privacySupported || !privacyHost || !privacyControl || message.Text is not ("on" or "off")) throw new InvalidDataException("Ekran örtüsü isteğine izin yok.");
+                PrivacyRequest?.Invoke(message.Text == "on"); return;
             }
-            if (m.Kind == "privacy-status")
+            if (message.Kind == "privacy-status")
             {
                 // Status reports are accepted only on the non-host side.
-                if (!privacySupported || privacyHost || m.Text is not ("on" or "off" or "denied" or "failed")) throw new InvalidDataException();
-                PrivacyResult?.Invoke(m.Text); return;
+                if (!privacySupported || privacyHost || message.Text is not ("on" or "off" or "denied" or "failed")) throw new InvalidDataException();
+                PrivacyResult?.Invoke(message.Text); return;
             }
-            if (m.Kind == "chat")
+            if (message.Kind == "chat")
             {
-                if (string.IsNullOrWhiteSpace(m.Text) || m.Text.Length > 2000) throw new InvalidDataException();
+                if (string.IsNullOrWhiteSpace(message.Text) || message.Text.Length > 2000) throw new InvalidDataException();
                 // Incoming author names over 60 characters are rejected; shorter ones are still
                 // cleaned before display.
-                if (m.Author?.Length > 60) throw new InvalidDataException();
-                Chat?.Invoke(m.Text); NamedChat?.Invoke(CleanName(m.Author), m.Text); return;
+                if (message.Author?.Length > 60) throw new InvalidDataException();
+                Chat?.Invoke(message.Text); NamedChat?.Invoke(CleanName(message.Author), message.Text); return;
             }
             // Transfer messages must carry a 32-digit hex GUID, the same "N" format SendFile
             // generates. Chat and tool messages skip this check and use an empty Id.
-            if (!Guid.TryParseExact(m.Id, "N", out _)) throw new InvalidDataException("Geçersiz aktarım kimliği.");
-            switch (m.Kind)
+            if (!Guid.TryParseExact(message.Id, "N", out _)) throw new InvalidDataException("Geçersiz aktarım kimliği.");
+            switch (message.Kind)
             {
                 case "offer":
-                    ValidateName(m.Text);
-                    if (m.Size is < 0 or > MaxFileSize) throw new InvalidDataException("Dosya sınırı aşıldı.");
+                    ValidateName(message.Text);
+                    if (message.Size is < 0 or > MaxFileSize) throw new InvalidDataException("Dosya sınırı aşıldı.");
                     // Only one incoming transfer at a time is kept. A second offer is refused with
                     // a cancel instead of replacing the current one.
-                    if (receiveId != "") { Queue(new SessionMessage("cancel", m.Id)); return; }
-                    Offer = m; receiveId = m.Id; receiveActivity = DateTime.UtcNow; Update("Dosya isteği: " + m.Text);
+                    if (receiveId != "") { Queue(new SessionMessage("cancel", message.Id)); return; }
+                    Offer = message; receiveId = message.Id; receiveActivity = DateTime.UtcNow; Update("Dosya isteği: " + message.Text);
                     Notice?.Invoke("Dosya isteği geldi."); break;
                 case "accept":
                     // An accept is honoured only for the current outgoing transfer and only before
                     // "done" is sent. Stale or foreign ids are ignored.
-                    if (m.Id == sendId && source is not null && !finished) { accepted = true; sendActivity = DateTime.UtcNow; }
+                    if (message.Id == sendId && source is not null && !finished) { accepted = true; sendActivity = DateTime.UtcNow; }
                     break;
                 case "cancel":
-                    if (m.Id == sendId) ClearSend(); if (m.Id == receiveId) ClearReceive(); Update("Dosya aktarımı iptal edildi/reddedildi."); break;
+                    if (message.Id == sendId) ClearSend(); if (message.Id == receiveId) ClearReceive(); Update("Dosya aktarımı iptal edildi/reddedildi."); break;
                 case "chunk":
                     // Chunks for an unknown or already cleared id are ignored rather than
                     // rejected, because they may still be in flight after a local cancel or
                     // timeout.
-                    if (m.Id != receiveId) break;
+                    if (message.Id != receiveId) break;
                     if (destination is null) throw new InvalidDataException("Kabul edilmemiş dosya verisi.");
                     byte[] chunk;
-                    try { chunk = Convert.FromBase64String(m.Data); }
+                    try { chunk = Convert.FromBase64String(message.Data); }
                     catch (FormatException) { throw new InvalidDataException(); }
                     // Chunks must arrive strictly in order: Offset must equal the bytes already
                     // written, and the running total may never pass the size announced in the
                     // offer. For example, after 131,072 bytes the next chunk must carry offset
                     // 131072 and, for a 150,000-byte offer, hold at most 18,928 bytes.
-                    if (chunk.Length is < 1 or > ChunkSize || m.Offset != received || received + chunk.Length > receiveSize) throw new InvalidDataException("Dosya sırası/boyutu geçersiz.");
+                    if (chunk.Length is < 1 or > ChunkSize || message.Offset != received || received + chunk.Length > receiveSize) throw new InvalidDataException("Dosya sırası/boyutu geçersiz.");
                     // A local write failure cancels the transfer for both sides instead of failing
                     // the whole session.
                     try { destination.Write(chunk); receiveHash!.AppendData(chunk); received += chunk.Length; receiveActivity = DateTime.UtcNow; Update($"Alınıyor: {received * 100 / Math.Max(1, receiveSize)}% ({received:N0}/{receiveSize:N0} bayt)"); }
-                    catch (IOException) { Queue(new SessionMessage("cancel", m.Id)); ClearReceive(); Update("Dosya yazılamadı; aktarım iptal edildi."); }
+                    catch (IOException) { Queue(new SessionMessage("cancel", message.Id)); ClearReceive(); Update("Dosya yazılamadı; aktarım iptal edildi."); }
                     break;
                 case "done":
-                    if (m.Id != receiveId) break;
+                    if (message.Id != receiveId) break;
                     // The hash is compared only after every announced byte has arrived. Hex case
                     // is ignored because the sender's ToHexString yields upper case, and this
                     // check accepts either case.
-                    if (destination is null || received != receiveSize || !string.Equals(m.Data, Convert.ToHexString(receiveHash!.GetHashAndReset()), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Dosya bütünlüğü doğrulanamadı.");
+                    if (destination is null || received != receiveSize || !string.Equals(message.Data, Convert.ToHexString(receiveHash!.GetHashAndReset()), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Dosya bütünlüğü doğrulanamadı.");
                     // Data is written to a hidden ".part" file and moved to the chosen name only
                     // after verification, so a failed or cancelled transfer never leaves a partial
                     // file under the real name. File.Move without overwrite fails if the target
                     // appeared meanwhile; that failure cancels the transfer.
-                    try { destination.Dispose(); destination = null; File.Move(temporary, target); temporary = ""; Queue(new SessionMessage("complete", m.Id)); ClearReceive(); Update("Dosya alındı ve SHA-256 ile doğrulandı."); }
-                    catch (IOException) { Queue(new SessionMessage("cancel", m.Id)); ClearReceive(); Update("Dosya kaydedilemedi. Hedef zaten mevcut veya erişilemiyor."); }
+                    try { destination.Dispose(); destination = null; File.Move(temporary, target); temporary = ""; Queue(new SessionMessage("complete", message.Id)); ClearReceive(); Update("Dosya alındı ve SHA-256 ile doğrulandı."); }
+                    catch (IOException) { Queue(new SessionMessage("cancel", message.Id)); ClearReceive(); Update("Dosya kaydedilemedi. Hedef zaten mevcut veya erişilemiyor."); }
                     break;
                 case "complete":
-                    if (m.Id != sendId || !finished) break; ClearSend(); Update("Dosya karşı tarafa ulaştı ve doğrulandı."); break;
+                    if (message.Id != sendId || !finished) break; ClearSend(); Update("Dosya karşı tarafa ulaştı ve doğrulandı."); break;
                 default: throw new InvalidDataException("Bilinmeyen oturum iletisi.");
             }
         }
@@ -357,25 +357,25 @@ public sealed class CollaborationChannel : IDisposable
         if (monitors.Length is < 1 or > 32 || monitors.Any(m => m is null || string.IsNullOrWhiteSpace(m.Id) || m.Id.Length > 128 || string.IsNullOrWhiteSpace(m.Name) || m.Name.Length > 100 || m.Width is < 1 or > 32768 || m.Height is < 1 or > 32768) || monitors.Select(m => m.Id).Distinct().Count() != monitors.Length) throw new InvalidDataException("Geçersiz ekran listesi.");
     }
 
-    private bool ReceiveTools(SessionMessage m)
+    private bool ReceiveTools(SessionMessage message)
     {
         // Returns false for kinds it does not own, so Receive continues its own dispatch.
-        if (m.Kind is not ("monitors" or "monitor-select" or "clipboard-offer")) return false;
+        if (message.Kind is not ("monitors" or "monitor-select" or "clipboard-offer")) return false;
         RequireTools();
-        switch (m.Kind)
+        switch (message.Kind)
         {
             case "monitors":
                 // Only the viewer accepts a monitor list. The serialized list is capped at 16,000
                 // characters so the deserialized array stays small.
-                if (ToolsHost || m.Text.Length > MaxClipboardText) throw new InvalidDataException();
-                var monitors = JsonSerializer.Deserialize<MonitorChoice[]>(m.Text) ?? throw new InvalidDataException();
+                if (ToolsHost || message.Text.Length > MaxClipboardText) throw new InvalidDataException();
+                var monitors = JsonSerializer.Deserialize<MonitorChoice[]>(message.Text) ?? throw new InvalidDataException();
                 ValidateMonitors(monitors); MonitorList?.Invoke(monitors); break;
             case "monitor-select":
-                if (!ToolsHost || m.Text.Length > 128) throw new InvalidDataException();
-                MonitorSelected?.Invoke(m.Text); break;
+                if (!ToolsHost || message.Text.Length > 128) throw new InvalidDataException();
+                MonitorSelected?.Invoke(message.Text); break;
             default:
-                if (string.IsNullOrWhiteSpace(m.Text) || m.Text.Length > MaxClipboardText) throw new InvalidDataException();
-                ClipboardOffered?.Invoke(m.Text); break;
+                if (string.IsNullOrWhiteSpace(message.Text) || message.Text.Length > MaxClipboardText) throw new InvalidDataException();
+                ClipboardOffered?.Invoke(message.Text); break;
         }
         return true;
     }
