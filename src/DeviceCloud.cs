@@ -54,10 +54,10 @@ public static class DeviceApi{
  }
  public static async Task<DeviceIdentity>Register(string server,string accessKey,CancellationToken token){
   if(!InternetInvitation.Hex(accessKey,64))throw new FormatException("Kurulum anahtarı 64 karakter olmalı.");
-  var r=await Request<DeviceIdentity>(server,"devices",accessKey,null,token,true);
-  NormalizeNumber(r.Number);
-  if(!InternetInvitation.Hex(r.Secret,64))throw new InvalidDataException();
+  var registered=await Request<DeviceIdentity>(server,"devices",accessKey,null,token,true);
+  NormalizeNumber(registered.Number);
+  if(!InternetInvitation.Hex(registered.Secret,64))throw new InvalidDataException();
   // Stores the normalized endpoint so later requests reuse the same base address.
-  return r with{Server=DeviceLibrary.ServerEndpoint(server).AbsoluteUri};
+  return registered with{Server=DeviceLibrary.ServerEndpoint(server).AbsoluteUri};
  }
 }
