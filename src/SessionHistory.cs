@@ -5,7 +5,7 @@ public sealed class SessionHistory{
  /// <summary>
  /// Newest entries go first, so trimming past index 300 drops the oldest and caps the log at 300.
  /// </summary>
- public SessionEntry Begin(string direction,string peer,bool control){var e=new SessionEntry{Direction=direction,Peer=peer,Control=control};Entries.Insert(0,e);if(Entries.Count>300)Entries.RemoveRange(300,Entries.Count-300);return e;}
+ public SessionEntry Begin(string direction,string peer,bool control){var entry=new SessionEntry{Direction=direction,Peer=peer,Control=control};Entries.Insert(0,entry);if(Entries.Count>300)Entries.RemoveRange(300,Entries.Count-300);return entry;}
  /// <summary>
  /// Repeat calls are ignored, so the first result and end time stay.
  /// </summary>
