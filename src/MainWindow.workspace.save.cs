@@ -202,22 +202,22 @@ public partial class MainWindow
                 icon.SetResourceReference(Border.BackgroundProperty, "Soft");
                 DockPanel.SetDock(icon, Dock.Left); body.Children.Add(icon);
                 body.Children.Add(content);
-                StackPanel action = new() { HorizontalAlignment = HorizontalAlignment.Stretch };
-                action.Children.Add(body);
+                StackPanel cardPanel = new() { HorizontalAlignment = HorizontalAlignment.Stretch };
+                cardPanel.Children.Add(body);
                 connect.HorizontalAlignment = HorizontalAlignment.Stretch;
                 connect.Margin = new Thickness(0, 16, 0, 0);
                 connect.Content = "Bağlan  →";
-                action.Children.Add(connect);
-                card = action;
+                cardPanel.Children.Add(connect);
+                card = cardPanel;
             }
             else
             {
-                DockPanel compactLayout = new();
+                DockPanel listRow = new();
                 actions.MaxWidth = 300;
                 DockPanel.SetDock(actions, Dock.Right);
-                compactLayout.Children.Add(actions);
-                compactLayout.Children.Add(content);
-                card = compactLayout;
+                listRow.Children.Add(actions);
+                listRow.Children.Add(content);
+                card = listRow;
             }
             Border border = new() { Child = card, Style = (Style)FindResource("Card"), Padding = new Thickness(16), Margin = new Thickness(0, 0, 12, 12) };
             // A fixed width lets the cards line up in columns inside the WrapPanel.
