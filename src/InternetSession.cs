@@ -134,10 +134,10 @@ public sealed class WebSocketTransport(WebSocket socket) : Stream
     /// block both trigger it.
     /// </summary>
     protected override void Dispose(bool disposing) { if (Interlocked.Exchange(ref disposed, 1) == 0) { socket.Abort(); socket.Dispose(); } base.Dispose(disposing); }
-    public override Task<int> ReadAsync(byte[] b, int o, int c, CancellationToken t) => ReadAsync(b.AsMemory(o, c), t).AsTask();
-    public override Task WriteAsync(byte[] b, int o, int c, CancellationToken t) => WriteAsync(b.AsMemory(o, c), t).AsTask();
-    public override int Read(byte[] b, int o, int c) => ReadAsync(b.AsMemory(o, c)).AsTask().GetAwaiter().GetResult();
-    public override void Write(byte[] b, int o, int c) => WriteAsync(b.AsMemory(o, c)).AsTask().GetAwaiter().GetResult();
+    public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) => ReadAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
+    public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) => WriteAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
+    public override int Read(byte[] buffer, int offset, int count) => ReadAsync(buffer.AsMemory(offset, count)).AsTask().GetAwaiter().GetResult();
+    public override void Write(byte[] buffer, int offset, int count) => WriteAsync(buffer.AsMemory(offset, count)).AsTask().GetAwaiter().GetResult();
     public override void Flush() { }
     public override bool CanRead => disposed == 0;
     public override bool CanWrite => disposed == 0;
