@@ -11,8 +11,7 @@ public static class Program
     [STAThread]
     public static int Main(string[] args)
     {
-        AppCliMode? mode = ParseMode(args);
-        switch (mode)
+        switch (ParseMode(args))
         {
             // The admin relaunch (no arguments) and the elevated resume start the same main window;
             // the relay URL comes from the config store.
