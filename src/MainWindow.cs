@@ -279,7 +279,7 @@ public partial class MainWindow : Window, IComponentConnector
     private readonly CancellationTokenSource windowLifetime = new();
     private readonly PasswordGate passwordGate = new();
     private readonly Queue<InputCommand> inputQueue = new();
-    private int selectedPictureQuality = 2;
+    private int selectedPictureQuality = (int)PictureQuality.Clear;
 
     public MainWindow()
     {
@@ -316,7 +316,7 @@ public partial class MainWindow : Window, IComponentConnector
             savedPassword = LocalSecurity.Load<PasswordRecord>("password");
             UpdateDevice();
         }
-        catch (Exception _)
+        catch (Exception)
         {
             identityReadFailed = true;
             device = null;

@@ -20,12 +20,10 @@ public static class SessionProtocol
             RSASignaturePadding.Pkcs1);
 
         using var ephemeral = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddHours(1));
-        var portable = X509CertificateLoader.LoadPkcs12(
+        return X509CertificateLoader.LoadPkcs12(
             ephemeral.Export(X509ContentType.Pfx),
             password: null,
             keyStorageFlags: X509KeyStorageFlags.UserKeySet);
-
-        return portable;
     }
 
     public static SslStream CreateViewerStream(Stream stream, Invitation invite)
