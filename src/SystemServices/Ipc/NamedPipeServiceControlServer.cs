@@ -48,7 +48,7 @@ internal sealed class NamedPipeServiceControlServer : IAsyncDisposable
     // During tests, we might need to override the identity or include the current user
     public NamedPipeServiceControlServer(
         IServiceControlBackend backend,
-        string pipeName = "RemoteDesk.Service.Control",
+        string pipeName = NamedPipeServiceControlClient.DefaultControlPipeName,
         bool includeCurrentUserOwnerForTesting = false,
         Func<PipeClientIdentityInfo, PipeClientIdentityInfo>? authorizerOverrideForTesting = null)
     {
